@@ -1,5 +1,5 @@
 using System;
-using VtcApp.VtcUser;
+using static VTCMobile_Core.VtcApp.VtcUser;
 using System.Globalization;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;

@@ -23,7 +23,7 @@ namespace VTCMobile_Core
         /// </summary>
         public static RestRequest MakeRequest(string url, Action<int, HttpStatusCode?, JsonValue> onResponse, Action<int, HttpStatusCode?> onError)
         {
-            RestRequest request = RestRequest.BuildRequest(HttpMethod.Get, url, null, onResponse, onError);
+            RestRequest request = RestRequest.BuildRequest(HttpMethod.Get, url, (HttpContent)null, onResponse, onError);
             if (request != null)
                 request.Execute();
 
@@ -39,7 +39,7 @@ namespace VTCMobile_Core
             string longitudeString = longitude.ToString().Replace(',', '.');
             // The location bias and the 50000 metre radius are added only when both latitude and
             // longitude are given. The query text is inserted as is, without URL encoding.
-            RestRequest request = GoogleAPI.MakeRequest($"https://maps.googleapis.com/maps/api/place/textsearch/json?query={query}" + (latitude != null && longitude != null ? $"&location={latitudeString},{longitudeString}&radius=50000" : string.Empty) + "&language=fr&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
+            RestRequest request = GoogleAPI.MakeRequest(Settings.GoogleMapsWebServiceBaseAddress + $"place/textsearch/json?query={query}" + (latitude != null && longitude != null ? $"&location={latitudeString},{longitudeString}&radius=50000" : string.Empty) + "&language=fr&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
             {
                 if (statusCode == HttpStatusCode.OK)
                 {
@@ -90,7 +90,7 @@ namespace VTCMobile_Core
         /// </summary>
         public static RestRequest PlaceDetails(string placeId, Action<int, Placemark> onSuccess, Action<int, HttpStatusCode?> onError)
         {
-            RestRequest request = GoogleAPI.MakeRequest($"https://maps.googleapis.com/maps/api/place/details/json?placeid={placeId}&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
+            RestRequest request = GoogleAPI.MakeRequest(Settings.GoogleMapsWebServiceBaseAddress + $"place/details/json?placeid={placeId}&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
             {
                 if (statusCode == HttpStatusCode.OK)
                 {
@@ -138,7 +138,7 @@ namespace VTCMobile_Core
             // in "tolls|highways".
             avoid = avoid ?? new List<string>();
             string avoidString = String.Join("|", avoid);
-            RestRequest request = GoogleAPI.MakeRequest($"https://maps.googleapis.com/maps/api/directions/json?origin={latitude1String},{longitude1String}&destination={latitude2String},{longitude2String}&avoid={avoidString}&language=fr&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
+            RestRequest request = GoogleAPI.MakeRequest(Settings.GoogleMapsWebServiceBaseAddress + $"directions/json?origin={latitude1String},{longitude1String}&destination={latitude2String},{longitude2String}&avoid={avoidString}&language=fr&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
             {
                 if (statusCode == HttpStatusCode.OK)
                 {

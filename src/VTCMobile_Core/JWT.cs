@@ -1,7 +1,7 @@
 using System;
 using System.Json;
 using System.Text;
-using CoreUtils;
+using static VTCMobile_Core.CoreUtils;
 
 namespace VTCMobile_Core
 {

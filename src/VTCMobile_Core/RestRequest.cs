@@ -7,7 +7,9 @@ using System.Threading.Tasks;
 
 namespace VTCMobile_Core
 {
+    // Implement RestRequestStart event handler prototype
     public delegate void RestRequestStartHandler(RestRequest request);
+    // Implement RestRequestEnd event handler prototype
     public delegate void RestRequestEndHandler(RestRequest request);
 
     public class RestRequest
@@ -339,19 +341,19 @@ namespace VTCMobile_Core
             PassedOrders = orderIds;
         }
 
-        public void SetPendingConfirmation(int? propositionId)
+        public void SetPendingConfirmation(int? propositionId = null)
         {
             IsSetPendingConfirmation = true;
             PendingConfirmation = propositionId;
         }
 
-        public void SetPendingValidation(int? orderId)
+        public void SetPendingValidation(int? orderId = null)
         {
             IsSetPendingValidation = true;
             PendingValidation = orderId;
         }
 
-        public void SetPendingResponse(int? propositionId)
+        public void SetPendingResponse(int? propositionId = null)
         {
             IsSetPendingResponse = true;
             PendingResponse = propositionId;

@@ -23,7 +23,7 @@ namespace VTCMobile_Core
 		/// <summary>
 		/// The trailing slash is required because relative paths are appended directly.
 		/// </summary>
-		public  const string VtcApiBaseAddress = "https://api.obriren.com/index.php/";
+		public  static readonly string VtcApiBaseAddress = Environment.GetEnvironmentVariable("VTC_API_BASE_ADDRESS") ?? "https://api.obriren.com/index.php/";
 
 		// Twilio Numbers : make sure to change this for production
 
@@ -64,7 +64,7 @@ namespace VTCMobile_Core
 		/// GetAbsoluteUrl concatenates the relative path straight after this, so the trailing slash
 		/// must stay.
 		/// </summary>
-		public const string GoogleMapsWebServiceBaseAddress = "https://maps.googleapis.com/maps/api/";
+		public static readonly string GoogleMapsWebServiceBaseAddress = Environment.GetEnvironmentVariable("GOOGLE_MAPS_BASE_ADDRESS") ?? "https://maps.googleapis.com/maps/api/";
 		/// <summary>
 		/// Sent as the key parameter on every maps web service request.
 		/// </summary>

@@ -1,7 +1,7 @@
 using System;
 using SQLite;
 using System.Json;
-using CoreUtils;
+using static VTCMobile_Core.CoreUtils;
 
 namespace VTCMobile_Core {
 	/// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Http;
 using System.Json;
-using CoreUtils;
+using static VTCMobile_Core.CoreUtils;
 
 namespace VTCMobile_Core
 {
@@ -60,7 +60,7 @@ namespace VTCMobile_Core
                 return null;
             // Every endpoint path is relative. This prefix is added exactly once, here, so callers
             // must pass paths without a leading slash or host.
-            request.Url = "https://api.ride-dispatch.example/index.php/" + request.Url;
+            request.Url = Settings.VtcApiBaseAddress + request.Url;
             if (authentication == VtcRequestAuthentication.Authenticated)
             {
                 // Authenticated calls carry the token as a "token" query parameter, not as a
@@ -1030,7 +1030,7 @@ namespace VTCMobile_Core
             jsonContent.Add("address_end_country", addressEnd?.Country);
             jsonContent.Add("address_end_longitude", addressEnd?.Longitude);
             jsonContent.Add("address_end_latitude", addressEnd?.Latitude);
-            jsonContent.Add("date_start", startDate?.ToTimestamp());
+            jsonContent.Add("date_start", (startDate.HasValue ? Date.ToTimestamp(startDate.Value) : (int?)null));
             jsonContent.Add("promo_code", promoCode);
 
             var request = MakeRequest(HttpMethod.Post,
@@ -1175,7 +1175,7 @@ namespace VTCMobile_Core
                                                   {
                                                       dateReservedTz = (int)o["date_tz"];
                                                   }
-                                                  dateReserved = dateReserved.ApplyDateTimeOffset(dateReservedTz);
+                                                  dateReserved = Date.ApplyDateTimeOffset(dateReserved, dateReservedTz);
                                                   onSuccess(requestId, newOrder, orderId, validationCode, dateReserved);
                                               }
                                               else
@@ -1264,7 +1264,7 @@ namespace VTCMobile_Core
                                                       paymentPreauthSecureModeUrl = (string)o["payment_preauth_secure_mode_url"];
                                                   }
 
-                                                  estimatedArrival = estimatedArrival.ApplyDateTimeOffset(estimatedArrivalTz);
+                                                  estimatedArrival = Date.ApplyDateTimeOffset(estimatedArrival, estimatedArrivalTz);
 
                                                   onSuccess(requestId,
                                                             updatedOrder,
@@ -1343,7 +1343,7 @@ namespace VTCMobile_Core
             {
                 if (validation.Date != null)
                 {
-                    jsonContent.Add("date", validation.Date.Value.ToTimestamp());
+                    jsonContent.Add("date", Date.ToTimestamp(validation.Date.Value));
                 }
             }
             jsonContent.Add("longitude", validation.Longitude ?? 0);
@@ -1360,8 +1360,8 @@ namespace VTCMobile_Core
             jsonContent.Add("duration_night_measured", (validation.DurationNightMeasured ?? new TimeSpan()).TotalSeconds);
             jsonContent.Add("wait_time", (validation.WaitTime ?? new TimeSpan()).TotalSeconds);
             jsonContent.Add("wait_time_measured", (validation.WaitTimeMeasured ?? new TimeSpan()).TotalSeconds);
-            jsonContent.Add("start_date", validation.OrderStartDate?.ToTimestamp());
-            jsonContent.Add("end_date", validation.OrderEndDate?.ToTimestamp());
+            jsonContent.Add("start_date", (validation.OrderStartDate.HasValue ? Date.ToTimestamp(validation.OrderStartDate.Value) : (int?)null));
+            jsonContent.Add("end_date", (validation.OrderEndDate.HasValue ? Date.ToTimestamp(validation.OrderEndDate.Value) : (int?)null));
             jsonContent.Add("distance_price_day", validation.PriceDistanceDay ?? 0);
             jsonContent.Add("distance_price_night", validation.PriceDistanceNight ?? 0);
             jsonContent.Add("overtime_price_day", validation.PriceDurationDay ?? 0);
@@ -1439,9 +1439,9 @@ namespace VTCMobile_Core
                                                       endDateTz = (int)o["end_date_tz"];
                                                   }
 
-                                                  date = date.ApplyDateTimeOffset(dateTz);
-                                                  startDate = startDate.ApplyDateTimeOffset(startDateTz);
-                                                  endDate = endDate.ApplyDateTimeOffset(endDateTz);
+                                                  date = Date.ApplyDateTimeOffset(date, dateTz);
+                                                  startDate = Date.ApplyDateTimeOffset(startDate, startDateTz);
+                                                  endDate = Date.ApplyDateTimeOffset(endDate, endDateTz);
 
                                                   onSuccess(requestId,
                                                             order,
@@ -1483,7 +1483,7 @@ namespace VTCMobile_Core
             {
                 if (validation.Date != null)
                 {
-                    jsonContent.Add("date", validation.Date.Value.ToTimestamp());
+                    jsonContent.Add("date", Date.ToTimestamp(validation.Date.Value));
                 }
             }
             jsonContent.Add("longitude", validation.Longitude ?? 0);
@@ -1555,7 +1555,7 @@ namespace VTCMobile_Core
                                                       paymentSuccess = (bool)o["payment_success"];
                                                   }
 
-                                                  date = date.ApplyDateTimeOffset(dateTz);
+                                                  date = Date.ApplyDateTimeOffset(date, dateTz);
 
                                                   onSuccess(requestId,
                                                             order,
@@ -1598,7 +1598,7 @@ namespace VTCMobile_Core
             {
                 if (paymentRequest.Date != null)
                 {
-                    jsonContent.Add("date", paymentRequest.Date.Value.ToTimestamp());
+                    jsonContent.Add("date", Date.ToTimestamp(paymentRequest.Date.Value));
                 }
             }
 

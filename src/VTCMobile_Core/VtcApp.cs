@@ -603,7 +603,7 @@ namespace VTCMobile_Core
 
 			// The last known location, when available, is passed to bias the search; both
 			// coordinates are null otherwise.
-			var request = GoogleAPI.Search(query, lastLocation?.Latitude, lastLocation?.Longitude, onRequestSuccess: delegate (int requestId, List<Placemark> results)
+			var request = GoogleAPI.Search(query, lastLocation?.Latitude, lastLocation?.Longitude, onSuccess: delegate (int requestId, List<Placemark> results)
 			{
 					if (requestId == AddressSearchLastSentRequestId)
 					{
@@ -611,7 +611,7 @@ namespace VTCMobile_Core
 						if (onSuccess != null) onSuccess (results);
 					}
 			},
-				onRequestApiError: delegate (int requestId, HttpStatusCode? status)
+				onError: delegate (int requestId, HttpStatusCode? status)
 				{
 					// The id is not cleared on error, so a late success for the same request would
 					// still be delivered.
@@ -634,7 +634,7 @@ namespace VTCMobile_Core
 				return;
 			}
 
-			var request = GoogleAPI.PlaceDetails(placeId, onRequestSuccess: delegate (int requestId, Placemark placemark)
+			var request = GoogleAPI.PlaceDetails(placeId, onSuccess: delegate (int requestId, Placemark placemark)
 				{
 					if (requestId == PlaceDetailsLastSentRequestId)
 					{
@@ -642,7 +642,7 @@ namespace VTCMobile_Core
 						if (onSuccess != null) onSuccess (placemark);
 					}
 				},
-				onRequestApiError: delegate (int requestId, HttpStatusCode? status)
+				onError: delegate (int requestId, HttpStatusCode? status)
 				{
 					if (requestId == PlaceDetailsLastSentRequestId)
 					{
@@ -672,7 +672,7 @@ namespace VTCMobile_Core
 
 			List<string> avoid = GetTCompanyRoutingAvoid ();
 
-			GoogleAPI.GetRouting(latitude1, longitude1, latitude2, longitude2, avoid, onRequestSuccess: delegate (string geometry, int? distance, TimeSpan? duration, double? fare)
+			GoogleAPI.GetRouting(latitude1, longitude1, latitude2, longitude2, avoid, onSuccess: delegate (string geometry, int? distance, TimeSpan? duration, double? fare)
 			{
 				// A reply lacking geometry, distance or duration is reported as an error rather
 				// than passed on with zeros.
@@ -685,7 +685,7 @@ namespace VTCMobile_Core
 					onSuccess?.Invoke(geometry, distance ?? 0, duration ?? TimeSpan.Zero, fare);
 				}
 			},
-			onRequestApiError: delegate (System.Net.HttpStatusCode? status)
+			onError: delegate (System.Net.HttpStatusCode? status)
 			{
 				onError (OperationError.Unspecified);
 			});
