@@ -328,13 +328,13 @@ namespace VTCMobile_Android
 			MapTargetLatitude = latitude;
 			MapTargetLongitude = longitude;
 			MapSetOnTarget = true;
-			Map?.FocusOnPosition(latitude, longitude, zoom: 16, animated: true);
+			Map?.FocusOnPosition(latitude, longitude, zoom: 16, animate: true);
 		}
 
 		private void GotoMyPosition()
 		{
 			Map?.WhenReady(() => {
-				Map?.MakeMyLocationVisible(animated: true);
+				Map?.MakeMyLocationVisible(animate: true);
 			});
 		}
 

@@ -1,4 +1,5 @@
 using Android.Content;
+using Android.App;
 using VTCMobile_Core;
 using Android.Net;
 

@@ -11,7 +11,6 @@ using Android.Views;
 using Android.Widget;
 using System;
 using VTCMobile_Core;
-using VTCMobile_Core.Localizations;
 
 namespace VTCMobile_Android
 {

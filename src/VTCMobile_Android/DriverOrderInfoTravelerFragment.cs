@@ -153,7 +153,7 @@ namespace VTCMobile_Android
 			TripOrder order = VtcApp.TripOrders.GetCurrentUserRunningOrder ();
 			VtcApp.PrepareForCallToMyTravelerForOrder (
 				order,
-				onReadyForCall: () => {
+				onSuccess: () => {
 					// ActionCall dials directly without the dialer and needs the call-phone
 					// permission.
 					Intent callIntent = new Intent (Intent.ActionCall);

@@ -354,7 +354,7 @@ namespace VTCMobile_Android
 							this.Finish ();
 						} else {
 							// Generic error
-							AndroidUtils.Alert (this, errorMessage: Resource.String.driverOrderPropositionGenericErrorMessage);
+							AndroidUtils.Alert (this, null, textId: Resource.String.driverOrderPropositionGenericErrorMessage);
 
 							// Force a full sync
 							VtcApp.RequestFullRemoteSync ();
@@ -380,7 +380,7 @@ namespace VTCMobile_Android
 			this.TimeoutPopupPresented = true;
 			this.RunOnUiThread (() => {
 				AndroidUtils.Alert (this, Resource.String.driverOrderPropositionResponseTimeoutTitle, Resource.String.driverOrderPropositionResponseTimeoutMessage,
-				                    onOk: () => {
+				                    onDismissed: () => {
 					this.TimeoutPopupPresented = false;
 					this.Finish ();
 				});

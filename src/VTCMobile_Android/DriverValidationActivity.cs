@@ -12,7 +12,6 @@ using Android.Gms.Maps;
 using Android.Gms.Maps.Model;
 using Android.Gms.Analytics;
 using VTCMobile_Core;
-using VTCMobile_Core.Mappers;
 using V = VTCMobile_Core.VtcApp;
 using System.Json;
 using Android.Graphics;
@@ -653,7 +652,7 @@ namespace VTCMobile_Android
 
 		void UpdateHintForfait()
 		{
-			string priceForfait = CoreUtils.FormattedPrice (this.ForfaitPriceBase, withoutCurrency: true);
+			string priceForfait = CoreUtils.FormattedPrice (this.ForfaitPriceBase, withCurrencySymbol: false);
 			string labelForfaitPrice = priceForfait;
 
 			string distanceForfait = CoreUtils.FormattedDistance (this.ForfaitDistanceBase == null ? (double?)null : (double)this.ForfaitDistanceBase.Value);
@@ -691,28 +690,28 @@ namespace VTCMobile_Android
 			this.UpdateHintForfait ();
 
 			if (tvPriceForfaitBase != null) {
-				tvPriceForfaitBase.Text = CoreUtils.FormattedPrice (this.PriceForfaitBase ?? 0, withoutCurrency: true);
+				tvPriceForfaitBase.Text = CoreUtils.FormattedPrice (this.PriceForfaitBase ?? 0, withCurrencySymbol: false);
 			}
 			if (tvPriceForfaitExtra != null) {
-				tvPriceForfaitExtra.Text = CoreUtils.FormattedPrice (this.PriceForfaitExtra ?? 0, withoutCurrency: true);
+				tvPriceForfaitExtra.Text = CoreUtils.FormattedPrice (this.PriceForfaitExtra ?? 0, withCurrencySymbol: false);
 			}
 			if (tvPriceDistanceDay != null) {
-				tvPriceDistanceDay.Text = CoreUtils.FormattedPrice (this.PriceDistanceDay ?? 0, withoutCurrency: true);
+				tvPriceDistanceDay.Text = CoreUtils.FormattedPrice (this.PriceDistanceDay ?? 0, withCurrencySymbol: false);
 			}
 			if (tvPriceDistanceNight != null) {
-				tvPriceDistanceNight.Text = CoreUtils.FormattedPrice (this.PriceDistanceNight ?? 0, withoutCurrency: true);
+				tvPriceDistanceNight.Text = CoreUtils.FormattedPrice (this.PriceDistanceNight ?? 0, withCurrencySymbol: false);
 			}
 			if (tvPriceDurationDay != null) {
-				tvPriceDurationDay.Text = CoreUtils.FormattedPrice (this.PriceDurationDay ?? 0, withoutCurrency: true);
+				tvPriceDurationDay.Text = CoreUtils.FormattedPrice (this.PriceDurationDay ?? 0, withCurrencySymbol: false);
 			}
 			if (tvPriceDurationNight != null) {
-				tvPriceDurationNight.Text = CoreUtils.FormattedPrice (this.PriceDurationNight ?? 0, withoutCurrency: true);
+				tvPriceDurationNight.Text = CoreUtils.FormattedPrice (this.PriceDurationNight ?? 0, withCurrencySymbol: false);
 			}
 			if (tvPriceWait != null) {
-				tvPriceWait.Text = CoreUtils.FormattedPrice (this.PriceWaitTime ?? 0, withoutCurrency: true);
+				tvPriceWait.Text = CoreUtils.FormattedPrice (this.PriceWaitTime ?? 0, withCurrencySymbol: false);
 			}
 			if (tvPriceTotal != null) {
-				tvPriceTotal.Text = CoreUtils.FormattedPrice (this.PriceTotal ?? 0, withoutCurrency: true);
+				tvPriceTotal.Text = CoreUtils.FormattedPrice (this.PriceTotal ?? 0, withCurrencySymbol: false);
 			}
 			if (tvPriceDiscountPromoCode != null) {
 				double discount = 0.0;
@@ -721,7 +720,7 @@ namespace VTCMobile_Android
 				if (this.PricePromoCodeApplied) {
 					discount = this.PricePromoCodeDiscount ?? 0.0;
 				}
-				tvPriceDiscountPromoCode.Text = CoreUtils.FormattedPrice (discount, withoutCurrency: true);
+				tvPriceDiscountPromoCode.Text = CoreUtils.FormattedPrice (discount, withCurrencySymbol: false);
 			}
 		}
 

@@ -8,7 +8,6 @@ using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
 using VTCMobile_Core;
-using VTCMobile_Core.Localizations;
 
 namespace VTCMobile_Android
 {

@@ -10,7 +10,6 @@ using Newtonsoft.Json;
 using System;
 using System.Net.Http;
 using VTCMobile_Core;
-using VTCMobile_Core.Localizations;
 
 namespace VTCMobile_Android
 {

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Org.Apache.Http;
 using System.Json;
 using VTCMobile_Core;
-using VTCMobile_Core.Localizations;
 
 namespace VTCMobile_Android
 {

@@ -10,7 +10,6 @@ using Android.Util;
 using Android.Widget;
 using Gcm.Client;
 using VTCMobile_Core;
-using VTCMobile_Core.Localizations;
 
 namespace VTCMobile_Android
 {

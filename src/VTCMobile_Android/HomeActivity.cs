@@ -3,7 +3,8 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using VTCMobile_Core.VtcApp;
+using VTCMobile_Core;
+using static VTCMobile_Core.VtcApp;
 
 namespace VTCMobile_Android
 {

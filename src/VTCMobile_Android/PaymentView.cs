@@ -7,8 +7,8 @@ using Android.Widget;
 using System;
 
 using VTCMobile_Core;
-using VTCMobile_Core.CoreUtils;
-using VTCMobile_Core.VtcApp;
+using static VTCMobile_Core.CoreUtils;
+using static VTCMobile_Core.VtcApp;
 
 namespace VTCMobile_Android
 {

@@ -13,8 +13,6 @@ using Java.Lang;
 
 using VTCMobile_Core;
 
-using Enums = VTCMobile_Core.Enums;
-using Constants = VTCMobile_Core.Constants;
 using Console = System.Console;
 
 namespace VTCMobile_Android

@@ -522,7 +522,7 @@ namespace VTCMobile_Android
                 {
                     if (validationSuccess)
                     {
-                        VtcApp.User.UpdateCurrentUserPhoneNumber(phonenumber, phoneNumberCountryCode, pshouldUpdateInDataPool: true, pshouldCommitInDataPool: true);
+                        VtcApp.User.UpdateCurrentUserPhoneNumber(phonenumber, phoneNumberCountryCode, validated: true, dispatchUpdate: true);
                         OnPhoneNumberValidated();
                     }
                     else
@@ -566,13 +566,13 @@ namespace VTCMobile_Android
             {
                 VtcApp.User.UpdateCurrentUserProfilePicture(pictureData, false);
 
-                VtcApp.User.SetCurrentUserProfilePictureIsLoading(true, pshouldCommitInDataPool: true);
+                VtcApp.User.SetCurrentUserProfilePictureIsLoading(true, dispatchUpdate: true);
                 VtcApp.User.RequestCurrentUserProfilePictureUpdate(
                     requestId =>
                     {
                         RunOnUiThread(delegate
                         {
-                            VtcApp.User.SetCurrentUserProfilePictureIsLoading(false, pshouldCommitInDataPool: true);
+                            VtcApp.User.SetCurrentUserProfilePictureIsLoading(false, dispatchUpdate: true);
                             OnPictureUploadComplete();
                         });
                     },
@@ -581,7 +581,7 @@ namespace VTCMobile_Android
                         RunOnUiThread(delegate
                         {
                             VtcApp.User.UpdateCurrentUserProfilePicture(null, false);
-                            VtcApp.User.SetCurrentUserProfilePictureIsLoading(false, pshouldCommitInDataPool: true);
+                            VtcApp.User.SetCurrentUserProfilePictureIsLoading(false, dispatchUpdate: true);
                             Action onAlertClosed = OnPictureUploadComplete;
                             if (error == OperationError.NoNetwork)
                                 AndroidUtils.Alert(this, Resource.String.messageNoNetworkTitle, Resource.String.messageSignupPictureUploadNoNetwork, onAlertClosed);

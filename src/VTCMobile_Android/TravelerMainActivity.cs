@@ -11,7 +11,6 @@ using Android.Widget;
 using System;
 using System.Collections.Generic;
 using VTCMobile_Core;
-using VTCMobile_Core.Resources.Strings;
 
 namespace VTCMobile_Android
 {

@@ -10,7 +10,7 @@ using Android.Support.V7.Widget;
 using Android.Views;
 using Android.Widget;
 using VTCMobile_Core;
-using VTCMobile_Core.VtcApp;
+using static VTCMobile_Core.VtcApp;
 
 namespace VTCMobile_Android
 {

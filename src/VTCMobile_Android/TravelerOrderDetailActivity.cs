@@ -307,7 +307,7 @@ namespace VTCMobile_Android
             {
                 AndroidUtils.OkCancelAlert(this, this.GetString(Resource.String.appOrderCancellationConfirmTitle), message,
                 this.GetString(Resource.String.appOrderCancellationConfirmOkButtonTitle), this.GetString(Resource.String.appOrderCancellationConfirmCancelButtonTitle),
-                onOk: CancelOrder);
+                onOK: CancelOrder);
             });
         }
 

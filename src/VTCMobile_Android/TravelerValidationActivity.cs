@@ -233,17 +233,16 @@ namespace VTCMobile_Android
                 RunOnUiThread(() =>
                 {
 
-                    if (payment_failed)
+                    // Core hands a payment URL only when the card payment needs its secure
+                    // mode; it is opened in the browser as the other screens do.
+                    if (payment_secure_mode_url != null)
                     {
-                        // Clear the pending validation and the selected account before opening
-                        // online payment. This screen's validation state then no longer holds the
-                        // failed order.
-                        VtcApp.TripOrders.ResetTravelerOrdersValidation();
-                        VtcApp.TravelerAccounts.SetSelectedAccountById(null);
-                        Intent intent = new Intent(this, typeof(OnlinePaymentActivity));
+                        // Clear the pending validation before opening online payment. This
+                        // screen's validation state then no longer holds the order.
+                        VtcApp.TripOrders.ClearTravelerPendingValidation();
                         // The success URL is added as a query string. This assumes
                         // payment_secure_mode_url has no query of its own.
-                        intent.PutExtra("TravelerPaymentTryAgainUrl", payment_secure_mode_url + "?success_url=tp://success");
+                        Intent intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(payment_secure_mode_url + "?success_url=tp://success"));
                         StartActivity(intent);
                     }
                     else
@@ -251,11 +250,10 @@ namespace VTCMobile_Android
                         // After a successful submit, GetOrder may return null. In that case
                         // SetupOrder keeps the previous prices on screen.
                         SetupOrder();
-                        VtcApp.TripOrders.UpdateOrdersHistory();
-                        DisplayController.ShowTravelerMenu();
+                        Finish();
                     }
-                    // Accounts are refreshed on both outcomes, failed payment and success.
-                    VtcApp.TravelerAccounts.RefreshAccounts();                    
+                    // The orders and the profile are refreshed on both outcomes.
+                    VtcApp.RequestFullRemoteSync();                    
                 });
             },
             (requestId, error) =>
@@ -263,15 +261,13 @@ namespace VTCMobile_Android
                 RunOnUiThread(() =>
                 {
                     SetProgressState(false);
-                    // Only authentication errors lead away from this screen. Other errors, or a
-                    // null error, just bring the submit button back so the passenger can try
-                    // again.
-                    if (error != null && error.AuthenticationError)
+                    // Only a refusal (HTTP 403) leads away from this screen, to the login. Other
+                    // errors just bring the submit button back so the passenger can try again.
+                    if (error == VtcApp.OperationError.OperationNotAllowed)
                     {
-                        VtcApp.TravelerAccounts.SetSelectedAccountById(null);
-                        VtcApp.TripOrders.ResetTravelerOrdersValidation();
-                        VtcApp.TravelerAccounts.RefreshAccounts();
-                        DisplayController.ShowTravelerLogin();
+                        VtcApp.TripOrders.ClearTravelerPendingValidation();
+                        VtcApp.RequestFullRemoteSync();
+                        StartActivity(typeof(LoginActivity));
                     }
                 });
             });

@@ -9,7 +9,7 @@ using Android.Views;
 using Android.Widget;
 
 using VTCMobile_Core;
-using VTCMobile_Core.CoreUtils;
+using static VTCMobile_Core.CoreUtils;
 using static VTCMobile_Core.CoreUtils.TripOrders;
 
 namespace VTCMobile_Android
@@ -342,7 +342,7 @@ namespace VTCMobile_Android
                 tagBackgroundResource = Resource.Drawable.tripordertagerrorbg_montrer_hc;
                 tagTextResource = Resource.String.ClientString_TripOrderCancelled;
             }
-            else if (tag == TripOrderTagEnum.Pending)
+            else if (tag == TripOrderTagEnum.DriverPending)
             {
                 tagBackgroundResource = Resource.Drawable.tripordertagbg_montrer_hc;
                 tagTextResource = Resource.String.ClientString_TripOrderPending;

@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 using PhoneNumbers;
 
 using VTCMobile_Core;
-using VTCMobile_Core.CoreUtils;
+using static VTCMobile_Core.CoreUtils;
 
 namespace VTCMobile_Android
 {
