@@ -857,7 +857,7 @@ namespace Android.App
 			get { return fragments.ToList(); }
 		}
 
-		internal IEnumerable<Fragment> AllActive()
+		public IEnumerable<Fragment> AllActive()
 		{
 			foreach (var fragment in fragments.ToList())
 			{
@@ -1309,8 +1309,8 @@ namespace Android.App
 
 	public class AlertDialog : Dialog
 	{
-		internal string Message;
-		internal string[] Items;
+		public string Message { get; internal set; }
+		public string[] Items { get; internal set; }
 		internal EventHandler<DialogClickEventArgs> ItemsHandler;
 		readonly Dictionary<DialogButtonType, Button> buttons = new Dictionary<DialogButtonType, Button>();
 

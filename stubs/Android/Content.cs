@@ -548,7 +548,10 @@ namespace Android.Content.Res
 
 		public int GetInt(int index, int defValue)
 		{
-			return int.TryParse(Value(index), out int value) ? value : defValue;
+			string text = Value(index);
+			if (int.TryParse(text, out int value))
+				return value;
+			return text == null ? defValue : AppResources.AttributeEnumValue(AppResources.GetName(attrs[index]), text) ?? defValue;
 		}
 
 		public string GetString(int index)

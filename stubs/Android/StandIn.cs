@@ -72,12 +72,18 @@ namespace Android.StandIn
 		{
 			if (byKind.TryGetValue(kind, out var map) && map.TryGetValue(name, out int value))
 				return value;
+			if (kind == "Id" && !string.IsNullOrEmpty(name))
+				return (int?)typeof(Android.Resource.Id).GetField(char.ToUpperInvariant(name[0]) + name.Substring(1))?.GetValue(null) ?? 0;
 			return 0;
 		}
 
 		public static string GetName(int id)
 		{
-			return names.TryGetValue(id, out string name) ? name : null;
+			if (names.TryGetValue(id, out string name))
+				return name;
+			// The platform's ids (android.R.id), by their Java names.
+			var platform = typeof(Android.Resource.Id).GetFields().FirstOrDefault(f => (int)f.GetValue(null) == id);
+			return platform == null ? null : char.ToLowerInvariant(platform.Name[0]) + platform.Name.Substring(1);
 		}
 
 		public static string GetKind(int id)
@@ -120,6 +126,10 @@ namespace Android.StandIn
 
 		public static string GetString(int id)
 		{
+			if (id == Android.Resource.String.Ok)
+				return "OK";
+			if (id == Android.Resource.String.Cancel)
+				return "Annuler";
 			if (strings == null)
 				strings = LoadValues("string");
 			string name = GetName(id);
@@ -146,6 +156,19 @@ namespace Android.StandIn
 			if (text.Length >= 2 && text.StartsWith("\"") && text.EndsWith("\""))
 				text = text.Substring(1, text.Length - 2);
 			return Regex.Replace(text, @"\\(.)", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value == "t" ? "\t" : m.Groups[1].Value);
+		}
+
+		/// <summary>
+		/// The value of a named enum of an attribute declared in values/attrs.xml.
+		/// </summary>
+		public static int? AttributeEnumValue(string attribute, string name)
+		{
+			string dir = Path.Combine(Directory ?? ".", "Resources", "values");
+			foreach (var file in System.IO.Directory.GetFiles(dir, "*.xml"))
+				foreach (var attr in XDocument.Load(file).Descendants("attr").Where(a => (string)a.Attribute("name") == attribute))
+					foreach (var value in attr.Elements("enum").Where(e => (string)e.Attribute("name") == name))
+						return (int)Convert.ToInt64((string)value.Attribute("value"), 10);
+			return null;
 		}
 
 		public static int GetColor(int id)
@@ -209,13 +232,17 @@ namespace Android.StandIn
 					return "%";
 				int index = m.Groups[1].Success ? int.Parse(m.Groups[1].Value) - 1 : next++;
 				object arg = index < args.Length ? args[index] : null;
-				if (arg is Java.Lang.Object && !(arg is Java.Lang.String) && !(arg is Java.Lang.Integer))
+				if (arg is Java.Lang.Integer integer)
+					arg = integer.Value;
+				else if (arg is Java.Lang.Double number)
+					arg = number.Value;
+				else if (arg is Java.Lang.Object)
 					arg = arg.ToString();
 				string text;
 				switch (m.Groups[5].Value)
 				{
 				case "d":
-					text = Convert.ToInt64(arg is Java.Lang.Integer i ? i.Value : arg).ToString();
+					text = Convert.ToInt64(arg).ToString();
 					break;
 				case "f":
 					text = Convert.ToDouble(arg).ToString("F" + (m.Groups[4].Success ? m.Groups[4].Value : "6"));
@@ -387,9 +414,18 @@ namespace Android.StandIn
 		/// </summary>
 		public static void Print(string line)
 		{
-			Console.WriteLine(line);
+			lock (Output)
+			{
+				Output.WriteLine(line);
+				Output.Flush();
+			}
 			Printed?.Invoke(line);
 		}
+
+		/// <summary>
+		/// Where the phone shows what it prints: the device's screen output.
+		/// </summary>
+		public static System.IO.TextWriter Output = Console.Out;
 
 		public static event Action<string> Printed;
 	}
