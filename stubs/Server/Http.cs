@@ -230,6 +230,7 @@ namespace Server
 					{
 						try
 						{
+							Dispatch.Run();
 							reply = handler(call);
 							Dispatch.Run();
 						}

@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Server
@@ -203,7 +204,7 @@ namespace Server
 			{
 				if (!company.AcceptsRealTimeOrder)
 					return Reply.Error(400, 0);
-				if (Store.Orders.Any(o => o.TravelerId == call.User.Id && !o.IsReservation && IsTravelerRunning(o)))
+				if (Store.Orders.Any(o => o.TravelerId == call.User.Id && IsTravelerRunning(o)))
 					return Reply.Error(409, 0);
 			}
 			else if (reserved.Value < now + company.DelayMinimumReservation)
@@ -626,7 +627,7 @@ namespace Server
 					submitted[key] = Shapes.Order(o);
 			}
 
-			var known = new HashSet<int>(J.Arr(b, "passed_orders").Where(n => n != null).Select(n => (int)Math.Round(n.GetValue<double>())));
+			var known = new HashSet<int>(J.Arr(b, "passed_orders").Where(n => n != null && n.GetValueKind() == JsonValueKind.Number).Select(n => (int)Math.Round(n.GetValue<double>())));
 			List<Order> mine = Store.Orders.Where(o => IsParty(user, o)).OrderBy(o => o.Id).ToList();
 			var reservations = new JsonArray();
 			var passed = new JsonArray();
