@@ -123,6 +123,7 @@ namespace VTCMobile_Android
 			base.InitUI();
 			
 			if (fragMap != null) {
+				fragMap.Init();
 				fragMap.TripStartMarkerClicked += TripStartMarkerClicked;
 				fragMap.TripEndMarkerClicked += TripEndMarkerClicked;
 			}

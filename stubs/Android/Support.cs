@@ -206,6 +206,14 @@ namespace Android.Support.V4.Widget
 		{
 			open = !open;
 		}
+
+		/// <summary>
+		/// The first child is the content; the others are drawers, on screen only when open.
+		/// </summary>
+		public override bool ShowsChild(Android.Views.View child)
+		{
+			return open || IndexOfChild(child) == 0;
+		}
 	}
 }
 

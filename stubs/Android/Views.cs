@@ -167,8 +167,19 @@ namespace Android.Views
 		public float Alpha { get; set; } = 1;
 		public float TranslationX { get; set; }
 		public float TranslationY { get; set; }
-		public int Width { get; protected set; }
-		public int Height { get; protected set; }
+		/// <summary>
+		/// A view is laid out once it is in a window: it then has the screen's size (there is no
+		/// layout engine here).
+		/// </summary>
+		public int Width
+		{
+			get { return IsAttachedToWindow ? Resources.DisplayMetrics.WidthPixels : 0; }
+		}
+
+		public int Height
+		{
+			get { return IsAttachedToWindow ? Resources.DisplayMetrics.HeightPixels : 0; }
+		}
 		public int BackgroundResource { get; private set; }
 		public Android.Graphics.Drawables.Drawable Background { get; set; }
 		public float Y { get; private set; }
@@ -254,7 +265,7 @@ namespace Android.Views
 			get
 			{
 				for (View view = this; view != null; view = view.Parent as View)
-					if (view.Visibility != ViewStates.Visible)
+					if (view.Visibility != ViewStates.Visible || (view.Parent is ViewGroup parent && !parent.ShowsChild(view)))
 						return false;
 				return true;
 			}
@@ -593,6 +604,15 @@ namespace Android.Views
 		public virtual bool OnInterceptTouchEvent(MotionEvent ev)
 		{
 			return false;
+		}
+
+		/// <summary>
+		/// Whether a child is on screen: a layout that slides some children away (a closed
+		/// drawer) says no for them.
+		/// </summary>
+		public virtual bool ShowsChild(View child)
+		{
+			return true;
 		}
 	}
 

@@ -359,7 +359,8 @@ namespace Device
 			}
 			if (view is ViewGroup group)
 				for (int i = 0; i < group.ChildCount; i++)
-					DescribeView(group.GetChildAt(i), text, depth);
+					if (group.ShowsChild(group.GetChildAt(i)))
+						DescribeView(group.GetChildAt(i), text, depth);
 		}
 
 		static string DescribeLine(View view)
