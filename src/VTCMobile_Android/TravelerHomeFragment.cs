@@ -219,6 +219,51 @@ namespace VTCMobile_Android
         }
         #endregion
 
+        #region UI
+        protected override void InitUI()
+        {
+            base.InitUI();
+
+            if (aivStartInput != null)
+            {
+                aivStartInput.Fragment = this;
+                aivStartInput.Map = fragMap;
+                aivStartInput.EndPointType = TripEndPointTypeEnum.Start;
+                aivStartInput.PlacemarkAvailabilityChanged += OnStartInputPlacemarkAvailabilityChanged;
+                aivStartInput.Click += OnStartInputClick;
+            }
+            if (aivEndInput != null)
+            {
+                aivEndInput.Fragment = this;
+                aivEndInput.Map = fragMap;
+                aivEndInput.EndPointType = TripEndPointTypeEnum.End;
+                aivEndInput.PlacemarkAvailabilityChanged += OnEndInputPlacemarkAvailabilityChanged;
+                aivEndInput.Click += OnEndInputClick;
+            }
+            if (ivCursor != null) ivCursor.Click += OnInputResetClick;
+            if (btnInputSave != null) btnInputSave.Click += OnInputSaveClick;
+            if (cardRunningOrderHint != null) cardRunningOrderHint.Click += OnRunningOrderHintClick;
+            if (btnCancel != null) btnCancel.Click += OnCancelClick;
+            if (btnNext != null) btnNext.Click += OnNextClick;
+            if (btnBack != null) btnBack.Click += OnBackClick;
+            if (btnSubmit != null) btnSubmit.Click += OnSubmitClick;
+            if (llaySummaryAddressStart != null) llaySummaryAddressStart.Click += OnSummaryAddressStartClick;
+            if (llaySummaryAddressEnd != null) llaySummaryAddressEnd.Click += OnSummaryAddressEndClick;
+            if (llaySummaryPassengers != null) llaySummaryPassengers.Click += OnSummaryPassengersClick;
+            if (llaySummaryLuggage != null) llaySummaryLuggage.Click += OnSummaryLuggageClick;
+            if (cardSummaryDate != null) cardSummaryDate.Click += OnSummaryDateClick;
+            if (etPromoCodeCode != null)
+            {
+                etPromoCodeCode.FocusChange += OnPromoCodeFocusChange;
+                etPromoCodeCode.TextChanged += OnPromoCodeTextChanged;
+            }
+            if (btnPromoCodeSave != null) btnPromoCodeSave.Click += OnPromoCodeSaveClick;
+            if (ivPromoCodeDelete != null) ivPromoCodeDelete.Click += OnPromoCodeDeleteClick;
+            if (ivSummaryVehiclePrevious != null) ivSummaryVehiclePrevious.Click += OnVehiclePreviousClick;
+            if (ivSummaryVehicleNext != null) ivSummaryVehicleNext.Click += OnVehicleNextClick;
+        }
+        #endregion
+
         #region Events
         private void OnStartInputPlacemarkAvailabilityChanged(bool available)
         {

@@ -81,8 +81,8 @@ namespace Android.StandIn
 		{
 			if (names.TryGetValue(id, out string name))
 				return name;
-			// The platform's ids (android.R.id), by their Java names.
-			var platform = typeof(Android.Resource.Id).GetFields().FirstOrDefault(f => (int)f.GetValue(null) == id);
+			// The platform's resources (android.R), by their Java names.
+			var platform = typeof(Android.Resource).GetNestedTypes().SelectMany(t => t.GetFields()).FirstOrDefault(f => (int)f.GetValue(null) == id);
 			return platform == null ? null : char.ToLowerInvariant(platform.Name[0]) + platform.Name.Substring(1);
 		}
 

@@ -889,7 +889,7 @@ namespace Android.Views
 					view.Id = id;
 				return view;
 			}
-			var viewType = ResolveType(name.Contains('.') ? name : "android.widget." + name) ?? ResolveType("android.view." + name)
+			var viewType = ResolveType(name.Contains('.') ? name : "android.widget." + name) ?? ResolveType("android.views." + name)
 				?? throw new InflateException("Binary XML file: Error inflating class " + name);
 			try
 			{

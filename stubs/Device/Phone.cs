@@ -128,15 +128,18 @@ namespace Device
 			return ActivityManager.Top?.Window.DecorView;
 		}
 
-		static View Find(string idName)
+		/// <summary>
+		/// The index-th view on screen with that id (several rows of a layout share their ids).
+		/// </summary>
+		static View Find(string idName, int index = 0)
 		{
 			int id = AppResources.GetId("Id", idName);
 			if (id == 0)
 				throw new ArgumentException("no id named " + idName);
 			var root = TopWindow(out _);
-			var view = All(root).FirstOrDefault(v => v.Id == id && v.IsShown);
+			var view = All(root).Where(v => v.Id == id && v.IsShown).Skip(index).FirstOrDefault();
 			if (view == null)
-				throw new ArgumentException(idName + " is not on the screen");
+				throw new ArgumentException(idName + (index > 0 ? " " + index : "") + " is not on the screen");
 			return view;
 		}
 
@@ -161,7 +164,9 @@ namespace Device
 			UiThread.Invoke(() =>
 			{
 				var view = Find(words[0]);
-				if (words.Length > 1)
+				if (words.Length > 1 && !(view is ListView) && !(view is ViewPager))
+					view = Find(words[0], int.Parse(words[1]));
+				else if (words.Length > 1)
 				{
 					int index = int.Parse(words[1]);
 					if (view is ListView list)
@@ -171,10 +176,8 @@ namespace Device
 							throw new ArgumentException(words[0] + " has no row " + index);
 						list.PerformItemClick(rows[index], index, index);
 					}
-					else if (view is ViewPager pager)
-						pager.CurrentItem = index;
 					else
-						throw new ArgumentException(words[0] + " is not a list");
+						((ViewPager)view).CurrentItem = index;
 					return;
 				}
 				// The touch goes to the view under the finger that takes clicks.
@@ -389,7 +392,7 @@ namespace Device
 			case ImageView image:
 				if (image.ImageBitmap != null)
 					details.Append(" picture " + image.ImageBitmap.Width + "x" + image.ImageBitmap.Height);
-				else if (image.ImageResource != 0)
+				else if (AppResources.GetName(image.ImageResource) != null)
 					details.Append(" image:" + AppResources.GetName(image.ImageResource));
 				break;
 			case DatePicker date:
@@ -397,6 +400,9 @@ namespace Device
 				break;
 			case TimePicker time:
 				details.Append(" " + ((int)time.CurrentHour).ToString("00") + ":" + ((int)time.CurrentMinute).ToString("00"));
+				break;
+			case SearchView search:
+				details.Append(" \"" + search.Query + "\"");
 				break;
 			case ViewPager pager:
 				details.Append(" page " + (pager.ChildCount == 0 ? 0 : pager.CurrentItem + 1) + "/" + pager.ChildCount);
