@@ -485,8 +485,9 @@ namespace Android.App
 		}
 
 		/// <summary>
-		/// An intent for another app of the phone: the phone prints what that app does, and a
-		/// camera asked for a picture writes one and answers Ok.
+		/// An intent for another app of the phone: it comes to the front (the app's screen is
+		/// paused and stopped), the phone prints what it does, a camera asked for a picture
+		/// writes one and answers Ok, and the person comes back to the app.
 		/// </summary>
 		static void StartExternal(Activity caller, Intent intent, int requestCode, Fragment callerFragment)
 		{
@@ -494,13 +495,27 @@ namespace Android.App
 			if (handler == null || (intent.Package != null && intent.Package != handler))
 				throw new ActivityNotFoundException("No Activity found to handle " + intent);
 			DeviceState.Print("[" + handler + "] " + intent.Action + " " + intent.Data);
-			if (handler == "com.android.camera" && requestCode >= 0)
+			UiThread.Post(() =>
 			{
-				var output = intent.Extras?.Get(Android.Provider.MediaStore.ExtraOutput) as Android.Net.Uri;
-				if (output != null)
-					System.IO.File.WriteAllBytes(output.Path, Android.Graphics.Bitmap.BlankPng(640, 480));
-				UiThread.Post(() => DeliverResult(caller, callerFragment, requestCode, Result.Ok, null));
-			}
+				var top = Top;
+				if (top?.State == Activity.States.Resumed)
+				{
+					top.PerformPause();
+					top.PerformStop();
+				}
+				if (handler == "com.android.camera" && requestCode >= 0)
+				{
+					var output = intent.Extras?.Get(Android.Provider.MediaStore.ExtraOutput) as Android.Net.Uri;
+					if (output != null)
+						System.IO.File.WriteAllBytes(output.Path, Android.Graphics.Bitmap.BlankPng(640, 480));
+					DeliverResult(caller, callerFragment, requestCode, Result.Ok, null);
+				}
+				if (top?.State == Activity.States.Stopped)
+				{
+					top.PerformStart(true);
+					top.PerformResume();
+				}
+			});
 		}
 
 		static void DeliverResult(Activity caller, Fragment fragment, int requestCode, Result resultCode, Intent data)

@@ -362,6 +362,17 @@ namespace Android.StandIn
 		}
 
 		/// <summary>
+		/// Whether the app has work running off the UI thread (a request's reply being read, a
+		/// store being loaded) that may still post to it.
+		/// </summary>
+		static bool PoolBusy()
+		{
+			ThreadPool.GetAvailableThreads(out int available, out _);
+			ThreadPool.GetMaxThreads(out int max, out _);
+			return max - available > 0;
+		}
+
+		/// <summary>
 		/// Counts work that is not on the queue yet but will post to it (a request in flight).
 		/// </summary>
 		public static void BeginWork()
@@ -383,8 +394,10 @@ namespace Android.StandIn
 			long start = Environment.TickCount64;
 			while (Environment.TickCount64 - start < timeoutMillis)
 			{
-				if (Volatile.Read(ref pending) <= 0 && Environment.TickCount64 - Interlocked.Read(ref lastActivity) >= quietMillis)
+				if (Volatile.Read(ref pending) <= 0 && !PoolBusy() && Environment.TickCount64 - Interlocked.Read(ref lastActivity) >= quietMillis)
 					return;
+				if (PoolBusy())
+					Interlocked.Exchange(ref lastActivity, Environment.TickCount64);
 				Thread.Sleep(20);
 			}
 		}
