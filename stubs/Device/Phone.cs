@@ -37,7 +37,7 @@ namespace Device
 			DeviceState.Output = output;
 			// The app's personal folder (Environment.SpecialFolder.Personal), where it keeps its
 			// credentials and its store: .NET gives it only when it exists.
-			Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Documents"));
+			Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("HOME") ?? ".", "Documents"));
 			AppResources.Load(app);
 			HttpWatch.Start();
 			UiThread.Start();
