@@ -317,6 +317,11 @@ namespace Android.Views
 
 		public virtual bool PerformClick()
 		{
+			return CallClickListener();
+		}
+
+		protected bool CallClickListener()
+		{
 			if (clickListener == null)
 				return false;
 			clickListener.OnClick(this);

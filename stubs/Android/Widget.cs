@@ -231,13 +231,11 @@ namespace Android.Widget
 			get { return text ?? ""; }
 			set
 			{
+				// As on Android, setting the text tells the watchers even when it is the same.
 				string before = Text;
 				text = value;
-				if (before != Text)
-				{
-					TextChanged?.Invoke(this, new TextChangedEventArgs(Text, 0, before.Length, Text.Length));
-					AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs());
-				}
+				TextChanged?.Invoke(this, new TextChangedEventArgs(Text, 0, before.Length, Text.Length));
+				AfterTextChanged?.Invoke(this, new AfterTextChangedEventArgs());
 			}
 		}
 
@@ -385,7 +383,7 @@ namespace Android.Widget
 		public override bool PerformClick()
 		{
 			Toggle();
-			base.PerformClick();
+			CallClickListener();
 			return true;
 		}
 	}
@@ -401,6 +399,34 @@ namespace Android.Widget
 		}
 	}
 
+	/// <summary>
+	/// Keeps one of its radio buttons checked: checking one unchecks the others.
+	/// </summary>
+	public class RadioGroup : LinearLayout
+	{
+		public RadioGroup(Context context) : base(context)
+		{
+		}
+
+		public RadioGroup(Context context, IAttributeSet attrs) : base(context, attrs)
+		{
+		}
+
+		public override void AddView(View child, int index)
+		{
+			base.AddView(child, index);
+			if (child is RadioButton radio)
+				radio.CheckedChange += (s, e) =>
+				{
+					if (!e.IsChecked)
+						return;
+					for (int i = 0; i < ChildCount; i++)
+						if (GetChildAt(i) is RadioButton other && other != radio)
+							other.Checked = false;
+				};
+		}
+	}
+
 	public class RadioButton : CompoundButton
 	{
 		public RadioButton(Context context) : base(context)
@@ -411,11 +437,14 @@ namespace Android.Widget
 		{
 		}
 
+		/// <summary>
+		/// A tap checks a radio button; it never unchecks it.
+		/// </summary>
 		public override bool PerformClick()
 		{
-			if (!Checked)
-				Checked = true;
-			return base.PerformClick() || true;
+			Checked = true;
+			CallClickListener();
+			return true;
 		}
 	}
 

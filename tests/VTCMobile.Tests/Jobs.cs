@@ -10,6 +10,21 @@ namespace VTCMobile.Tests
 	/// </summary>
 	public static class Jobs
 	{
+		/// <summary>
+		/// Assert.Contains for a screen, printing the whole screen when it fails.
+		/// </summary>
+		public static void Shows(string expected, string screen)
+		{
+			if (!screen.Contains(expected))
+				throw new Xunit.Sdk.XunitException("The screen does not show: " + expected + "\n" + screen);
+		}
+
+		public static void ShowsNot(string unexpected, string screen)
+		{
+			if (screen.Contains(unexpected))
+				throw new Xunit.Sdk.XunitException("The screen shows: " + unexpected + "\n" + screen);
+		}
+
 		public const string Driver1 = "chauffeur1@transports-etoile.example";
 
 		public static string NewTraveler(ServerProcess server, string password = "secret12")
@@ -57,12 +72,82 @@ namespace VTCMobile.Tests
 		}
 
 		/// <summary>
+		/// A GCM message as the server sends it to tell the phone of a change.
+		/// </summary>
+		public static string Push(PhoneSession phone, string type, string data = "{}")
+		{
+			return phone.Do("push {\"from\":\"YOUR_GCM_SENDER_ID\",\"type\":\"" + type + "\",\"data\":" + JsonValue.Create(data).ToJsonString() + ",\"meta\":\"{}\"}");
+		}
+
+		/// <summary>
+		/// The first driver, through the API: logged in, available, near the stations.
+		/// </summary>
+		public static string DriverOnline(ServerProcess server)
+		{
+			string token = server.Login(Driver1, "chauffeur1");
+			server.Call("POST", "drivers/availability", "{\"available\":true}", token);
+			server.Call("POST", "drivers/positions", "{\"latitude\":48.845,\"longitude\":2.373}", token);
+			return token;
+		}
+
+		/// <summary>
+		/// The driver takes the offer the dispatch made them; returns the order's id.
+		/// </summary>
+		public static int DriverAcceptsOffer(ServerProcess server, string driverToken)
+		{
+			for (int i = 0; i < 40; i++)
+			{
+				var actual = server.Call("POST", "update", "{\"pending_response\":null}", driverToken).Response["actual"];
+				var offer = actual["pending_response"];
+				if (offer != null)
+				{
+					Assert.Equal(System.Net.HttpStatusCode.OK, server.Call("POST", "trips/pending/" + (int)offer["proposition_id"], "{\"accept\":true}", driverToken).Status);
+					return (int)offer["trip"]["id"];
+				}
+				System.Threading.Thread.Sleep(250);
+			}
+			throw new InvalidOperationException("no offer came");
+		}
+
+		public static void DriverSetsStatus(ServerProcess server, string driverToken, int orderId, int status)
+		{
+			Assert.Equal(System.Net.HttpStatusCode.OK, server.Call("POST", "trips/status/" + orderId, "{\"status\":" + status + "}", driverToken).Status);
+		}
+
+		/// <summary>
+		/// An immediate trip ordered on the phone, taken by the driver and confirmed on the phone;
+		/// returns the driver's token and the order's id.
+		/// </summary>
+		public static (string Driver, int Order) TripWithDriver(ServerProcess server, PhoneSession phone)
+		{
+			EstimateTrip(phone);
+			OrderWithoutCard(phone);
+			string driver = DriverOnline(server);
+			int order = DriverAcceptsOffer(server, driver);
+			Shows("=== TravelerOrderConfirmationActivity ===", Push(phone, "trip_proposition"));
+			phone.Do("tap TravelerOrderConfirmationView_ConfirmButton");
+			Shows("tvRunningDriverName TextView \"Karim\"", phone.Do("dialog positive"));
+			return (driver, order);
+		}
+
+		/// <summary>
+		/// The driver brings the trip to its end and validates its price.
+		/// </summary>
+		public static void DriverFinishesTrip(ServerProcess server, string driverToken, int orderId)
+		{
+			for (int status = 2; status <= 5; status++)
+				DriverSetsStatus(server, driverToken, orderId, status);
+			var validation = new JsonObject { ["distance_day"] = 13149, ["duration_day"] = 1578.0, ["total_price"] = 24.98, ["distance_price_day"] = 24.98 };
+			Assert.Equal(System.Net.HttpStatusCode.OK, server.Call("POST", "trips/validated/by-driver/" + orderId, validation.ToJsonString(), driverToken).Status);
+		}
+
+		/// <summary>
 		/// Orders the estimated trip without a card, as the summary's buttons ask.
 		/// </summary>
 		public static string OrderWithoutCard(PhoneSession phone)
 		{
-			Assert.Contains("Commander sans carte", phone.Do("tap btnTravelerHomeSubmit"));
-			Assert.Contains("Confirmer la commande", phone.Do("dialog positive"));
+			Shows("Commander sans carte", phone.Do("tap btnTravelerHomeSubmit"));
+			Shows("Confirmer la commande", phone.Do("dialog positive"));
 			return phone.Do("dialog positive");
 		}
 	}

@@ -13,10 +13,16 @@ namespace VTCMobile.Tests
 	public sealed class PhoneSession : IDisposable
 	{
 		readonly Process process;
+		readonly bool ownHome;
 		public string Home { get; private set; }
 
+		/// <summary>
+		/// A phone with a HOME of its own, deleted at the end, or the given one (the same phone
+		/// started again), kept.
+		/// </summary>
 		public PhoneSession(string serverUrl = null, string home = null)
 		{
+			ownHome = home == null;
 			Home = home ?? Path.Combine(Path.GetTempPath(), "phone-" + Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(Home);
 			var start = new ProcessStartInfo("dotnet", Path.Combine(BuildOutput("stubs/Device"), "Device.dll"))
@@ -93,7 +99,8 @@ namespace VTCMobile.Tests
 			}
 			try
 			{
-				Directory.Delete(Home, true);
+				if (ownHome)
+					Directory.Delete(Home, true);
 			}
 			catch (Exception)
 			{

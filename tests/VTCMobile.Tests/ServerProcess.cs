@@ -61,7 +61,8 @@ namespace VTCMobile.Tests
 				request.Content = new StringContent(json);
 			var reply = http.Send(request);
 			string body = reply.Content.ReadAsStringAsync().Result;
-			return (reply.StatusCode, string.IsNullOrEmpty(body) ? null : JsonNode.Parse(body)?["response"]);
+			bool isJson = reply.Content.Headers.ContentType?.MediaType == "application/json";
+			return (reply.StatusCode, isJson && body.Length > 0 ? JsonNode.Parse(body)?["response"] : null);
 		}
 
 		public string Login(string email, string password)

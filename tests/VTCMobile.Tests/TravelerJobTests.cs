@@ -1,23 +1,141 @@
 using System;
+using System.Net;
 using Xunit;
 
 namespace VTCMobile.Tests
 {
 	/// <summary>
-	/// The traveler's jobs, run on the phone's screens against the replacement server.
+	/// The traveler's jobs, run on the phone's screens against the replacement server; the
+	/// driver's side is played through the server's API.
 	/// </summary>
 	public class TravelerJobTests
 	{
+		static (ServerProcess, PhoneSession) LoggedIn(out string email)
+		{
+			var server = new ServerProcess();
+			var phone = new PhoneSession(server.Url);
+			email = Jobs.NewTraveler(server);
+			Jobs.LogIn(phone, email, "secret12");
+			return (server, phone);
+		}
+
 		[Fact]
 		public void U1_LogIn()
 		{
 			using (var server = new ServerProcess())
 			using (var phone = new PhoneSession(server.Url))
 			{
+				string screen = Jobs.LogIn(phone, Jobs.NewTraveler(server), "secret12");
+				Jobs.Shows("=== TravelerMainActivity ===", screen);
+				Jobs.Shows("TravelerHomeFragment", screen);
+			}
+		}
+
+		[Fact]
+		public void U2_AutoLoginAtStart()
+		{
+			using (var server = new ServerProcess())
+			{
 				string email = Jobs.NewTraveler(server);
-				string screen = Jobs.LogIn(phone, email, "secret12");
-				Assert.Contains("=== TravelerMainActivity ===", screen);
-				Assert.Contains("TravelerHomeFragment", screen);
+				string home;
+				using (var phone = new PhoneSession(server.Url))
+				{
+					Jobs.LogIn(phone, email, "secret12");
+					home = phone.Home;
+					using (var again = new PhoneSession(server.Url, home))
+						Jobs.Shows("=== TravelerMainActivity ===", again.Screen);
+				}
+			}
+		}
+
+		[Fact]
+		public void U3_EditTheProfileAndPhoto()
+		{
+			var (server, phone) = LoggedIn(out string email);
+			using (server)
+			using (phone)
+			{
+				phone.Do("menu home");
+				phone.Do("tap home_navigation_list 0");
+				phone.Do("type user_my_account_first_name_etview Jeanne-Marie");
+				string screen = phone.Do("tap user_my_account_header_llay");
+				Jobs.Shows("ivUserAvatar ImageView picture", screen);
+				var profile = server.Call("POST", "update", "{\"profile\":null}", server.Login(email, "secret12")).Response["actual"]["traveler_profile"];
+				Assert.Equal("Jeanne-Marie", (string)profile["firstname"]);
+				Assert.Equal(HttpStatusCode.OK, server.Call("GET", "pictures", null, server.Login(email, "secret12")).Status);
+			}
+		}
+
+		[Fact]
+		public void U4_ChangeThePhoneNumber()
+		{
+			var (server, phone) = LoggedIn(out string email);
+			using (server)
+			using (phone)
+			{
+				phone.Do("menu home");
+				phone.Do("tap home_navigation_list 0");
+				phone.Do("tap user_my_account_phone_etview");
+				phone.Do("type PhoneNumber 0698765432");
+				Jobs.Shows("user_my_account_phone_etview EditText \"06 98 76 54 32\"", phone.Do("dialog positive"));
+				phone.Do("menu home");
+				phone.Do("tap home_navigation_list 1");
+				var profile = server.Call("POST", "update", "{\"profile\":null}", server.Login(email, "secret12")).Response["actual"]["traveler_profile"];
+				Assert.Equal("+33698765432", (string)profile["phonenumber"]);
+			}
+		}
+
+		[Fact]
+		public void U5_ChangeThePassword()
+		{
+			var (server, phone) = LoggedIn(out string email);
+			using (server)
+			using (phone)
+			{
+				phone.Do("menu home");
+				phone.Do("tap home_navigation_list 0");
+				phone.Do("tap user_my_account_password_change_btn");
+				phone.Do("type CurrentPassword secret12");
+				phone.Do("type NewPassword secret34");
+				phone.Do("type NewPasswordRepeat secret35");
+				Jobs.Shows("Les nouveaux mots de passe ne correspondent pas.", phone.Do("dialog positive"));
+				phone.Do("dialog positive");
+				phone.Do("type NewPasswordRepeat secret34");
+				Jobs.Shows("Votre mot de passe a été changé.", phone.Do("dialog positive"));
+				Assert.NotNull(server.Login(email, "secret34"));
+			}
+		}
+
+		[Fact]
+		public void U6_LogOut()
+		{
+			var (server, phone) = LoggedIn(out string email);
+			using (server)
+			using (phone)
+			{
+				phone.Do("menu home");
+				phone.Do("tap home_navigation_list 0");
+				Jobs.Shows("=== HomeActivity ===", phone.Do("tap user_my_account_logout_btn"));
+				using (var again = new PhoneSession(server.Url, phone.Home))
+					Jobs.Shows("=== HomeActivity ===", again.Screen);
+			}
+		}
+
+		[Fact]
+		public void U7_BrowseOrders()
+		{
+			var (server, phone) = LoggedIn(out string email);
+			using (server)
+			using (phone)
+			{
+				var trip = Jobs.TripWithDriver(server, phone);
+				Jobs.DriverSetsStatus(server, trip.Driver, trip.Order, 8);
+				Jobs.Push(phone, "trip_cancelled");
+				phone.Do("dialog positive");
+				phone.Do("menu home");
+				string orders = phone.Do("tap home_navigation_list 1");
+				Jobs.Shows("user_my_orders_main_lview ListView 2 rows", orders);
+				Jobs.Shows("=== TravelerOrderDetailActivity ===", phone.Do("tap user_my_orders_main_lview 1"));
 			}
 		}
 
@@ -41,9 +159,11 @@ namespace VTCMobile.Tests
 				phone.Do("tap etBirthdate");
 				phone.Do("type datePicker 1990-05-14");
 				phone.Do("dialog positive");
+				Jobs.Shows("Vous devez accepter les conditions générales.", phone.Do("tap btnSignup"));
+				phone.Do("dialog positive");
 				phone.Do("tap cbAcceptConditions");
 				string screen = phone.Do("tap btnSignup");
-				Assert.Contains("=== TravelerMainActivity ===", screen);
+				Jobs.Shows("=== TravelerMainActivity ===", screen);
 				Assert.NotNull(server.Login("jeanne.martin@exemple.fr", "secret12"));
 			}
 		}
@@ -51,16 +171,273 @@ namespace VTCMobile.Tests
 		[Fact]
 		public void T2_OrderAnImmediateTrip()
 		{
-			using (var server = new ServerProcess())
-			using (var phone = new PhoneSession(server.Url))
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
 			{
-				Jobs.LogIn(phone, Jobs.NewTraveler(server), "secret12");
 				string summary = Jobs.EstimateTrip(phone);
-				Assert.Contains("tvTravelerHomeEstimatedPrice TextView \"24,98 €\"", summary);
-				Assert.Contains("tvTravelerHomeVehicle TextView \"Berline\"", summary);
+				Jobs.Shows("tvTravelerHomeEstimatedPrice TextView \"24,98 €\"", summary);
+				Jobs.Shows("tvTravelerHomeVehicle TextView \"Berline\"", summary);
+				phone.Do("tap llayTravelerHomePassengers");
+				Jobs.Shows("tvTravelerHomePassengers TextView \"3\"", phone.Do("dialog 2"));
 				string screen = Jobs.OrderWithoutCard(phone);
-				Assert.Contains("TravelerMyOrdersRunningOrderFragment", screen);
-				Assert.Contains("tvRunningOrderHint TextView \"Recherche d’un chauffeur…\"", screen);
+				Jobs.Shows("TravelerMyOrdersRunningOrderFragment", screen);
+				Jobs.Shows("tvRunningOrderHint TextView \"Recherche d’un chauffeur…\"", screen);
+			}
+		}
+
+		[Fact]
+		public void T3_BookAReservationForLater()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				Jobs.EstimateTrip(phone);
+				phone.Do("tap cardTravelerHomeDate");
+				phone.Do("tap rbDate");
+				phone.Do("type tpTimePicker " + DateTime.Now.AddMinutes(20).ToString("HH:mm"));
+				Jobs.Shows("Date invalide", phone.Do("dialog positive"));
+				phone.Do("dialog positive");
+				var later = DateTime.Now.AddHours(26);
+				phone.Do("type tpDatePicker " + later.ToString("yyyy-MM-dd"));
+				phone.Do("type tpTimePicker " + later.ToString("HH:mm"));
+				Jobs.ShowsNot("Dès que possible", phone.Do("dialog positive"));
+				string screen = Jobs.OrderWithoutCard(phone);
+				Jobs.Shows("user_activities_reservations_llay", screen);
+			}
+		}
+
+		[Fact]
+		public void T4_ApplyAPromoCode()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				Jobs.EstimateTrip(phone);
+				phone.Do("type etTravelerHomePromoCode FAUX");
+				Jobs.Shows("Code promo invalide", phone.Do("tap btnTravelerHomePromoCodeSave"));
+				phone.Do("dialog positive");
+				phone.Do("type etTravelerHomePromoCode bienvenue");
+				string screen = phone.Do("tap btnTravelerHomePromoCodeSave");
+				Jobs.Shows("tvTravelerHomePromoCodeValue TextView \"-10 %\"", screen);
+				Jobs.Shows("tvTravelerHomeEstimatedPrice TextView \"22,49 €\"", screen);
+				Jobs.Shows("tvTravelerHomeEstimatedPriceBeforeDiscount TextView \"24,98 €\"", screen);
+			}
+		}
+
+		[Fact]
+		public void T5_PickAnAddress()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				phone.Do("location 48.8606 2.3376");
+				phone.Do("tap aivTravelerHomeStart");
+				string mine = phone.Do("tap flayMyPosition");
+				Jobs.Shows("tvAddress TextView \"48.86060, 2.33760", mine);
+				phone.Do("tap btnTravelerHomeInputHint");
+				phone.Do("tap aivTravelerHomeEnd");
+				phone.Do("tap flayAddressSearch");
+				Jobs.Shows("tvHintNoResult", phone.Do("type etSearch zzzz"));
+				string found = phone.Do("type etSearch gare du nord");
+				Jobs.Shows("tvPredictLabel TextView \"Gare du Nord\"", found);
+				string chosen = phone.Do("tap lvSearchResults 0");
+				Jobs.Shows("tvAddress TextView \"Gare du Nord, 18 Rue de Dunkerque, 75010 Paris\"", chosen);
+			}
+		}
+
+		[Fact]
+		public void T6_ConfirmOrRefuseTheDriversOffer()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				Jobs.EstimateTrip(phone);
+				Jobs.OrderWithoutCard(phone);
+				string driver = Jobs.DriverOnline(server);
+				Jobs.DriverAcceptsOffer(server, driver);
+				string offer = Jobs.Push(phone, "trip_proposition");
+				Jobs.Shows("TravelerOrderConfirmationView_Vehicle_Name TextView \"Berline\"", offer);
+				Jobs.Shows("=== TravelerOrderConfirmationActivity ===", phone.Do("back"));
+				phone.Do("tap TravelerOrderConfirmationView_CancelButton");
+				string refused = phone.Do("dialog positive");
+				Jobs.Shows("=== TravelerMainActivity ===", refused);
+				Jobs.ShowsNot("tvRunningDriverName", refused);
+			}
+		}
+
+		[Fact]
+		public void T7_FollowTheRunningTrip()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				var trip = Jobs.TripWithDriver(server, phone);
+				Jobs.DriverSetsStatus(server, trip.Driver, trip.Order, 2);
+				Jobs.Shows("Un chauffeur est en route.", Jobs.Push(phone, "trip_status"));
+				Jobs.DriverSetsStatus(server, trip.Driver, trip.Order, 3);
+				string waiting = Jobs.Push(phone, "trip_status");
+				Jobs.Shows("Votre chauffeur est arrivé", waiting);
+				phone.Do("dialog positive");
+				phone.Do("menu home");
+				phone.Do("tap home_navigation_list 2");
+				string map = Jobs.Push(phone, "driver_position_update", "{\"order_id\":" + trip.Order + ",\"latitude\":48.8452,\"longitude\":2.3735,\"date\":" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() + "}");
+				Jobs.Shows("marker \"Votre chauffeur\" (48.84520,2.37350)", map);
+			}
+		}
+
+		[Fact]
+		public void T8_CallTheDriver()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				Jobs.TripWithDriver(server, phone);
+				Jobs.Shows("[com.android.phone] android.intent.action.CALL tel:+33100000000", phone.Do("tap btnRunningOrderCallDriver"));
+			}
+		}
+
+		[Fact]
+		public void T9_CancelTheRunningOrder()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				Jobs.TripWithDriver(server, phone);
+				string fees = phone.Do("tap btnRunningOrderCancel");
+				Jobs.Shows("--- dialog AlertDialog \"Annuler la course ?\" ---", fees);
+				Jobs.Shows("Votre demande d’annulation a été envoyée.", phone.Do("dialog positive"));
+			}
+		}
+
+		[Fact]
+		public void T10_CancelAReservation()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				Jobs.EstimateTrip(phone);
+				phone.Do("tap cardTravelerHomeDate");
+				var later = DateTime.Now.AddHours(26);
+				phone.Do("type tpDatePicker " + later.ToString("yyyy-MM-dd"));
+				phone.Do("type tpTimePicker " + later.ToString("HH:mm"));
+				phone.Do("dialog positive");
+				Jobs.OrderWithoutCard(phone);
+				Jobs.Shows("=== TravelerOrderDetailActivity ===", phone.Do("tap user_activities_reservations_llay"));
+				Jobs.Shows("Annuler la course", phone.Do("tap btnCancel"));
+				Jobs.Shows("a été annulée", phone.Do("dialog positive"));
+			}
+		}
+
+		[Fact]
+		public void T11_ApproveTheFinishedTrip()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				var trip = Jobs.TripWithDriver(server, phone);
+				Jobs.DriverFinishesTrip(server, trip.Driver, trip.Order);
+				string validation = Jobs.Push(phone, "trip_validated_by_driver");
+				Jobs.Shows("=== TravelerValidationActivity ===", validation);
+				Jobs.Shows("tvTotalPrice TextView \"24,98 €\"", validation);
+				Jobs.Shows("=== TravelerMainActivity ===", phone.Do("tap btnSubmit"));
+				Assert.NotEqual("6", (string)server.Call("POST", "update", "{\"order\":" + trip.Order + "}", trip.Driver).Response["submitted"]["order"]["status"]);
+			}
+		}
+
+		[Fact]
+		public void T12_ContestTheTrip()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				var trip = Jobs.TripWithDriver(server, phone);
+				Jobs.DriverFinishesTrip(server, trip.Driver, trip.Order);
+				Jobs.Push(phone, "trip_validated_by_driver");
+				phone.Do("tap viewContestation");
+				phone.Do("type etComment Le chauffeur a fait un détour.");
+				Jobs.Shows("=== TravelerMainActivity ===", phone.Do("tap btnSubmit"));
+				Assert.Equal("9", (string)server.Call("POST", "update", "{\"order\":" + trip.Order + "}", trip.Driver).Response["submitted"]["order"]["status"]);
+			}
+		}
+
+		[Fact]
+		public void T13_ValidateManuallyWithTheDriversCode()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				var trip = Jobs.TripWithDriver(server, phone);
+				Jobs.DriverFinishesTrip(server, trip.Driver, trip.Order);
+				Jobs.Push(phone, "trip_validated_by_driver");
+				Jobs.Shows("tvTravelerCode", phone.Do("tap viewValidationManual"));
+				phone.Do("tap btnDriverCode");
+				phone.Do("type etValidationCode 0000");
+				Jobs.Shows("Code incorrect", phone.Do("dialog positive"));
+				phone.Do("dialog positive");
+				string code = (string)server.Call("POST", "update", "{\"order\":" + trip.Order + "}", trip.Driver).Response["submitted"]["order"]["validation_code_driver"];
+				phone.Do("type etValidationCode " + code);
+				Jobs.ShowsNot("=== TravelerValidationManualActivity ===", phone.Do("dialog positive"));
+			}
+		}
+
+		[Fact]
+		public void T14_ManagePersonalAddresses()
+		{
+			var (server, phone) = LoggedIn(out string email);
+			using (server)
+			using (phone)
+			{
+				phone.Do("menu home");
+				phone.Do("tap home_navigation_list 2");
+				phone.Do("menu menu_add");
+				Jobs.Shows("Saisissez un nom.", phone.Do("menu menu_save"));
+				phone.Do("dialog positive");
+				phone.Do("type etAddressName Bureau");
+				phone.Do("tap etAddressChoice");
+				phone.Do("type etSearch gare du nord");
+				phone.Do("tap lvSearchResults 0");
+				string saved = phone.Do("menu menu_save");
+				Jobs.Shows("tvTravelerAddressName TextView \"Bureau\"", saved);
+				phone.Do("tap ivTravelerAddressInfo");
+				phone.Do("type etAddressName Travail");
+				Jobs.Shows("tvTravelerAddressName TextView \"Travail\"", phone.Do("menu menu_save"));
+				phone.Do("tap ivTravelerAddressInfo");
+				phone.Do("tap deleteAddressButton");
+				Jobs.ShowsNot("tvTravelerAddressName", phone.Do("dialog positive"));
+				Assert.Equal(0, server.Call("GET", "personal-addresses", null, server.Login(email, "secret12")).Response.AsArray().Count);
+			}
+		}
+
+		[Fact]
+		public void T15_AddOrChangeThePaymentCard()
+		{
+			var (server, phone) = LoggedIn(out _);
+			using (server)
+			using (phone)
+			{
+				phone.Do("menu home");
+				phone.Do("tap home_navigation_list 0");
+				phone.Do("tap btnChangePayment");
+				phone.Do("type CardNumber 6011 1111 1111 1117");
+				phone.Do("type CardExpiration 12/30");
+				phone.Do("type CardSecurity 123");
+				Jobs.Shows("Carte refusée.", phone.Do("dialog positive"));
+				phone.Do("dialog positive");
+				phone.Do("type CardNumber 4111 1111 1111 1111");
+				Jobs.Shows("Votre carte a été enregistrée.", phone.Do("dialog positive"));
+				Jobs.Shows("1111", phone.Do("dialog positive"));
 			}
 		}
 	}
