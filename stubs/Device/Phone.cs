@@ -133,10 +133,18 @@ namespace Device
 		/// </summary>
 		static View Find(string idName, int index = 0)
 		{
+			var root = TopWindow(out _);
+			// A view the app made without an id is named by its type and its rank on the
+			// screen, as it is listed: EditText[1] is the second shown EditText.
+			var byType = System.Text.RegularExpressions.Regex.Match(idName, @"^(\w+)\[(\d+)\]$");
+			if (byType.Success)
+			{
+				return All(root).Where(v => v.GetType().Name == byType.Groups[1].Value && v.IsShown).Skip(int.Parse(byType.Groups[2].Value)).FirstOrDefault()
+					?? throw new ArgumentException(idName + " is not on the screen");
+			}
 			int id = AppResources.GetId("Id", idName);
 			if (id == 0)
 				throw new ArgumentException("no id named " + idName);
-			var root = TopWindow(out _);
 			var view = All(root).Where(v => v.Id == id && v.IsShown).Skip(index).FirstOrDefault();
 			if (view == null)
 				throw new ArgumentException(idName + (index > 0 ? " " + index : "") + " is not on the screen");

@@ -241,8 +241,10 @@ namespace VTCMobile.Tests
 				phone.Do("tap btnTravelerHomeInputHint");
 				phone.Do("tap aivTravelerHomeEnd");
 				phone.Do("tap flayAddressSearch");
-				Jobs.Shows("tvHintNoResult", phone.Do("type etSearch zzzz"));
-				string found = phone.Do("type etSearch gare du nord");
+				phone.Do("type etSearch zzzz");
+				Jobs.Shows("tvHintNoResult", phone.Do("wait 700"));
+				phone.Do("type etSearch gare du nord");
+				string found = phone.Do("wait 700");
 				Jobs.Shows("tvPredictLabel TextView \"Gare du Nord\"", found);
 				string chosen = phone.Do("tap lvSearchResults 0");
 				Jobs.Shows("tvAddress TextView \"Gare du Nord, 18 Rue de Dunkerque, 75010 Paris\"", chosen);
@@ -284,8 +286,7 @@ namespace VTCMobile.Tests
 				string waiting = Jobs.Push(phone, "trip_status");
 				Jobs.Shows("Votre chauffeur est arrivé", waiting);
 				phone.Do("dialog positive");
-				phone.Do("menu home");
-				phone.Do("tap home_navigation_list 2");
+				phone.Do("back");
 				string map = Jobs.Push(phone, "driver_position_update", "{\"order_id\":" + trip.Order + ",\"latitude\":48.8452,\"longitude\":2.3735,\"date\":" + DateTimeOffset.UtcNow.ToUnixTimeSeconds() + "}");
 				Jobs.Shows("marker \"Votre chauffeur\" (48.84520,2.37350)", map);
 			}
@@ -331,7 +332,7 @@ namespace VTCMobile.Tests
 				phone.Do("type tpTimePicker " + later.ToString("HH:mm"));
 				phone.Do("dialog positive");
 				Jobs.OrderWithoutCard(phone);
-				Jobs.Shows("=== TravelerOrderDetailActivity ===", phone.Do("tap user_activities_reservations_llay"));
+				Jobs.Shows("=== TravelerOrderDetailActivity ===", phone.Do("tap TripOrderView[0]"));
 				Jobs.Shows("Annuler la course", phone.Do("tap btnCancel"));
 				Jobs.Shows("a été annulée", phone.Do("dialog positive"));
 			}
@@ -404,19 +405,20 @@ namespace VTCMobile.Tests
 				phone.Do("menu menu_add");
 				Jobs.Shows("Saisissez un nom.", phone.Do("menu menu_save"));
 				phone.Do("dialog positive");
-				phone.Do("type etAddressName Bureau");
-				phone.Do("tap etAddressChoice");
+				phone.Do("type EditText[0] Bureau");
+				phone.Do("tap EditText[1]");
 				phone.Do("type etSearch gare du nord");
+				phone.Do("wait 700");
 				phone.Do("tap lvSearchResults 0");
 				string saved = phone.Do("menu menu_save");
 				Jobs.Shows("tvTravelerAddressName TextView \"Bureau\"", saved);
 				phone.Do("tap ivTravelerAddressInfo");
-				phone.Do("type etAddressName Travail");
+				phone.Do("type EditText[0] Travail");
 				Jobs.Shows("tvTravelerAddressName TextView \"Travail\"", phone.Do("menu menu_save"));
 				phone.Do("tap ivTravelerAddressInfo");
-				phone.Do("tap deleteAddressButton");
+				phone.Do("tap Button[0]");
 				Jobs.ShowsNot("tvTravelerAddressName", phone.Do("dialog positive"));
-				Assert.Equal(0, server.Call("GET", "personal-addresses", null, server.Login(email, "secret12")).Response.AsArray().Count);
+				Assert.Empty(server.Call("GET", "personal-addresses", null, server.Login(email, "secret12")).Response["traveler_addresses"].AsArray());
 			}
 		}
 
