@@ -178,6 +178,7 @@ namespace VTCMobile.Tests
 				string summary = Jobs.EstimateTrip(phone);
 				Jobs.Shows("tvTravelerHomeEstimatedPrice TextView \"24,98 €\"", summary);
 				Jobs.Shows("tvTravelerHomeVehicle TextView \"Berline\"", summary);
+				Jobs.Shows("tvTravelerHomeVehicle TextView \"Van\"", phone.Do("tap ivTravelerHomeVehicleNext"));
 				phone.Do("tap llayTravelerHomePassengers");
 				Jobs.Shows("tvTravelerHomePassengers TextView \"3\"", phone.Do("dialog 2"));
 				string screen = Jobs.OrderWithoutCard(phone);
@@ -230,10 +231,12 @@ namespace VTCMobile.Tests
 		[Fact]
 		public void T5_PickAnAddress()
 		{
-			var (server, phone) = LoggedIn(out _);
+			var (server, phone) = LoggedIn(out string email);
 			using (server)
 			using (phone)
 			{
+				var office = "{\"nom\":\"Bureau\",\"rue\":\"Rue de Rivoli\",\"numero_rue\":\"99\",\"ville\":\"Paris\",\"code_postal\":\"75001\",\"pays\":\"France\",\"latitude\":48.8584,\"longitude\":2.2945}";
+				server.Call("POST", "personal-addresses", office, server.Login(email, "secret12"));
 				phone.Do("location 48.8606 2.3376");
 				phone.Do("tap aivTravelerHomeStart");
 				string mine = phone.Do("tap flayMyPosition");
@@ -248,6 +251,9 @@ namespace VTCMobile.Tests
 				Jobs.Shows("tvPredictLabel TextView \"Gare du Nord\"", found);
 				string chosen = phone.Do("tap lvSearchResults 0");
 				Jobs.Shows("tvAddress TextView \"Gare du Nord, 18 Rue de Dunkerque, 75010 Paris\"", chosen);
+				phone.Do("tap aivTravelerHomeEnd");
+				phone.Do("tap flayAddressMyAddresses");
+				Jobs.Shows("tvAddress TextView \"48.85840, 2.29450", phone.Do("tap tvTravelerAddressName"));
 			}
 		}
 
