@@ -123,7 +123,6 @@ namespace VTCMobile_Android
 			base.InitUI();
 			
 			if (fragMap != null) {
-				fragMap.Init();
 				fragMap.TripStartMarkerClicked += TripStartMarkerClicked;
 				fragMap.TripEndMarkerClicked += TripEndMarkerClicked;
 			}
