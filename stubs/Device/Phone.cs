@@ -121,11 +121,20 @@ namespace Device
 		/// </summary>
 		static View TopWindow(out Android.App.Dialog dialog)
 		{
-			lock (Android.App.Dialog.Shown)
-				dialog = Android.App.Dialog.Shown.LastOrDefault();
+			dialog = TopDialog();
 			if (dialog != null)
 				return dialog.ContentView;
 			return ActivityManager.Top?.Window.DecorView;
+		}
+
+		/// <summary>
+		/// The last dialog shown over the current activity: an activity started later covers the
+		/// dialogs of the ones below it.
+		/// </summary>
+		static Android.App.Dialog TopDialog()
+		{
+			lock (Android.App.Dialog.Shown)
+				return Android.App.Dialog.Shown.LastOrDefault(d => !(d.Context is Android.App.Activity) || d.Context == ActivityManager.Top);
 		}
 
 		/// <summary>
@@ -226,7 +235,7 @@ namespace Device
 
 		static void Back()
 		{
-			var dialog = Android.App.Dialog.Shown.LastOrDefault();
+			var dialog = TopDialog();
 			if (dialog != null)
 			{
 				if (dialog.Cancelable)
@@ -267,7 +276,7 @@ namespace Device
 		{
 			UiThread.Invoke(() =>
 			{
-				var dialog = Android.App.Dialog.Shown.LastOrDefault() as AlertDialog ?? throw new ArgumentException("no dialog is shown");
+				var dialog = TopDialog() as AlertDialog ?? throw new ArgumentException("no dialog is shown");
 				if (int.TryParse(button, out int which))
 				{
 					dialog.ClickItem(which);
@@ -309,9 +318,7 @@ namespace Device
 					text.AppendLine("menu: " + string.Join(", ", items));
 				DescribeView(activity.Window.DecorView, text, 0);
 			}
-			Android.App.Dialog dialog;
-			lock (Android.App.Dialog.Shown)
-				dialog = Android.App.Dialog.Shown.LastOrDefault();
+			var dialog = TopDialog();
 			if (dialog != null)
 			{
 				text.AppendLine("--- dialog " + dialog.GetType().Name + (dialog.Title != null ? " \"" + dialog.Title + "\"" : "") + " ---");
