@@ -8,7 +8,7 @@ namespace VTCMobile.Tests
 	/// Steps that several job tests go through: accounts made through the server's API, and the
 	/// phone screens of login and booking as a person types them.
 	/// </summary>
-	public static class Jobs
+	public static partial class Jobs
 	{
 		public const string Driver1 = "chauffeur1@transports-etoile.example";
 
