@@ -454,10 +454,10 @@ namespace VTCMobile_Android
 					tvValidatedPriceForfaitExtra.Text = VTCMobile_Core.CoreUtils.FormattedPrice (Order.PriceForfaitExtra ?? 0);
 
 				if (tvValidatedDistanceDay != null)
-					tvValidatedDistanceDay.Text = VTCMobile_Core.CoreUtils.FormattedNumber (Order.DistanceRealDay.HasValue ? Order.DistanceRealDay.Value / 1000 : 0, 1);
+					tvValidatedDistanceDay.Text = VTCMobile_Core.CoreUtils.FormattedNumber (Order.DistanceRealDay.HasValue ? Order.DistanceRealDay.Value / 1000D : 0, 1);
 
 				if (tvValidatedDistanceNight != null)
-					tvValidatedDistanceNight.Text = VTCMobile_Core.CoreUtils.FormattedNumber (Order.DistanceRealNight.HasValue ? Order.DistanceRealNight.Value / 1000 : 0, 1);
+					tvValidatedDistanceNight.Text = VTCMobile_Core.CoreUtils.FormattedNumber (Order.DistanceRealNight.HasValue ? Order.DistanceRealNight.Value / 1000D : 0, 1);
 
 				if (tvValidatedDurationDayHours != null)
 					tvValidatedDurationDayHours.Text = (Order.DurationRealDay.HasValue ? Order.DurationRealDay.Value.Hours : 0).ToString ();

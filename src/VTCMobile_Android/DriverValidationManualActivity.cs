@@ -106,6 +106,7 @@ namespace VTCMobile_Android
 
 		void OnValidationTravelerComplete()
 		{
+			Finish();
 		}
 	}
 }
