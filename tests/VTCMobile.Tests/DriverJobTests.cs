@@ -77,6 +77,7 @@ namespace VTCMobile.Tests
 				phone.Do("back");
 				string passed = phone.Do("tap user_my_orders_main_lview 1");
 				Assert.Contains("=== DriverOrderDetailActivity ===", passed);
+				Assert.Contains("tvValidatedDistanceDay TextView \"4,5\"", passed);
 				Assert.Contains("tvValidatedPriceTotal TextView \"15,00 €\"", passed);
 			}
 		}
@@ -148,6 +149,252 @@ namespace VTCMobile.Tests
 				string validation = phone.Do("tap home_orderstatus_next_btn");
 				Assert.Contains("=== DriverValidationActivity ===", validation);
 				Assert.Matches("driverValidationEtDistance(Day|Night) EditText \"4,3\"", validation);
+			}
+		}
+
+		[Fact]
+		public void D5_ReportTheTravelerMissing()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server);
+				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler, null, 2, 3);
+				Assert.Contains("home_btn_traveler_missing Button \"Passager absent\"", Jobs.LogIn(phone, Jobs.Driver1, Password1));
+				Assert.Contains("Voulez-vous déclarer le passager absent ?", phone.Do("tap home_btn_traveler_missing"));
+				string screen = phone.Do("dialog positive");
+				Assert.DoesNotContain("home_runningorder_container", screen);
+				Assert.Equal("13", Jobs.Status(server, traveler, order));
+			}
+		}
+
+		[Fact]
+		public void D6_CallTheTraveler()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), Jobs.Traveler(server), null, 2);
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Assert.Contains("tvTravelerName TextView \"Jeanne MARTIN\"", phone.Do("tap ivNavigationItem"));
+				Assert.Contains("android.intent.action.CALL tel:+33100000000", phone.Do("tap btnCallTraveler"));
+				Assert.Contains("Trips.PrepareCall masked call for order 1001 from driver 1 to traveler", server.Console);
+			}
+		}
+
+		[Fact]
+		public void D7_ValidateTheTripFiguresAndPrice()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server);
+				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler, null, 2, 3, 4);
+				phone.Do("location 48.8443 2.3743");
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				phone.Do("location 48.8809 2.3553");
+				Assert.Contains("=== DriverValidationActivity ===", phone.Do("tap home_orderstatus_next_btn"));
+				phone.Do("type driverValidationEtTollPrice 4,50");
+				Assert.Contains("driverValidationTvPriceTotal TextView \"19,50\"", phone.Screen);
+				Assert.Contains("=== DriverMainActivity ===", phone.Do("tap driverValidationBtnSubmit"));
+				Assert.Equal("6", Jobs.Status(server, traveler, order));
+				Assert.Equal(19.5, (double)Jobs.Sync(server, traveler, "pending_validation")["trip"]["price"]["total"]);
+			}
+		}
+
+		[Fact]
+		public void D8_ValidateWithTheTravelersCode()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server, withCard: true);
+				int order = Jobs.ValidatedByDriver(server, server.Login(Jobs.Driver1, Password1), traveler);
+				string code = (string)Jobs.Sync(server, traveler, "order", order)["validation_code"];
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Drawer(phone, 1);
+				phone.Do("tap user_my_orders_main_lview 1");
+				Assert.Contains("tvDriverCode TextView", phone.Do("tap flValidationManual"));
+				phone.Do("tap btnTravelerCode");
+				phone.Do("type etValidationCode " + code);
+				Assert.Contains("=== DriverValidationTravelerActivity ===", phone.Do("dialog positive"));
+				string screen = phone.Do("tap btnValidation");
+				Assert.Contains("=== DriverOrderDetailActivity ===", screen);
+				Assert.Contains("tripOrderViewTag TextView \"Terminée\"", screen);
+				Assert.Equal("10", Jobs.Status(server, traveler, order));
+			}
+		}
+
+		[Fact]
+		public void D8_ContestWithTheTravelersCode()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server);
+				int order = Jobs.ValidatedByDriver(server, server.Login(Jobs.Driver1, Password1), traveler);
+				string code = (string)Jobs.Sync(server, traveler, "order", order)["validation_code"];
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Drawer(phone, 1);
+				phone.Do("tap user_my_orders_main_lview 1");
+				phone.Do("tap flValidationManual");
+				phone.Do("tap btnTravelerCode");
+				phone.Do("type etValidationCode " + code);
+				phone.Do("dialog positive");
+				phone.Do("type etContestationComment Trajet rallongé");
+				Assert.Contains("=== DriverOrderDetailActivity ===", phone.Do("tap btnContestation"));
+				Assert.Equal("9", Jobs.Status(server, traveler, order));
+			}
+		}
+
+		[Fact]
+		public void D9_RecordAnotherPayment()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server);
+				int order = Jobs.ValidatedByDriver(server, server.Login(Jobs.Driver1, Password1), traveler);
+				server.Call("POST", "trips/validated/by-traveler/" + order, "{\"problem\":false}", traveler);
+				Assert.Equal("12", Jobs.Status(server, traveler, order));
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Drawer(phone, 1);
+				phone.Do("tap user_my_orders_main_lview 1");
+				Assert.Contains("btnNoPayment Button", phone.Do("tap flAlternativePayment"));
+				string screen = phone.Do("tap btnAlternativePayment");
+				Assert.Contains("=== DriverOrderDetailActivity ===", screen);
+				Assert.Contains("tripOrderViewTag TextView \"Terminée\"", screen);
+				Assert.Equal("10", Jobs.Status(server, traveler, order));
+			}
+		}
+
+		[Fact]
+		public void D10_StartAnUpcomingReservation()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server);
+				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler, 4000);
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				phone.Do("dialog negative");
+				Jobs.Drawer(phone, 1);
+				phone.Do("tap tripOrderViewAddressStart");
+				string screen = phone.Do("tap btnReservationStart");
+				Assert.Contains("tripOrderViewTag TextView \"Chauffeur en route\"", screen);
+				Assert.Equal("2", Jobs.Status(server, traveler, order));
+			}
+		}
+
+		[Fact]
+		public void D11_NewReservationAlert()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), Jobs.Traveler(server), 4000);
+				Assert.Contains("--- dialog AlertDialog \"Nouvelle réservation\" ---", Jobs.Push(phone));
+				string detail = phone.Do("dialog positive");
+				Assert.Contains("=== DriverOrderDetailActivity ===", detail);
+				Assert.Contains("btnReservationStart Button", detail);
+			}
+		}
+
+		[Fact]
+		public void D11_UnassignedReservationAlert()
+		{
+			using (var server = new ServerProcess())
+			using (var other = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), Jobs.Traveler(server), 4000);
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				// The same phone started again against a server where the reservation is no
+				// longer the driver's: it logs in with the saved account and syncs.
+				using (var again = new PhoneSession(other.Url, phone.Home))
+				{
+					Assert.Contains("--- dialog AlertDialog \"Réservation retirée\" ---", again.Screen);
+					Assert.Contains("fragments: DriverMyOrdersFragment", again.Do("dialog positive"));
+					Assert.DoesNotContain("user_activities_reservations_llay", again.Screen);
+				}
+			}
+		}
+
+		[Fact]
+		public void D11_CancelledReservationAlert()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server);
+				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler, 4000);
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				phone.Do("dialog negative");
+				server.Call("POST", "trips/booked/cancel/" + order, null, traveler);
+				Assert.Contains("--- dialog AlertDialog \"Réservation annulée\" ---", Jobs.Push(phone));
+				Assert.Contains("fragments: DriverMyOrdersFragment", phone.Do("dialog positive"));
+			}
+		}
+
+		[Fact]
+		public void D11_ImminentReservationAlert()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), Jobs.Traveler(server), 4000);
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				phone.Do("dialog negative");
+				Assert.Contains("--- dialog AlertDialog \"Réservation imminente\" ---", Jobs.Push(phone, "imminent_reservation", "{\"order_id\":" + order + "}"));
+				Assert.Contains("btnReservationStart Button", phone.Do("dialog positive"));
+			}
+		}
+
+		[Fact]
+		public void D11_RunningOrderCancelledAlert()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server);
+				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler);
+				Assert.Contains("home_runningorder_container", Jobs.LogIn(phone, Jobs.Driver1, Password1));
+				server.Call("POST", "trips/booked/cancel/" + order, null, traveler);
+				string screen = Jobs.Push(phone);
+				Assert.Contains("--- dialog AlertDialog \"Course annulée\" ---", screen);
+				Assert.DoesNotContain("home_runningorder_container", screen);
+			}
+		}
+
+		[Fact]
+		public void D11_TripValidatedByTheTravelerAlert()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server, withCard: true);
+				int order = Jobs.ValidatedByDriver(server, server.Login(Jobs.Driver1, Password1), traveler);
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				server.Call("POST", "trips/validated/by-traveler/" + order, "{\"problem\":false}", traveler);
+				Assert.Contains("--- dialog AlertDialog \"Course validée\" ---", Jobs.Push(phone));
+			}
+		}
+
+		[Fact]
+		public void D11_TripContestedByTheTravelerAlert()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server);
+				int order = Jobs.ValidatedByDriver(server, server.Login(Jobs.Driver1, Password1), traveler);
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				server.Call("POST", "trips/validated/by-traveler/" + order, "{\"problem\":true,\"comment\":\"Trop cher\"}", traveler);
+				Assert.Contains("--- dialog AlertDialog \"Course contestée\" ---", Jobs.Push(phone));
+				string detail = phone.Do("dialog positive");
+				Assert.Contains("=== DriverOrderDetailActivity ===", detail);
+				Assert.Contains("flRevalidation CardView", detail);
 			}
 		}
 	}
