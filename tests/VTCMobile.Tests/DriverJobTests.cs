@@ -67,7 +67,8 @@ namespace VTCMobile.Tests
 				string driver = server.Login(Jobs.Driver1, Password1);
 				Jobs.ValidatedByDriver(server, driver, Jobs.Traveler(server));
 				Jobs.AssignedOrder(server, driver, Jobs.Traveler(server), 4000);
-				Assert.Contains("Nouvelle réservation", Jobs.LogIn(phone, Jobs.Driver1, Password1));
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "Nouvelle réservation");
 				phone.Do("dialog negative");
 				string orders = Jobs.Drawer(phone, 1);
 				Assert.Contains("user_activities_caption_reservations_tview TextView \"Réservations à venir\"", orders);
@@ -101,6 +102,7 @@ namespace VTCMobile.Tests
 			using (var phone = new PhoneSession(server.Url))
 			{
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "home_btn_unavailable Button \"Indisponible\"\n");
 				Assert.Contains("Voulez-vous passer indisponible ?", phone.Do("tap home_btn_unavailable"));
 				Assert.Contains("home_btn_unavailable Button \"Indisponible\" (disabled)", phone.Do("dialog positive"));
 				Assert.True(Jobs.Eventually(() => server.Console.Contains("Trips.SetAvailability driver 1 unavailable")));
@@ -117,12 +119,14 @@ namespace VTCMobile.Tests
 			using (var phone = new PhoneSession(server.Url))
 			{
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "home_btn_unavailable Button \"Indisponible\"\n");
 				string traveler = Jobs.Traveler(server);
-				Jobs.Book(server, traveler);
-				string offer = Jobs.Push(phone);
-				Assert.Contains("[sound]", offer);
-				Assert.Contains("=== DriverOrderPropositionActivity ===", offer);
-				Assert.Contains("tvOrderPrice TextView \"15,00 €\"", offer);
+				int order = Jobs.Book(server, traveler);
+				double price = (double)Jobs.Sync(server, traveler, "order", order)["price"]["estimated_total"];
+				Jobs.Push(phone);
+				string offer = Jobs.Shows(phone, "=== DriverOrderPropositionActivity ===");
+				Assert.Contains("[sound]", phone.Do("wait 3100"));
+				Assert.Contains("tvOrderPrice TextView \"" + price.ToString("0.00", new System.Globalization.CultureInfo("fr-FR")) + " €\"", offer);
 				Assert.Contains("=== DriverMainActivity ===", phone.Do("tap btnAccept"));
 				Assert.NotNull(Jobs.Sync(server, traveler, "pending_confirmation"));
 			}
@@ -160,7 +164,8 @@ namespace VTCMobile.Tests
 			{
 				string traveler = Jobs.Traveler(server);
 				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler, null, 2, 3);
-				Assert.Contains("home_btn_traveler_missing Button \"Passager absent\"", Jobs.LogIn(phone, Jobs.Driver1, Password1));
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "home_btn_traveler_missing Button \"Passager absent\"");
 				Assert.Contains("Voulez-vous déclarer le passager absent ?", phone.Do("tap home_btn_traveler_missing"));
 				string screen = phone.Do("dialog positive");
 				Assert.DoesNotContain("home_runningorder_container", screen);
@@ -176,6 +181,7 @@ namespace VTCMobile.Tests
 			{
 				Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), Jobs.Traveler(server), null, 2);
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "ivNavigationItem");
 				Assert.Contains("tvTravelerName TextView \"Jeanne MARTIN\"", phone.Do("tap ivNavigationItem"));
 				Assert.Contains("android.intent.action.CALL tel:+33100000000", phone.Do("tap btnCallTraveler"));
 				Assert.Contains("Trips.PrepareCall masked call for order 1001 from driver 1 to traveler", server.Console);
@@ -192,13 +198,16 @@ namespace VTCMobile.Tests
 				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler, null, 2, 3, 4);
 				phone.Do("location 48.8443 2.3743");
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "home_orderstatus_next_btn");
 				phone.Do("location 48.8809 2.3553");
 				Assert.Contains("=== DriverValidationActivity ===", phone.Do("tap home_orderstatus_next_btn"));
+				phone.Do("type driverValidationEtDistanceDay 12,0");
+				phone.Do("type driverValidationEtDistanceNight 0");
 				phone.Do("type driverValidationEtTollPrice 4,50");
-				Assert.Contains("driverValidationTvPriceTotal TextView \"19,50\"", phone.Screen);
+				Assert.Contains("driverValidationTvPriceTotal TextView \"27,29\"", phone.Screen);
 				Assert.Contains("=== DriverMainActivity ===", phone.Do("tap driverValidationBtnSubmit"));
 				Assert.Equal("6", Jobs.Status(server, traveler, order));
-				Assert.Equal(19.5, (double)Jobs.Sync(server, traveler, "pending_validation")["trip"]["price"]["total"]);
+				Assert.Equal(27.29, (double)Jobs.Sync(server, traveler, "pending_validation")["trip"]["price"]["total"]);
 			}
 		}
 
@@ -213,6 +222,7 @@ namespace VTCMobile.Tests
 				string code = (string)Jobs.Sync(server, traveler, "order", order)["validation_code"];
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
 				Jobs.Drawer(phone, 1);
+				Jobs.Shows(phone, "tripOrderViewTag");
 				phone.Do("tap user_my_orders_main_lview 1");
 				Assert.Contains("tvDriverCode TextView", phone.Do("tap flValidationManual"));
 				phone.Do("tap btnTravelerCode");
@@ -236,6 +246,7 @@ namespace VTCMobile.Tests
 				string code = (string)Jobs.Sync(server, traveler, "order", order)["validation_code"];
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
 				Jobs.Drawer(phone, 1);
+				Jobs.Shows(phone, "tripOrderViewTag");
 				phone.Do("tap user_my_orders_main_lview 1");
 				phone.Do("tap flValidationManual");
 				phone.Do("tap btnTravelerCode");
@@ -259,6 +270,7 @@ namespace VTCMobile.Tests
 				Assert.Equal("12", Jobs.Status(server, traveler, order));
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
 				Jobs.Drawer(phone, 1);
+				Jobs.Shows(phone, "tripOrderViewTag");
 				phone.Do("tap user_my_orders_main_lview 1");
 				Assert.Contains("btnNoPayment Button", phone.Do("tap flAlternativePayment"));
 				string screen = phone.Do("tap btnAlternativePayment");
@@ -277,6 +289,7 @@ namespace VTCMobile.Tests
 				string traveler = Jobs.Traveler(server);
 				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler, 4000);
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "Nouvelle réservation");
 				phone.Do("dialog negative");
 				Jobs.Drawer(phone, 1);
 				phone.Do("tap tripOrderViewAddressStart");
@@ -294,7 +307,8 @@ namespace VTCMobile.Tests
 			{
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
 				Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), Jobs.Traveler(server), 4000);
-				Assert.Contains("--- dialog AlertDialog \"Nouvelle réservation\" ---", Jobs.Push(phone));
+				Jobs.Push(phone);
+				Jobs.Shows(phone, "--- dialog AlertDialog \"Nouvelle réservation\" ---");
 				string detail = phone.Do("dialog positive");
 				Assert.Contains("=== DriverOrderDetailActivity ===", detail);
 				Assert.Contains("btnReservationStart Button", detail);
@@ -310,11 +324,12 @@ namespace VTCMobile.Tests
 			{
 				Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), Jobs.Traveler(server), 4000);
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "Nouvelle réservation");
 				// The same phone started again against a server where the reservation is no
 				// longer the driver's: it logs in with the saved account and syncs.
 				using (var again = new PhoneSession(other.Url, phone.Home))
 				{
-					Assert.Contains("--- dialog AlertDialog \"Réservation retirée\" ---", again.Screen);
+					Jobs.Shows(again, "--- dialog AlertDialog \"Réservation retirée\" ---");
 					Assert.Contains("fragments: DriverMyOrdersFragment", again.Do("dialog positive"));
 					Assert.DoesNotContain("user_activities_reservations_llay", again.Screen);
 				}
@@ -330,9 +345,11 @@ namespace VTCMobile.Tests
 				string traveler = Jobs.Traveler(server);
 				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler, 4000);
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "Nouvelle réservation");
 				phone.Do("dialog negative");
 				server.Call("POST", "trips/booked/cancel/" + order, null, traveler);
-				Assert.Contains("--- dialog AlertDialog \"Réservation annulée\" ---", Jobs.Push(phone));
+				Jobs.Push(phone);
+				Jobs.Shows(phone, "--- dialog AlertDialog \"Réservation annulée\" ---");
 				Assert.Contains("fragments: DriverMyOrdersFragment", phone.Do("dialog positive"));
 			}
 		}
@@ -345,8 +362,10 @@ namespace VTCMobile.Tests
 			{
 				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), Jobs.Traveler(server), 4000);
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "Nouvelle réservation");
 				phone.Do("dialog negative");
-				Assert.Contains("--- dialog AlertDialog \"Réservation imminente\" ---", Jobs.Push(phone, "imminent_reservation", "{\"order_id\":" + order + "}"));
+				Jobs.Push(phone, "imminent_reservation", "{\"order_id\":" + order + "}");
+				Jobs.Shows(phone, "--- dialog AlertDialog \"Réservation imminente\" ---");
 				Assert.Contains("btnReservationStart Button", phone.Do("dialog positive"));
 			}
 		}
@@ -359,7 +378,8 @@ namespace VTCMobile.Tests
 			{
 				string traveler = Jobs.Traveler(server);
 				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler);
-				Assert.Contains("home_runningorder_container", Jobs.LogIn(phone, Jobs.Driver1, Password1));
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "home_runningorder_container");
 				server.Call("POST", "trips/booked/cancel/" + order, null, traveler);
 				string screen = Jobs.Push(phone);
 				Assert.Contains("--- dialog AlertDialog \"Course annulée\" ---", screen);
@@ -376,8 +396,11 @@ namespace VTCMobile.Tests
 				string traveler = Jobs.Traveler(server, withCard: true);
 				int order = Jobs.ValidatedByDriver(server, server.Login(Jobs.Driver1, Password1), traveler);
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Drawer(phone, 1);
+				Jobs.Shows(phone, "Validée par le chauffeur");
 				server.Call("POST", "trips/validated/by-traveler/" + order, "{\"problem\":false}", traveler);
-				Assert.Contains("--- dialog AlertDialog \"Course validée\" ---", Jobs.Push(phone));
+				Jobs.Push(phone);
+				Jobs.Shows(phone, "--- dialog AlertDialog \"Course validée\" ---");
 			}
 		}
 
@@ -390,8 +413,11 @@ namespace VTCMobile.Tests
 				string traveler = Jobs.Traveler(server);
 				int order = Jobs.ValidatedByDriver(server, server.Login(Jobs.Driver1, Password1), traveler);
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Drawer(phone, 1);
+				Jobs.Shows(phone, "Validée par le chauffeur");
 				server.Call("POST", "trips/validated/by-traveler/" + order, "{\"problem\":true,\"comment\":\"Trop cher\"}", traveler);
-				Assert.Contains("--- dialog AlertDialog \"Course contestée\" ---", Jobs.Push(phone));
+				Jobs.Push(phone);
+				Jobs.Shows(phone, "--- dialog AlertDialog \"Course contestée\" ---");
 				string detail = phone.Do("dialog positive");
 				Assert.Contains("=== DriverOrderDetailActivity ===", detail);
 				Assert.Contains("flRevalidation CardView", detail);

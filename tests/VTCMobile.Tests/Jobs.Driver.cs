@@ -31,6 +31,21 @@ namespace VTCMobile.Tests
 		}
 
 		/// <summary>
+		/// Asserts that the screen shows the text, looking again for a while: what a sync brings
+		/// may come after the phone went quiet. Returns the screen.
+		/// </summary>
+		public static string Shows(PhoneSession phone, string text)
+		{
+			for (int i = 0; i < 50 && !phone.Screen.Contains(text); i++)
+			{
+				System.Threading.Thread.Sleep(200);
+				phone.Do("screen");
+			}
+			Assert.Contains(text, phone.Screen);
+			return phone.Screen;
+		}
+
+		/// <summary>
 		/// The token of a new traveler, with a card on file when asked.
 		/// </summary>
 		public static string Traveler(ServerProcess server, bool withCard = false)
@@ -114,11 +129,14 @@ namespace VTCMobile.Tests
 		/// </summary>
 		public static string AcceptOnPhone(ServerProcess server, PhoneSession phone, string traveler)
 		{
-			int order = Book(server, traveler);
-			Assert.Contains("btnAccept", Push(phone));
+			Shows(phone, "home_btn_unavailable Button \"Indisponible\"\n");
+			Book(server, traveler);
+			Push(phone);
+			Shows(phone, "btnAccept");
 			phone.Do("tap btnAccept");
 			Confirm(server, traveler);
-			Assert.Contains("Course confirmée", Push(phone, "trip_proposition_confirmed"));
+			Push(phone, "trip_proposition_confirmed");
+			Shows(phone, "Course confirmée");
 			return phone.Do("dialog positive");
 		}
 
