@@ -32,6 +32,8 @@ namespace VTCMobile.Tests
 			{
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
 				Assert.Contains("user_my_account_first_name_etview EditText \"Karim\"", Jobs.Drawer(phone, 0));
+				Assert.Contains("ivUserAvatar ImageView picture 640x480", phone.Do("tap user_my_account_header_llay"));
+				Assert.True(Jobs.Eventually(() => server.Console.Contains("Api POST /index.php/pictures [driver 1] -> 200")));
 				phone.Do("tap user_my_account_title_etview");
 				phone.Do("dialog 1");
 				phone.Do("type user_my_account_first_name_etview Karima");
