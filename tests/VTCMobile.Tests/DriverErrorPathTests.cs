@@ -53,6 +53,7 @@ namespace VTCMobile.Tests
 				Jobs.Book(server, Jobs.Traveler(server));
 				Jobs.Push(phone);
 				Jobs.Shows(phone, "btnDecline");
+				Assert.Contains("=== DriverOrderPropositionActivity ===", phone.Do("back"));
 				Assert.Contains("=== DriverMainActivity ===", phone.Do("tap btnDecline"));
 				Assert.True(Jobs.Eventually(() => server.Console.Contains("refuses proposition")));
 
@@ -68,6 +69,10 @@ namespace VTCMobile.Tests
 				Jobs.Book(server, Jobs.Traveler(server));
 				Jobs.Push(phone);
 				Jobs.Shows(phone, "btnAccept");
+				phone.Do("network off");
+				Assert.Contains("Pas de réseau : votre réponse n’a pas été envoyée.", phone.Do("tap btnAccept"));
+				phone.Do("dialog positive");
+				phone.Do("network on");
 				Jobs.Push(phone, "trip_proposition_timeout", "{\"proposition_id\":5003}");
 				Jobs.Shows(phone, "La proposition a expiré.");
 				Assert.Contains("=== DriverMainActivity ===", phone.Do("dialog positive"));

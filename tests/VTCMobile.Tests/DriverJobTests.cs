@@ -17,9 +17,9 @@ namespace VTCMobile.Tests
 			using (var server = new ServerProcess())
 			using (var phone = new PhoneSession(server.Url))
 			{
-				string screen = Jobs.LogIn(phone, Jobs.Driver1, Password1);
-				Assert.Contains("=== DriverMainActivity ===", screen);
-				Assert.Contains("home_btn_unavailable Button \"Indisponible\"", screen);
+				Assert.Contains("=== DriverMainActivity ===", Jobs.LogIn(phone, Jobs.Driver1, Password1));
+				Jobs.Shows(phone, "home_btn_available Button \"Disponible\" (disabled)\n");
+				Jobs.Shows(phone, "home_btn_unavailable Button \"Indisponible\"\n");
 				Assert.True(Jobs.Eventually(() => server.Console.Contains("Trips.SetAvailability driver 1 available")));
 			}
 		}
@@ -31,7 +31,8 @@ namespace VTCMobile.Tests
 			using (var phone = new PhoneSession(server.Url))
 			{
 				Jobs.LogIn(phone, Jobs.Driver1, Password1);
-				Assert.Contains("user_my_account_first_name_etview EditText \"Karim\"", Jobs.Drawer(phone, 0));
+				Jobs.Drawer(phone, 0);
+				Jobs.Shows(phone, "user_my_account_first_name_etview EditText \"Karim\"");
 				Assert.Contains("ivUserAvatar ImageView picture 640x480", phone.Do("tap user_my_account_header_llay"));
 				Assert.True(Jobs.Eventually(() => server.Console.Contains("Api POST /index.php/pictures [driver 1] -> 200")));
 				phone.Do("tap user_my_account_title_etview");
