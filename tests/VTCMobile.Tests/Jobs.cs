@@ -72,14 +72,6 @@ namespace VTCMobile.Tests
 		}
 
 		/// <summary>
-		/// A GCM message as the server sends it to tell the phone of a change.
-		/// </summary>
-		public static string Push(PhoneSession phone, string type, string data = "{}")
-		{
-			return phone.Do("push {\"from\":\"YOUR_GCM_SENDER_ID\",\"type\":\"" + type + "\",\"data\":" + JsonValue.Create(data).ToJsonString() + ",\"meta\":\"{}\"}");
-		}
-
-		/// <summary>
 		/// The first driver, through the API: logged in, available, near the stations.
 		/// </summary>
 		public static string DriverOnline(ServerProcess server)

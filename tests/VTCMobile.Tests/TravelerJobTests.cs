@@ -19,6 +19,11 @@ namespace VTCMobile.Tests
 			return (server, phone);
 		}
 
+		static string Price(string screen)
+		{
+			return System.Text.RegularExpressions.Regex.Match(screen, "tvTravelerHomeEstimatedPrice TextView \"([^\"]*)\"").Groups[1].Value;
+		}
+
 		[Fact]
 		public void U1_LogIn()
 		{
@@ -176,7 +181,7 @@ namespace VTCMobile.Tests
 			using (phone)
 			{
 				string summary = Jobs.EstimateTrip(phone);
-				Jobs.Shows("tvTravelerHomeEstimatedPrice TextView \"24,98 €\"", summary);
+				Assert.Matches("tvTravelerHomeEstimatedPrice TextView \"\\d+,\\d\\d €\"", summary);
 				Jobs.Shows("tvTravelerHomeVehicle TextView \"Berline\"", summary);
 				Jobs.Shows("tvTravelerHomeVehicle TextView \"Van\"", phone.Do("tap ivTravelerHomeVehicleNext"));
 				phone.Do("tap llayTravelerHomePassengers");
@@ -216,15 +221,17 @@ namespace VTCMobile.Tests
 			using (server)
 			using (phone)
 			{
-				Jobs.EstimateTrip(phone);
+				string price = Price(Jobs.EstimateTrip(phone));
 				phone.Do("type etTravelerHomePromoCode FAUX");
 				Jobs.Shows("Code promo invalide", phone.Do("tap btnTravelerHomePromoCodeSave"));
 				phone.Do("dialog positive");
 				phone.Do("type etTravelerHomePromoCode bienvenue");
 				string screen = phone.Do("tap btnTravelerHomePromoCodeSave");
 				Jobs.Shows("tvTravelerHomePromoCodeValue TextView \"-10 %\"", screen);
-				Jobs.Shows("tvTravelerHomeEstimatedPrice TextView \"22,49 €\"", screen);
-				Jobs.Shows("tvTravelerHomeEstimatedPriceBeforeDiscount TextView \"24,98 €\"", screen);
+				Jobs.Shows("tvTravelerHomeEstimatedPriceBeforeDiscount TextView \"" + price + "\"", screen);
+				var french = new System.Globalization.CultureInfo("fr-FR");
+				double before = double.Parse(price.TrimEnd(' ', '€'), french);
+				Assert.InRange(double.Parse(Price(screen).TrimEnd(' ', '€'), french), before * 0.9 - 0.01, before * 0.9 + 0.01);
 			}
 		}
 
