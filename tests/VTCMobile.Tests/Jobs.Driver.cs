@@ -109,7 +109,7 @@ namespace VTCMobile.Tests
 			Assert.Equal(HttpStatusCode.OK, server.Call("POST", "trips/pending/" + proposition, "{\"accept\":true}", driver).Status);
 			Confirm(server, traveler);
 			foreach (int status in statuses)
-				Assert.Equal(HttpStatusCode.OK, server.Call("POST", "trips/status/" + order, "{\"status\":" + status + "}", driver).Status);
+				DriverSetsStatus(server, driver, order, status);
 			return order;
 		}
 

@@ -123,14 +123,16 @@ namespace VTCMobile.Tests
 		}
 
 		/// <summary>
-		/// The driver brings the trip to its end and validates its price.
+		/// The driver brings the trip to its end and validates its price; the traveler's phone,
+		/// told so, shows the validation screen, which is returned.
 		/// </summary>
-		public static void DriverFinishesTrip(ServerProcess server, string driverToken, int orderId)
+		public static string DriverFinishesTrip(ServerProcess server, PhoneSession phone, (string Driver, int Order) trip)
 		{
 			for (int status = 2; status <= 5; status++)
-				DriverSetsStatus(server, driverToken, orderId, status);
+				DriverSetsStatus(server, trip.Driver, trip.Order, status);
 			var validation = new JsonObject { ["distance_day"] = 13149, ["duration_day"] = 1578.0, ["total_price"] = 24.98, ["distance_price_day"] = 24.98 };
-			Assert.Equal(System.Net.HttpStatusCode.OK, server.Call("POST", "trips/validated/by-driver/" + orderId, validation.ToJsonString(), driverToken).Status);
+			Assert.Equal(System.Net.HttpStatusCode.OK, server.Call("POST", "trips/validated/by-driver/" + trip.Order, validation.ToJsonString(), trip.Driver).Status);
+			return Push(phone, "trip_validated_by_driver");
 		}
 
 		/// <summary>

@@ -359,12 +359,11 @@ namespace VTCMobile.Tests
 			using (phone)
 			{
 				var trip = Jobs.TripWithDriver(server, phone);
-				Jobs.DriverFinishesTrip(server, trip.Driver, trip.Order);
-				string validation = Jobs.Push(phone, "trip_validated_by_driver");
+				string validation = Jobs.DriverFinishesTrip(server, phone, trip);
 				Jobs.Shows("=== TravelerValidationActivity ===", validation);
 				Jobs.Shows("tvTotalPrice TextView \"24,98 €\"", validation);
 				Jobs.Shows("=== TravelerMainActivity ===", phone.Do("tap btnSubmit"));
-				Assert.NotEqual("6", (string)server.Call("POST", "update", "{\"order\":" + trip.Order + "}", trip.Driver).Response["submitted"]["order"]["status"]);
+				Assert.NotEqual("6", Jobs.Status(server, trip.Driver, trip.Order));
 			}
 		}
 
@@ -376,12 +375,11 @@ namespace VTCMobile.Tests
 			using (phone)
 			{
 				var trip = Jobs.TripWithDriver(server, phone);
-				Jobs.DriverFinishesTrip(server, trip.Driver, trip.Order);
-				Jobs.Push(phone, "trip_validated_by_driver");
+				Jobs.DriverFinishesTrip(server, phone, trip);
 				phone.Do("tap viewContestation");
 				phone.Do("type etComment Le chauffeur a fait un détour.");
 				Jobs.Shows("=== TravelerMainActivity ===", phone.Do("tap btnSubmit"));
-				Assert.Equal("9", (string)server.Call("POST", "update", "{\"order\":" + trip.Order + "}", trip.Driver).Response["submitted"]["order"]["status"]);
+				Assert.Equal("9", Jobs.Status(server, trip.Driver, trip.Order));
 			}
 		}
 
@@ -393,14 +391,13 @@ namespace VTCMobile.Tests
 			using (phone)
 			{
 				var trip = Jobs.TripWithDriver(server, phone);
-				Jobs.DriverFinishesTrip(server, trip.Driver, trip.Order);
-				Jobs.Push(phone, "trip_validated_by_driver");
+				Jobs.DriverFinishesTrip(server, phone, trip);
 				Jobs.Shows("tvTravelerCode", phone.Do("tap viewValidationManual"));
 				phone.Do("tap btnDriverCode");
 				phone.Do("type etValidationCode 0000");
 				Jobs.Shows("Code incorrect", phone.Do("dialog positive"));
 				phone.Do("dialog positive");
-				string code = (string)server.Call("POST", "update", "{\"order\":" + trip.Order + "}", trip.Driver).Response["submitted"]["order"]["validation_code_driver"];
+				string code = (string)Jobs.Sync(server, trip.Driver, "order", trip.Order)["validation_code_driver"];
 				phone.Do("type etValidationCode " + code);
 				Jobs.ShowsNot("=== TravelerValidationManualActivity ===", phone.Do("dialog positive"));
 			}
