@@ -767,7 +767,7 @@ namespace VTCMobile_Android
 			// Wait time is shown in whole minutes only.
 			this.UpdateInput (etWaitDuration, this.WaitTime == null ? 0 : Math.Floor(this.WaitTime.Value.TotalMinutes));
 
-			var formatterPrice = new Func<double, string>((value) => CoreUtils.FormattedPrice (value));
+			var formatterPrice = new Func<double, string>((value) => CoreUtils.FormattedPrice (value, withCurrencySymbol: false));
 			this.UpdateInput (etTollPrice, this.PriceToll, formatter: formatterPrice);
 			this.UpdateInput (etSurchargePrice, this.PriceSurcharge, formatter: formatterPrice);
 			this.UpdateInput (etDiscountPrice, this.PriceDiscount, formatter: formatterPrice);

@@ -60,6 +60,7 @@ namespace VTCMobile_Android
         /// Submit goes to phone validation instead of registering again.
         /// </summary>
         private bool SignedUp = false;
+        private bool PictureUploadStarted = false;
         /// <summary>
         /// Copied only after all checks pass. Login and the later steps read these instead of the
         /// editable fields.
@@ -630,9 +631,29 @@ namespace VTCMobile_Android
             Login();
         }
 
+        /// <summary>
+        /// The picture is stored on the traveler profile, which the sync started by the login
+        /// brings. The upload waits for that profile, or for the sync to fail.
+        /// </summary>
         private void OnLoginSuccess()
         {
-            UploadPicture();
+            DataManager.TravelerProfileChanged += OnLoginSyncEnded;
+            DataManager.UpdateGeneralFailed += OnLoginSyncEnded;
+            if (DataManager.Traveler != null)
+                OnLoginSyncEnded();
+        }
+
+        private void OnLoginSyncEnded()
+        {
+            DataManager.TravelerProfileChanged -= OnLoginSyncEnded;
+            DataManager.UpdateGeneralFailed -= OnLoginSyncEnded;
+            RunOnUiThread(delegate
+            {
+                if (PictureUploadStarted)
+                    return;
+                PictureUploadStarted = true;
+                UploadPicture();
+            });
         }
 
         /// <summary>

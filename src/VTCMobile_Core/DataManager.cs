@@ -720,6 +720,10 @@ namespace VTCMobile_Core
 			}
 
 			UpdateInProgress = true;
+			// The id is stored before the request is sent, so even a reply that comes back at
+			// once finds it.
+			int updateUID = (VtcApiUpdateUID ?? 0) + 1;
+			VtcApiUpdateUID = updateUID;
 
 			UpdateRequest updateData = BuildUpdateGeneralRequest ();
 
@@ -738,7 +742,7 @@ namespace VTCMobile_Core
 					// id differs from the stored one belongs to a superseded request and is
 					// dropped, so an older, slower reply cannot overwrite newer data or clear
 					// UpdateInProgress early.
-					if (VtcApiUpdateUID != requestId)
+					if (VtcApiUpdateUID != updateUID)
 						return;
 					Console.WriteLine ("DataManager.UpdateGeneralVtcAPI.Update result");
 					UpdateReport updateReport = ProcessUpdateResponse (updateResponse);
@@ -750,7 +754,7 @@ namespace VTCMobile_Core
 					}
 				}, 
 				(int requestId, HttpStatusCode? statusCode, int code) => {
-					if (VtcApiUpdateUID != requestId)
+					if (VtcApiUpdateUID != updateUID)
 						return;
 					Console.WriteLine ("DataManager.UpdateGeneralVtcAPI.Update ERROR : " + statusCode + " : " + code);
 					UpdateInProgress = false;
@@ -761,9 +765,6 @@ namespace VTCMobile_Core
 					}
 				}
 			);
-			// The id is stored after VtcAPI.Update returns. If the request is null, the stored id
-			// becomes null and every callback is ignored.
-			VtcApiUpdateUID = request?.Id;
 		}
 
 		static UpdateRequest BuildUpdateGeneralRequest()

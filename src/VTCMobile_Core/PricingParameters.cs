@@ -232,7 +232,7 @@ namespace VTCMobile_Core
         }
 
         /**
-         * Obtient le ratio d'heures de nuit pendant l'intervale de temps défini par les paramètres dateTime1 et dateTime2.
+         * Obtient le ratio d'heures de jour pendant l'intervale de temps défini par les paramètres dateTime1 et dateTime2.
          */
         public double? GetDayNightRatio(DateTimeOffset? dateTime1, DateTimeOffset? dateTime2)
         {
@@ -246,12 +246,12 @@ namespace VTCMobile_Core
             }
             else if (NightEndHours == null || NightStartHours == null || NightEndMinutes == null || NightStartMinutes == null)
             {
-                // Missing night hours make the whole trip count as night, giving 1, unlike
-                // isNight, which then reports day.
+                // Missing night hours make the whole trip count as day, giving 1, as isNight
+                // then reports.
                 return 1;
             }
             // A start equal to the end would give zero-length day segments and no progress through
-            // the loop, so the trip is treated as fully night instead.
+            // the loop, so the trip is treated as fully day instead.
             if (NightEndHours == NightStartHours && NightEndMinutes == NightStartMinutes)
             {
                 return 1;
@@ -308,10 +308,10 @@ namespace VTCMobile_Core
             }
 
             // Example: night 21:00 to 06:00, trip 20:00 to 23:00. That gives 60 day minutes and
-            // 120 night minutes, so the ratio is 120 / 180 = 0.667. An arrival equal to the
+            // 120 night minutes, so the ratio is 60 / 180 = 0.333. An arrival equal to the
             // departure gives zero minutes and returns null.
             if ((nightTime.TotalMinutes + dayTime.TotalMinutes) != 0)
-                return nightTime.TotalMinutes / (nightTime.TotalMinutes + dayTime.TotalMinutes);
+                return dayTime.TotalMinutes / (nightTime.TotalMinutes + dayTime.TotalMinutes);
 
             return null;
         }

@@ -13,8 +13,9 @@ namespace VTCMobile_Core
 	}
 
 	/// <summary>
-	/// These are const, so their values are compiled into every assembly that uses them. A change
-	/// needs those assemblies rebuilt.
+	/// Most are const, so their values are compiled into every assembly that uses them. A change
+	/// needs those assemblies rebuilt. VtcApiBaseAddress and GoogleMapsWebServiceBaseAddress are
+	/// static readonly: they take VTC_API_BASE_ADDRESS and GOOGLE_MAPS_BASE_ADDRESS when set.
 	/// </summary>
 	public static class Settings
 	{

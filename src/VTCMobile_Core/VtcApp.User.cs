@@ -551,9 +551,12 @@ namespace VTCMobile_Core
 				{
 					pictureData = DataManager.Driver.PictureData;
 				}
-				// Returns null without calling onError when no picture is set, so callers get no
-				// callback at all.
-				if (pictureData == null) return null;
+				// Without a profile picture to send, onError is told so the caller does not wait.
+				if (pictureData == null)
+				{
+					onError(-1, OperationError.Unspecified);
+					return null;
+				}
 
 				return VtcAPI.SetPicture(
 					pictureData, 

@@ -74,6 +74,17 @@ namespace VTCMobile.Tests
 		}
 
 		[Fact]
+		public void TripTimeIsSplitIntoItsDayShare()
+		{
+			var day = OrderAt(12);
+			Assert.Equal(1.0, day.Pricing.GetDayNightRatio(day.StartDateReal, day.EndDateReal).Value);
+			var night = OrderAt(23);
+			Assert.Equal(0.0, night.Pricing.GetDayNightRatio(night.StartDateReal, night.EndDateReal).Value);
+			// 20:00 to 23:00 with night from 21:00: one hour of day in three.
+			Assert.Equal(1 / 3.0, night.Pricing.GetDayNightRatio(night.StartDateReal.Value.AddHours(-3), night.StartDateReal).Value, 3);
+		}
+
+		[Fact]
 		public void OrdersAreClassifiedByStatus()
 		{
 			var immediate = new TripOrder { Status = "2" };

@@ -207,10 +207,12 @@ namespace VTCMobile.Tests
 				phone.Do("type driverValidationEtDistanceDay 12,0");
 				phone.Do("type driverValidationEtDistanceNight 0");
 				phone.Do("type driverValidationEtTollPrice 4,50");
-				Assert.Contains("driverValidationTvPriceTotal TextView \"27,29\"", phone.Screen);
+				phone.Do("type driverValidationEtSurchargePrice 2,00");
+				Assert.Contains("driverValidationEtTollPrice EditText \"4,50\"", phone.Screen);
+				Assert.Contains("driverValidationTvPriceTotal TextView \"29,29\"", phone.Screen);
 				Assert.Contains("=== DriverMainActivity ===", phone.Do("tap driverValidationBtnSubmit"));
 				Assert.Equal("6", Jobs.Status(server, traveler, order));
-				Assert.Equal(27.29, (double)Jobs.Sync(server, traveler, "pending_validation")["trip"]["price"]["total"]);
+				Assert.Equal(29.29, (double)Jobs.Sync(server, traveler, "pending_validation")["trip"]["price"]["total"]);
 			}
 		}
 

@@ -151,6 +151,7 @@ namespace VTCMobile.Tests
 			using (var phone = new PhoneSession(server.Url))
 			{
 				phone.Do("tap btnSignup");
+				phone.Do("tap llaySignupHeader");
 				phone.Do("tap etTitle");
 				phone.Do("dialog 1");
 				phone.Do("type etFirstName Jeanne");
@@ -169,7 +170,10 @@ namespace VTCMobile.Tests
 				phone.Do("tap cbAcceptConditions");
 				string screen = phone.Do("tap btnSignup");
 				Jobs.Shows("=== TravelerMainActivity ===", screen);
-				Assert.NotNull(server.Login("jeanne.martin@exemple.fr", "secret12"));
+				Assert.Equal(HttpStatusCode.OK, server.Call("GET", "pictures", null, server.Login("jeanne.martin@exemple.fr", "secret12")).Status);
+				phone.Do("dialog positive");
+				phone.Do("menu home");
+				Jobs.Shows("ivUserAvatar ImageView picture 640x480", phone.Do("tap home_navigation_list 0"));
 			}
 		}
 
