@@ -272,12 +272,6 @@ namespace Android.StandIn
 		static int pending;
 		static long lastActivity;
 
-		/// <summary>
-		/// Written for each exception that escapes the app's code on the UI thread (the app
-		/// would crash on a phone; here it is printed and the thread goes on).
-		/// </summary>
-		public static event Action<Exception> Crashed;
-
 		public static bool IsCurrent
 		{
 			get { return Thread.CurrentThread == thread; }
@@ -301,8 +295,7 @@ namespace Android.StandIn
 				}
 				catch (Exception e)
 				{
-					Console.WriteLine("FATAL EXCEPTION: main " + e);
-					Crashed?.Invoke(e);
+					Crash(e);
 				}
 				finally
 				{
@@ -310,6 +303,19 @@ namespace Android.StandIn
 					Interlocked.Decrement(ref pending);
 				}
 			}
+		}
+
+		/// <summary>
+		/// An exception that escaped the app's code ends the app as on a phone: the app's
+		/// UnhandledExceptionRaiser runs first and, unless it marks the exception handled, the
+		/// exception is printed and the process exits.
+		/// </summary>
+		static void Crash(Exception e)
+		{
+			if (Android.Runtime.AndroidEnvironment.RaiseUnhandled(e))
+				return;
+			Console.WriteLine("FATAL EXCEPTION: main " + e);
+			Environment.Exit(1);
 		}
 
 		public static void Post(Action action)
@@ -349,6 +355,10 @@ namespace Android.StandIn
 				}
 				catch (Exception e)
 				{
+					// The device's own errors (no such view, a disabled button) never pass
+					// through the app's code; what does is a crash.
+					if (new System.Diagnostics.StackTrace(e).GetFrames().Any(f => f.GetMethod()?.DeclaringType?.Assembly == AppResources.AppAssembly))
+						Crash(e);
 					error = e;
 				}
 				finally

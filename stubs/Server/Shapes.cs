@@ -249,6 +249,11 @@ namespace Server
 				price["estimated_toll"] = order.TollEstimated.Value;
 			foreach (KeyValuePair<string, double> entry in order.Price)
 				price[entry.Key] = entry.Value;
+			// Once the driver has priced the trip, the base is its distance and duration price (as
+			// raised to the trip minimum), so that the forfait lines, base, wait, toll and
+			// surcharge, less both discounts, add up to the total. A forfait trip's base is 0.
+			if (order.Price.ContainsKey("distance_day"))
+				price["base"] = J.Round2(order.Price["total"] + order.Price["discount"] + order.Price["discount_promo_code"] - order.Price["waiting"] - order.Price["toll"] - order.Price["surcharge"] - order.Price["forfait_base"] - order.Price["forfait_extra"]);
 			if (order.ForfaitExtraDistance != null)
 				price["forfait_extra_distance"] = order.ForfaitExtraDistance.Value;
 			o["price"] = price;

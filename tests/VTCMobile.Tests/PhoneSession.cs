@@ -14,6 +14,8 @@ namespace VTCMobile.Tests
 	{
 		readonly Process process;
 		readonly bool ownHome;
+		readonly StringBuilder log = new StringBuilder();
+		bool stopReported;
 		public string Home { get; private set; }
 
 		/// <summary>
@@ -39,7 +41,7 @@ namespace VTCMobile.Tests
 				start.Environment["GOOGLE_MAPS_BASE_ADDRESS"] = serverUrl + "/maps/api/";
 			}
 			process = Process.Start(start);
-			process.ErrorDataReceived += (s, e) => { };
+			process.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); };
 			process.BeginErrorReadLine();
 			Screen = ReadScreen();
 		}
@@ -52,8 +54,14 @@ namespace VTCMobile.Tests
 
 		public string Do(string command)
 		{
-			process.StandardInput.WriteLine(command);
-			process.StandardInput.Flush();
+			try
+			{
+				process.StandardInput.WriteLine(command);
+				process.StandardInput.Flush();
+			}
+			catch (IOException)
+			{
+			}
 			return Screen = ReadScreen();
 		}
 
@@ -70,7 +78,22 @@ namespace VTCMobile.Tests
 				else if (line == "===" && inScreen)
 					return text.ToString();
 			}
-			throw new InvalidOperationException("The phone stopped:\n" + text);
+			throw Stopped(text.ToString());
+		}
+
+		/// <summary>
+		/// The phone's process has ended: what it showed last and the crash its log ends with.
+		/// </summary>
+		Exception Stopped(string screen)
+		{
+			process.WaitForExit();
+			stopReported = true;
+			string crash;
+			lock (log)
+				crash = log.ToString();
+			int fatal = crash.LastIndexOf("FATAL EXCEPTION");
+			crash = fatal >= 0 ? crash.Substring(fatal) : crash.Substring(Math.Max(0, crash.Length - 4000));
+			return new InvalidOperationException("The phone stopped (exit code " + process.ExitCode + "):\n" + screen + "\n" + crash);
 		}
 
 		/// <summary>
@@ -88,6 +111,7 @@ namespace VTCMobile.Tests
 
 		public void Dispose()
 		{
+			bool stopped = process.HasExited;
 			try
 			{
 				process.StandardInput.WriteLine("quit");
@@ -105,6 +129,8 @@ namespace VTCMobile.Tests
 			catch (Exception)
 			{
 			}
+			if (stopped && !stopReported)
+				throw Stopped(Screen);
 		}
 	}
 }

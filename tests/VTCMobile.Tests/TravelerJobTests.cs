@@ -366,6 +366,7 @@ namespace VTCMobile.Tests
 				string validation = Jobs.DriverFinishesTrip(server, phone, trip);
 				Jobs.Shows("=== TravelerValidationActivity ===", validation);
 				Jobs.Shows("tvTotalPrice TextView \"24,98 €\"", validation);
+				Jobs.Shows("tvBasePrice TextView \"24,98 €\"", validation);
 				Jobs.Shows("=== TravelerMainActivity ===", phone.Do("tap btnSubmit"));
 				Assert.NotEqual("6", Jobs.Status(server, trip.Driver, trip.Order));
 			}
