@@ -736,7 +736,7 @@ namespace VTCMobile_Core
 				DriverProfileIsLoading = true;
 			}
 
-			RestRequest request = VtcAPI.Update (updateData, 
+			VtcAPI.Update (updateData, 
 				(int requestId, UpdateResponse updateResponse) => {
 					// Only the most recent update request may apply its result. A response whose
 					// id differs from the stored one belongs to a superseded request and is
