@@ -153,8 +153,8 @@ namespace VTCMobile_Android
                 btnSignupDriver.Click += delegate(object sender, EventArgs e) { ActionDriverSignup(); };
 
             
-            // The company code field is always hidden here. Signup still reads it, but the request
-            // sends a fixed code instead.
+            // The company code field is always hidden here. Signup still reads it, and an empty
+            // code sends the app's own company code.
             if (etTCompanyCode != null)
                 etTCompanyCode.Visibility = ViewStates.Gone;
 
@@ -454,7 +454,7 @@ namespace VTCMobile_Android
             VtcApp.User.RequestSignup(
                 title.Value, firstname, lastname, email, password, phonenumber, phoneNumberCountryCode, 
                 CoreUtils.Date.DateTimeFromTimestamp(CoreUtils.Date.ToLocalTimestamp(birthday.Value)), 
-                nationality, country, "978753",
+                nationality, country, tCompanyCode,
                 delegate
                 {
                     RunOnUiThread(OnSignupSuccess);
@@ -490,7 +490,7 @@ namespace VTCMobile_Android
             VtcApp.Session.LoginWithCredentials(
                 SignupEmail, 
                 SignupPassword,
-                "978753",
+                SignupTCompanyCode,
                 true,
                 delegate (UserTypeEnum userType)
                 {

@@ -171,14 +171,14 @@ namespace VTCMobile_Core
                 output = default(double);
                 return false;
             }
-            // Both separator forms are parsed with the current culture. "1,5" is first tried as
-            // "1.5", and if that is rejected it is tried as "1,5", so whichever separator the
-            // culture accepts wins. A thousands separator in the input is rewritten as well.
-            if (double.TryParse(input.Replace(',', '.'), out output))
+            // Both separator forms are parsed with the current culture, without thousands
+            // separators. "1,5" is first tried as "1.5", and if that is rejected it is tried as
+            // "1,5", so whichever decimal separator the culture accepts wins.
+            if (double.TryParse(input.Replace(',', '.'), NumberStyles.Float, CultureInfo.CurrentCulture, out output))
             {
                 return true;
             }
-            else if (double.TryParse(input.Replace('.', ','), out output))
+            else if (double.TryParse(input.Replace('.', ','), NumberStyles.Float, CultureInfo.CurrentCulture, out output))
             {
                 return true;
             }

@@ -70,22 +70,18 @@ namespace VTCMobile_Core {
 
 		/// <summary>
 		/// Merges server data into this record: a null in other never erases a known value, except
-		/// for the fields copied unconditionally below.
+		/// for the position, copied unconditionally below.
 		/// </summary>
 		public void UpdateFromOther(Driver other) {
 			if (other == null) { return; }
-			// Copied even when null, so merging an object without an id clears the stored
-			// RemoteId.
-			RemoteId = other.RemoteId;
+			if ( other.RemoteId != null ) RemoteId = other.RemoteId;
 			if ( other.Title != null ) Title = other.Title;
 			if ( other.FirstName != null ) FirstName = other.FirstName;
 			if ( other.LastName != null ) LastName = other.LastName;
 			if ( other.Nickname != null ) Nickname = other.Nickname;
 			if ( other.Email != null ) Email = other.Email;
 			if ( other.PhoneNumber != null ) PhoneNumber = other.PhoneNumber;
-			// Copied unconditionally, so a country missing from the server data clears the stored
-			// one.
-			PhoneNumberCountry = other.PhoneNumberCountry;
+			if ( other.PhoneNumberCountry != null ) PhoneNumberCountry = other.PhoneNumberCountry;
 			if ( other.PhoneNumberConfirmed != null ) PhoneNumberConfirmed = other.PhoneNumberConfirmed;
 			// The reference is replaced rather than merged with Vehicle.UpdateFromOther, and
 			// Vehicle_fk is left untouched.

@@ -49,13 +49,13 @@ namespace VTCMobile_Core
 
         /// <summary>
         /// minRemaingLifetime is in milliseconds and is compared against the time left until the
-        /// UTC expiry.
+        /// UTC expiry. A token without a readable expiry counts as expired.
         /// </summary>
         public static bool IsExpiredOrAboutTo(string token, int minRemaingLifetime)
         {
             var expirationDate = JWT.GetExpirationDate(token);
             var remainingLifeTime = expirationDate - DateTime.UtcNow;
-            return remainingLifeTime < TimeSpan.FromMilliseconds(minRemaingLifetime);
+            return remainingLifeTime == null || remainingLifeTime < TimeSpan.FromMilliseconds(minRemaingLifetime);
         }
 
         private static string Base64UrlDecode(string input)

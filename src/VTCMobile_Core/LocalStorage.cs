@@ -403,10 +403,9 @@ namespace VTCMobile_Core
                 // An order is matched to its older copies by RemoteId, not by its local key, so
                 // every row sharing this RemoteId is removed before the new row is written.
                 // Without this step a second copy of the same trip would survive, because
-                // InsertOrReplace only replaces a row with the same primary key. When RemoteId is
-                // null, SQLite-net turns the comparison into an IS NULL test, so all rows with no
-                // RemoteId are deleted too.
-                var oldVersions = db.Table<TripOrder>().Where(o => o.RemoteId == order.RemoteId)
+                // InsertOrReplace only replaces a row with the same primary key. An order with no
+                // RemoteId matches no other row, so other orders not yet sent are kept.
+                var oldVersions = db.Table<TripOrder>().Where(o => o.RemoteId == order.RemoteId && o.RemoteId != null)
                           .ToList();
 
                 foreach (var v in oldVersions)

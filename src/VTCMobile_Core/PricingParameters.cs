@@ -222,10 +222,10 @@ namespace VTCMobile_Core
                 TimeSpan time = TimeSpan.FromSeconds(dateTime.Value.Hour * 60 + dateTime.Value.Minute);
                 TimeSpan nightStart = TimeSpan.FromSeconds(NightStartHours.Value * 60 + NightStartMinutes.Value);
                 TimeSpan nightEnd = TimeSpan.FromSeconds(NightEndHours.Value * 60 + NightEndMinutes.Value);
-                // Night is any time before the end or at or after the start, which fits a window
-                // that crosses midnight. For example, with 21:00 to 06:00, 23:30 and 05:59 are
-                // night while 06:00 and 12:00 are day.
-                if ((time < nightEnd) || (time >= nightStart))
+                // A window that crosses midnight is night before the end or at or after the start.
+                // For example, with 21:00 to 06:00, 23:30 and 05:59 are night while 06:00 and 12:00
+                // are day. A window within one day, such as 00:00 to 05:00, is night between them.
+                if (nightStart <= nightEnd ? (time >= nightStart && time < nightEnd) : ((time < nightEnd) || (time >= nightStart)))
                     isNight = true;
             }
             return isNight;

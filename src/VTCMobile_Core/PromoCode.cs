@@ -70,7 +70,7 @@ namespace VTCMobile_Core
 
             // Plafonner la réduction à la valeur de la course en cours
             if (result != null && price != null && result > price) { result = price; }
-            else if (result != null) { result = Math.Floor(result.Value * 100) / 100; }
+            else if (result != null) { result = (double)(Math.Floor((decimal)result.Value * 100) / 100); }
 
             return result;
         }

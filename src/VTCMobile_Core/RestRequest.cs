@@ -229,8 +229,7 @@ namespace VTCMobile_Core
 
         private static void ProcessResponseAsJson(int requestId, HttpStatusCode? statusCode, HttpContent responseContentRaw, Action<int, HttpStatusCode?, JsonValue> onResponse, Action<int, HttpStatusCode?> onError)
         {
-            // Null content is reported through onResponse with a null JsonValue, so a missing body
-            // and a JSON null both reach onResponse.
+            // Null content, as from a failed send, is reported through onError.
             if (responseContentRaw != null)
             {
                 responseContentRaw.ReadAsStringAsync().ContinueWith(delegate(Task<string> responseTask)
@@ -240,8 +239,7 @@ namespace VTCMobile_Core
                     try
                     {
                         string result = responseTask.Result;
-                        // An empty body, such as from a failed send, fails to parse and is routed
-                        // to onError.
+                        // An empty body fails to parse and is routed to onError.
                         JsonValue responseContent = JsonObject.Parse(result);
                         onResponse(requestId, statusCode, responseContent);
                     }
@@ -255,7 +253,7 @@ namespace VTCMobile_Core
             }
             else
             {
-                onResponse(requestId, statusCode, null);
+                onError(requestId, statusCode);
             }
         }
     }

@@ -60,7 +60,7 @@ namespace VTCMobile_Core
                                                        Action<VtcAPI.UserType> onSuccess, Action<JsonArray> onAmbiguous,
                                                        Action<HttpStatusCode?, int> onError)
         {
-            tcompanyCode = "978753";
+            if (string.IsNullOrEmpty(tcompanyCode)) tcompanyCode = Settings.TransportationCompanyCode;
 
             Console.WriteLine("SessionManager.LoginWithCredentials");
             Console.WriteLine("SessionManager.LoginWithCredentials email: " + email);
@@ -260,6 +260,15 @@ namespace VTCMobile_Core
             Console.WriteLine("SessionManager.SaveCredentials company: " + tcompanyCode);
 
             if (CredentialsStorage != null) CredentialsStorage.SaveCredentials(email, password, tcompanyCode);
+        }
+
+        /// <summary>
+        /// Puts a changed password in the saved credentials, when some are saved.
+        /// </summary>
+        public static void SavedPasswordChanged(string password)
+        {
+            var credentials = CredentialsStorage == null ? null : CredentialsStorage.GetSavedCredentials();
+            if (credentials?.Email != null) SaveCredentials(credentials.Email, password, credentials.CompanyCode);
         }
 
         private static void ClearSavedCredentials()

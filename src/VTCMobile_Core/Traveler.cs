@@ -91,8 +91,7 @@ namespace VTCMobile_Core {
 			if ( other.LastName != null ) LastName = other.LastName;
 			if ( other.Email != null ) Email = other.Email;
 			if ( other.PhoneNumber != null ) PhoneNumber = other.PhoneNumber;
-			// Copied unconditionally, so a missing country clears the stored one.
-			PhoneNumberCountry = other.PhoneNumberCountry;
+			if ( other.PhoneNumberCountry != null ) PhoneNumberCountry = other.PhoneNumberCountry;
 			if ( other.PhoneNumberConfirmed != null ) PhoneNumberConfirmed = other.PhoneNumberConfirmed;
 			// Card fields only overwrite when present, so a merge cannot remove a saved card;
 			// ClearPayment is needed for that.

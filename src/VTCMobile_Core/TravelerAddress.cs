@@ -65,11 +65,11 @@ namespace VTCMobile_Core
                 if (Street != null)
                 { address += Street; }
                 if (PostalCode != null)
-                { address += ", " + PostalCode + " "; }
+                { address += (address.Length > 0 ? ", " : "") + PostalCode + " "; }
                 if (City != null)
                 { address += City; }
                 if (Country != null)
-                { address += ", " + Country; }
+                { address += (address.Length > 0 ? ", " : "") + Country; }
 
                 // Falls back to the search result's formatted address when no component was set,
                 // for example an address read only from "formatted_address".
@@ -364,8 +364,8 @@ namespace VTCMobile_Core
             jsonObject.Add("ville", City);
             jsonObject.Add("code_postal", PostalCode);
             jsonObject.Add("pays", Country);
-            jsonObject.Add("latitude", Latitude);
-            jsonObject.Add("longitude", Longitude);
+            jsonObject.Add("latitude", Latitude != null ? (JsonValue)Latitude.Value : null);
+            jsonObject.Add("longitude", Longitude != null ? (JsonValue)Longitude.Value : null);
             jsonObject.Add("google_place_id", PlaceId);
 
             return jsonObject;

@@ -139,13 +139,12 @@ namespace VTCMobile_Core
         public static void TryPostQueuedData ()
         {
             Console.WriteLine("ValidationQueue.TryPostQueuedData");
-            // This branch raises the completion event but does not return, so posting still starts
-            // below. Each TryPost helper checks the connection again and returns false when there
-            // is none. In that case its completion flag is never set, and TryPostComplete does not
-            // fire a second time.
+            // Without a connection nothing is posted and the completion event is raised at once.
             if (!CanPostData()) {
                 Console.WriteLine ("ValidationQueue.TryPostQueuedData no internet connection");
+                TryPostIsRunning = true;
                 OnTryPostComplete ();
+                return;
             }
 
             // The run flag and the three per-kind flags are reset before any post starts. An empty

@@ -809,8 +809,8 @@ namespace VTCMobile_Core
             return request;
         }
         /// <summary>
-        /// Changes the password on the server. The password stored for silent re-login is not
-        /// updated here; only a later Login call replaces it.
+        /// Changes the password on the server, and on success the password kept for silent
+        /// re-login.
         /// </summary>
         public static RestRequest ChangePassword(string pwdCurrent,
                                                  string pwdNew,
@@ -829,6 +829,7 @@ namespace VTCMobile_Core
                                       {
                                           if (statusCode == HttpStatusCode.OK)
                                           {
+                                              UserPassword = pwdNew;
                                               onSuccess(requestId);
                                           }
                                           else

@@ -226,12 +226,12 @@ namespace VTCMobile_Core
 			{				
 				if (!Reachability.InternetConnectionIsAvailable())
 				{
-					onError(-1, OperationError.NoNetwork);
+					onError?.Invoke(-1, OperationError.NoNetwork);
 					return;
 				}
 				if (order?.RemoteId == null)
 				{
-					onError(-1, OperationError.InvalidOrder);
+					onError?.Invoke(-1, OperationError.InvalidOrder);
 					return;
 				}
 
@@ -293,12 +293,12 @@ namespace VTCMobile_Core
 			{
 				if (!Reachability.InternetConnectionIsAvailable())
 				{
-					onError(OperationError.NoNetwork);
+					onError?.Invoke(OperationError.NoNetwork);
 					return;
 				}
 				if (order?.RemoteId == null)
 				{
-					onError(OperationError.InvalidOrder);
+					onError?.Invoke(OperationError.InvalidOrder);
 					return;
 				}
 
@@ -359,8 +359,8 @@ namespace VTCMobile_Core
 			#region Driver -> Order businesslogic (state machine)
 
 			/// <summary>
-			/// Offline, the status and real timestamps are changed locally and onSuccess runs, yet
-			/// the code then still continues to the remote call below.
+			/// Offline, only the status and real timestamps are changed locally and onSuccess runs;
+			/// the server's value comes back with the next sync.
 			/// </summary>
 			public static RestRequest RequestRunningOrderStatusChange(
 				TripOrderStatusEnum status,
@@ -413,6 +413,7 @@ namespace VTCMobile_Core
 					}
 					DataManager.DriverRunningOrNextOrderHasChanged();
 					onSuccess();
+					return null;
 				}
 
 				return VtcAPI.UpdateTripStatus(
@@ -425,7 +426,7 @@ namespace VTCMobile_Core
 					},
 					delegate (int requestId, HttpStatusCode? statusCode, int code)
 					{
-						onError(ExplainCancellationRequestApiError(statusCode, code));
+						onError(ExplainStatusChangeRequestApiError(statusCode, code));
 					}
 				);
 			}
@@ -470,8 +471,7 @@ namespace VTCMobile_Core
 			#region Traveler -> Order businesslogic (state machine)
 
 			/// <summary>
-			/// A traveler with a running order cannot start another; onError must be non-null for
-			/// these guards.
+			/// A traveler with a running order cannot start another.
 			/// </summary>
 			public static void StartOrderReservation(
 				TripOrder order,
@@ -481,17 +481,17 @@ namespace VTCMobile_Core
 			{
 				if (GetCurrentUserRunningOrder() != null)
 				{
-					onError(OperationError.HasRunningOrder);
+					onError?.Invoke(OperationError.HasRunningOrder);
 					return;
 				}
 				if (order?.RemoteId == null)
 				{
-					onError(OperationError.InvalidOrder);
+					onError?.Invoke(OperationError.InvalidOrder);
 					return;
 				}
 				if (!Reachability.InternetConnectionIsAvailable())
 				{
-					onError(OperationError.NoNetwork);
+					onError?.Invoke(OperationError.NoNetwork);
 					return;
 				}
 
@@ -1033,7 +1033,7 @@ namespace VTCMobile_Core
 			/// Maps order remote id to the driver validation number last shown; a new number for
 			/// the same order shows the validation again.
 			/// </summary>
-			private static Dictionary<int, int> TravelerPastPendingValidations = new Dictionary<int, int>();
+			private static Dictionary<int, int?> TravelerPastPendingValidations = new Dictionary<int, int?>();
 
 
 			public delegate void OrderValidationEvent();
@@ -1061,9 +1061,7 @@ namespace VTCMobile_Core
 						return;
 					}
 				}
-				// A null validation number is stored as 0, which never equals a later null, so
-				// such an order is shown again on each sync.
-				TravelerPastPendingValidations[order.RemoteId.Value] = order.ValidationDriverNumber ?? 0;
+				TravelerPastPendingValidations[order.RemoteId.Value] = order.ValidationDriverNumber;
 				TravelerPendingValidationOrder = order;
 				TravelerOrderValidation?.Invoke();
 			}

@@ -448,7 +448,11 @@ namespace VTCMobile_Core
 
 				return VtcAPI.ChangePassword(
 					currentPassword, newPassword,
-					onSuccess,
+					delegate (int requestId)
+					{
+						SessionManager.SavedPasswordChanged(newPassword);
+						onSuccess(requestId);
+					},
 					delegate (int requestId, HttpStatusCode? statusCode, int code)
 					{
 						onError(requestId, ExplainPasswordApiError(statusCode, code));
@@ -591,8 +595,8 @@ namespace VTCMobile_Core
 					return null;
 				}
 
-				// Any title other than Mr, Undefined included, is sent as 1; the tcompanyCode
-				// argument is ignored in favour of the fixed company code.
+				// Any title other than Mr, Undefined included, is sent as 1; without a tcompanyCode
+				// the app's own company code is sent.
 				return VtcAPI.Signup(
 					title == VtcUser.UserTitleEnum.Mr ? 0 : 1,
 					firstName,
@@ -604,7 +608,7 @@ namespace VTCMobile_Core
 					birthdate,
 					nationalityCountryCode,
 					countryCountryCode,
-					"978753",
+					string.IsNullOrEmpty(tcompanyCode) ? Settings.TransportationCompanyCode : tcompanyCode,
 					onSuccess,
 					delegate (int requestId, HttpStatusCode? statusCode, int code)
 					{

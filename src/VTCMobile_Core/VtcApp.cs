@@ -553,18 +553,18 @@ namespace VTCMobile_Core
 
 
 		/// <summary>
-		/// Despite the variable names the delay is counted in whole days and rounded up: a 1.5-day
-		/// delay moves the date 2 days ahead.
+		/// The delay is counted in whole hours and rounded up: a 1.5-hour delay moves the date 2
+		/// hours ahead.
 		/// </summary>
 		public static DateTime GetDefaultReservationDate()
 		{
 			// Round up to next hour based on TCompany delay minimum reservation
 			TimeSpan delayMin = GetTCompanyDelayMinimumReservation() ?? TimeSpan.Zero;
-			double delayMinHoursDouble = delayMin.TotalDays;
+			double delayMinHoursDouble = delayMin.TotalHours;
 			double delayMinHoursInt = Math.Floor(delayMinHoursDouble);
-			DateTime defaultDate = DateTime.Now.AddDays(delayMinHoursInt);
+			DateTime defaultDate = DateTime.Now.AddHours(delayMinHoursInt);
 			if (delayMinHoursDouble > delayMinHoursInt) {
-				defaultDate = defaultDate.AddDays(1);
+				defaultDate = defaultDate.AddHours(1);
 			}
 			// Moves to the next full hour; at 14:20 this gives 15:20 plus 40 minutes, 15:00 plus
 			// seconds kept, and at 14:00 it adds a full hour.
@@ -1024,10 +1024,6 @@ namespace VTCMobile_Core
 		}
 
 
-		/// <summary>
-		/// onError is invoked directly in the guard branches, so a caller using the default null
-		/// onError gets an exception offline or with an order lacking a remote id.
-		/// </summary>
 		public static void PrepareForCallToMyDriverForOrder(
 			TripOrder order,
 			Action onSuccess = null,
@@ -1036,12 +1032,12 @@ namespace VTCMobile_Core
 		{
 			if (!Reachability.InternetConnectionIsAvailable())
 			{
-				onError(OperationError.NoNetwork);
+				onError?.Invoke(OperationError.NoNetwork);
 				return;
 			}
 			if (order?.RemoteId == null)
 			{
-				onError(OperationError.InvalidOrder);
+				onError?.Invoke(OperationError.InvalidOrder);
 				return;
 			}
 
@@ -1067,12 +1063,12 @@ namespace VTCMobile_Core
 		{
 			if (!Reachability.InternetConnectionIsAvailable())
 			{
-				onError(OperationError.NoNetwork);
+				onError?.Invoke(OperationError.NoNetwork);
 				return;
 			}
 			if (order?.RemoteId == null)
 			{
-				onError(OperationError.InvalidOrder);
+				onError?.Invoke(OperationError.InvalidOrder);
 				return;
 			}
 
@@ -1231,10 +1227,10 @@ namespace VTCMobile_Core
 				var knownA = GetKnownPlaceTypeForType(a);
 				var knownB = GetKnownPlaceTypeForType(b);
 				if (knownA == knownB) return 0;
-				if (knownA == KnownPlaceTypesEnum.TrainStation && knownB == KnownPlaceTypesEnum.Airport) return -1;
-				if (knownA == KnownPlaceTypesEnum.Airport && knownB == KnownPlaceTypesEnum.TrainStation) return  1;
-				if (knownA == KnownPlaceTypesEnum.Airport && knownB == KnownPlaceTypesEnum.Unknown) return -1;
-				if (knownA == KnownPlaceTypesEnum.Unknown && knownB == KnownPlaceTypesEnum.Airport) return  1;
+				if (knownA == KnownPlaceTypesEnum.TrainStation) return -1;
+				if (knownB == KnownPlaceTypesEnum.TrainStation) return  1;
+				if (knownA == KnownPlaceTypesEnum.Airport) return -1;
+				if (knownB == KnownPlaceTypesEnum.Airport) return  1;
 				return 0;
 			});
 		}

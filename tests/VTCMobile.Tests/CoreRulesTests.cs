@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Text;
 using VTCMobile_Core;
 using Xunit;
@@ -21,6 +23,9 @@ namespace VTCMobile.Tests
 			Assert.False(JWT.IsExpiredOrAboutTo(Token(now + 3600), 10000));
 			Assert.True(JWT.IsExpiredOrAboutTo(Token(now + 5), 10000));
 			Assert.True(JWT.IsExpiredOrAboutTo(Token(now - 60), 10000));
+			// A token without a readable expiry is no valid token.
+			Assert.True(JWT.IsExpiredOrAboutTo("e30.e30.sig", 10000));
+			Assert.True(JWT.IsExpiredOrAboutTo(null, 10000));
 		}
 
 		[Fact]
@@ -82,6 +87,79 @@ namespace VTCMobile.Tests
 			Assert.Equal(0.0, night.Pricing.GetDayNightRatio(night.StartDateReal, night.EndDateReal).Value);
 			// 20:00 to 23:00 with night from 21:00: one hour of day in three.
 			Assert.Equal(1 / 3.0, night.Pricing.GetDayNightRatio(night.StartDateReal.Value.AddHours(-3), night.StartDateReal).Value, 3);
+			// A night within one day, from midnight to 05:00, leaves noon in the day.
+			day.Pricing.NightStartHours = 0;
+			day.Pricing.NightEndHours = 5;
+			Assert.False(day.Pricing.isNight(day.StartDateReal));
+			Assert.Equal(1.0, day.Pricing.GetDayNightRatio(day.StartDateReal, day.EndDateReal).Value);
+		}
+
+		[Fact]
+		public void AmountsKeepTheirCents()
+		{
+			var culture = CultureInfo.CurrentCulture;
+			try
+			{
+				// A culture whose thousands separator is the dot.
+				CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+				Assert.True(CoreUtils.TryParseDouble("3,50", out double comma));
+				Assert.Equal(3.5, comma);
+				Assert.True(CoreUtils.TryParseDouble("3.50", out double dot));
+				Assert.Equal(3.5, dot);
+			}
+			finally
+			{
+				CultureInfo.CurrentCulture = culture;
+			}
+			var promoCode = new PromoCode { DiscountTypeCode = (int)PromoCode.DiscountTypeEnum.Absolute, DiscountAbsoluteValue = 1.15 };
+			Assert.Equal(1.15, promoCode.DiscountAmountForPrice(20));
+		}
+
+		[Fact]
+		public void StoredDataKeepsWhatTheServerDoesNotSend()
+		{
+			var driver = new Driver { RemoteId = 7 };
+			driver.UpdateFromOther(new Driver { FirstName = "Karim" });
+			Assert.Equal(7, driver.RemoteId);
+
+			// Orders not yet sent have no RemoteId; saving one keeps the others.
+			LocalStorage.Init(Directory.CreateTempSubdirectory().FullName);
+			LocalStorage.InsertOrReplace(new TripOrder { Status = "0" });
+			LocalStorage.InsertOrReplace(new TripOrder { Status = "0" });
+			Assert.Equal(2, LocalStorage.FetchTripOrders().Count);
+
+			// An address picked without coordinates is still sent with all its keys.
+			var address = new TravelerAddress { Name = "Bureau", Street = "rue de Rivoli" }.ToJsonObject();
+			Assert.True(address.ContainsKey("latitude"));
+			Assert.Null(address["longitude"]);
+		}
+
+		sealed class Offline : IReachability
+		{
+			public event EventHandler ReachabilityChanged { add { } remove { } }
+			public bool InternetConnectionIsAvailable() { return false; }
+		}
+
+		[Fact]
+		public void SyncOfflineEndsAtOnce()
+		{
+			// Offline, the queue posts nothing and hands on to the sync, which then reports its
+			// failure.
+			bool complete = false;
+			ValidationQueue.TryPostCompleteEvent onComplete = () => complete = true;
+			ValidationQueue.Init(new Offline());
+			ValidationQueue.TryPostComplete += onComplete;
+			ValidationQueue.TryPostQueuedData();
+			ValidationQueue.TryPostComplete -= onComplete;
+			Assert.True(complete);
+		}
+
+		[Fact]
+		public void ReservationDefaultsToTheNextHourAfterTheCompanysDelay()
+		{
+			DataManager.TCompanyDelayMinimumReservation = TimeSpan.FromHours(1);
+			DateTime date = VtcApp.GetDefaultReservationDate();
+			Assert.InRange(date, DateTime.Now.AddHours(1), DateTime.Now.AddHours(2.1));
 		}
 
 		[Fact]

@@ -95,6 +95,24 @@ namespace VTCMobile.Tests
 		}
 
 		[Fact]
+		public void TripStepOfflineIsKeptOnThePhoneOnly()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server);
+				int order = Jobs.AssignedOrder(server, server.Login(Jobs.Driver1, Password1), traveler);
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Shows(phone, "home_orderstatus_next_btn Button \"EN ROUTE\"");
+				phone.Do("network off");
+				phone.Do("tap home_orderstatus_next_btn");
+				phone.Do("dialog 0");
+				Assert.Contains("home_orderstatus_next_btn Button \"EN ATTENTE DU PASSAGER\"", phone.Do("wait 1000"));
+				Assert.Equal("1", Jobs.Status(server, traveler, order));
+			}
+		}
+
+				[Fact]
 		public void ValidationBelowTheMeasuredDistance()
 		{
 			using (var server = new ServerProcess())

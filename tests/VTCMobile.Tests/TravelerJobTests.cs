@@ -108,6 +108,9 @@ namespace VTCMobile.Tests
 				phone.Do("type NewPasswordRepeat secret34");
 				Jobs.Shows("Votre mot de passe a été changé.", phone.Do("dialog positive"));
 				Assert.NotNull(server.Login(email, "secret34"));
+				// The phone logs in again at start with the new password.
+				using (var again = new PhoneSession(server.Url, phone.Home))
+					Jobs.Shows("=== TravelerMainActivity ===", again.Screen);
 			}
 		}
 
