@@ -259,7 +259,7 @@ namespace VTCMobile_Android
                 AndroidUtils.OkCancelAlert(this, GetString(Resource.String.order_confirmation_creditcard_title),
                                            GetString(Resource.String.order_confirmation_creditcard_message),
                                            GetString(Resource.String.order_confirmation_creditcard_add),
-                                           GetString(Resource.String.order_confirmation_creditcard_later), next, addCard);
+                                           GetString(Resource.String.order_confirmation_creditcard_later), addCard, next);
             }
         }
 

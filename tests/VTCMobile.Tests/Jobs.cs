@@ -118,7 +118,7 @@ namespace VTCMobile.Tests
 			int order = DriverAcceptsOffer(server, driver);
 			Shows("=== TravelerOrderConfirmationActivity ===", Push(phone, "trip_proposition"));
 			phone.Do("tap TravelerOrderConfirmationView_ConfirmButton");
-			Shows("tvRunningDriverName TextView \"Karim\"", phone.Do("dialog positive"));
+			Shows("tvRunningDriverName TextView \"Karim\"", phone.Do("dialog negative"));
 			return (driver, order);
 		}
 

@@ -282,6 +282,9 @@ namespace VTCMobile.Tests
 				string offer = Jobs.Push(phone, "trip_proposition");
 				Jobs.Shows("TravelerOrderConfirmationView_Vehicle_Name TextView \"Berline\"", offer);
 				Jobs.Shows("=== TravelerOrderConfirmationActivity ===", phone.Do("back"));
+				Jobs.Shows("(positive) \"Ajouter une carte\"", phone.Do("tap TravelerOrderConfirmationView_ConfirmButton"));
+				Jobs.Shows("--- dialog AlertDialog \"Carte de paiement\" ---", phone.Do("dialog positive"));
+				Jobs.Shows("=== TravelerOrderConfirmationActivity ===", phone.Do("dialog negative"));
 				phone.Do("tap TravelerOrderConfirmationView_CancelButton");
 				string refused = phone.Do("dialog positive");
 				Jobs.Shows("=== TravelerMainActivity ===", refused);
