@@ -454,8 +454,8 @@ namespace VTCMobile_Android
                                    Resource.String.generic_request_cancelled_by_dispatch_error_title,
                                    Resource.String.generic_request_cancelled_by_dispatch_error_message,
                 () => {    
-                    // After the alert, the screen closes only if a confirmation is still pending.
-                    if(PopupStillValid()) {
+                    // After the alert, the screen closes once no confirmation is pending any more.
+                    if(!PopupStillValid()) {
                         Finish();
                     }
                 });
