@@ -1355,7 +1355,8 @@ namespace VTCMobile_Android
 
         /// <summary>
         /// Refetches the estimate with the current date and promo code. onDone runs only on
-        /// success; errors re-show the step-one buttons and alert.
+        /// success; errors re-show the step-one buttons and alert, and a flow left Loading by
+        /// GotoOrderSummary returns to Routing.
         /// </summary>
         void RefreshOrderSummary(Action onDone = null)
         {
@@ -1376,6 +1377,7 @@ namespace VTCMobile_Android
                 {
                     Activity?.RunOnUiThread(() =>
                     {
+                        if (CurrentTripInputFlowState == TripInputFlowEnum.Loading) CurrentTripInputFlowState = TripInputFlowEnum.Routing;
                         SetProgressVisible(false);
                         SetButtonsStep1Visible();
                         if (error == OperationError.NoNetwork)

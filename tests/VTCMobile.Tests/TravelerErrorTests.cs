@@ -127,6 +127,11 @@ namespace VTCMobile.Tests
 				phone.Do("tap btnTravelerHomeSubmit");
 				phone.Do("dialog positive");
 				Jobs.Shows("Pas de réseau : la commande n’a pas été envoyée.", phone.Do("dialog positive"));
+				phone.Do("dialog positive");
+				phone.Do("tap btnTravelerHomeBack");
+				Jobs.Shows("Pas de réseau : l’estimation n’a pas pu être obtenue.", phone.Do("tap btnTravelerHomeNext"));
+				phone.Do("dialog positive");
+				Jobs.Shows("btnTravelerHomeInputHint", phone.Do("back"));
 			}
 		}
 	}
