@@ -1566,6 +1566,7 @@ namespace VTCMobile_Android
                 itemsToShow.Add(item);
             }
 
+            flaySummaryVehicles.RemoveAllViews();
             AndroidUtils.InflateView(base.Activity, Resource.Layout.ViewTripEstimatedDataResultItems, flaySummaryVehicles, true);
             vpSummaryVehicles = flaySummaryVehicles.FindViewById<ViewPager>(Resource.Id.vpTripEstimatedData);
             if (vpSummaryVehicles == null) return;
