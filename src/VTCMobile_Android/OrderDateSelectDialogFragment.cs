@@ -138,10 +138,13 @@ namespace VTCMobile_Android
 
 		void ApplySelectedDateTime(){
 			
-			// A null value checks "now" and leaves the pickers at their current values.
+			// A null value checks "now", or "date" when the company takes no real-time orders and
+			// "now" is hidden, and leaves the pickers at their current values.
 			if(SelectedDateTime == null){
-				if (rbNow != null) {
+				if (rbNow != null && VtcApp.GetTCompanyAcceptsRealTimeOrders ()) {
 					rbNow.Checked = true;
+				} else if (rbDate != null) {
+					rbDate.Checked = true;
 				}
 			}
 
