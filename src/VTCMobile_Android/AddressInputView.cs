@@ -197,10 +197,11 @@ namespace VTCMobile_Android
 							}
 							Clear();
 							MapTimer.Start();
-							// Dropping the pending details request id makes any late place-details
-							// reply fail the id check in GetAddressDetails, so it cannot overwrite
-							// the newly chosen position.
+							// Dropping the pending details and geocoding request ids makes any late
+							// reply fail its id check, so it cannot overwrite the newly chosen
+							// position.
 							AddressDetailsLastSentRequestId = null;
+							LastGeocodingRequestId = Guid.Empty;
 							Place = null;
 						}
 					});
