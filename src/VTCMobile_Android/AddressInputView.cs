@@ -439,7 +439,7 @@ namespace VTCMobile_Android
 			var geocoder = new Android.Locations.Geocoder(Context);
 			geocoder.GetFromLocationAsync(latitude.Value, longitude.Value, 1).ContinueWith(
 				(task) => {
-					var addresses = task.Result;
+					var addresses = task.IsFaulted ? null : task.Result;
 					if (addresses == null || addresses.Count <= 0) {
 						onError?.Invoke();
 						return;
