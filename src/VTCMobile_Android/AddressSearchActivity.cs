@@ -107,7 +107,7 @@ namespace VTCMobile_Android
 		/// <summary>
 		/// Runs on a timer thread, which is why all UI updates below go through RunOnUiThread. An
 		/// empty or blank query clears the list without a network call. A failed response leaves
-		/// the previous results shown.
+		/// the previous results shown, and a response overtaken by a later lookup is dropped.
 		/// </summary>
 		private async Task OnQueryTextChangeThrottled()
 		{
@@ -115,8 +115,10 @@ namespace VTCMobile_Android
 			if (String.IsNullOrWhiteSpace(query)) {
 				ClearResults();
 			} else {
+				var requestId = CurrentPendingRequestId = Guid.NewGuid();
 				SetLoading();
 				var response = await VtcApp.PlaceAutoComplete(query);
+				if (requestId != CurrentPendingRequestId) { return; }
 				SetLoading(false);
 				if (response.Success) {
 					ShowAutoCompleteResults(response.PlaceAutoCompleteResponse.Predictions);
