@@ -352,7 +352,9 @@ namespace VTCMobile_Android
 							FocusOnTheAddress ();
 						});
 					}, (arg1, arg2) => {
-						AndroidUtils.Alert (context, null, GetString (Resource.String.error_api_generic), null);
+						Activity.RunOnUiThread (() => {
+							AndroidUtils.Alert (context, null, GetString (Resource.String.error_api_generic), null);
+						});
 					});
 				}
 			}
