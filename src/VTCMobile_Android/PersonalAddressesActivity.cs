@@ -79,7 +79,7 @@ namespace VTCMobile_Android
 					DataManager.TravelerAddresses = _travelerAddresses.OrderBy(x => x.Name).ToList();
 					List<TravelerAddress> travelerAddresses = DataManager.TravelerAddresses;
 
-					if (travelerAddresses != null && travelerAddresses.Count >= 0) {
+					if (travelerAddresses != null && travelerAddresses.Count > 0) {
 						// New section
 						var tableViewSectionSource = new TableView.TableViewSectionSource () {
 							TitleForHeader = this.GetString (Resource.String.textMyAddress)
