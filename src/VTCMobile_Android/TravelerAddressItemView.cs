@@ -71,11 +71,7 @@ namespace VTCMobile_Android
 			set
 			{
 				travelerAddress = value;
-				// Setting null keeps the previous text on screen, because Render runs only for a
-				// non-null value.
-				if (travelerAddress == null) {
-					return;
-				}
+				// Setting null clears the name and address shown.
 				Render();
 			}
 		}
