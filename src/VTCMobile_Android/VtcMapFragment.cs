@@ -764,7 +764,7 @@ namespace VTCMobile_Android
                     positions.Add(new LatLng(lat * 1e-5, lng * 1e-5));
                 }
             }
-            catch (ArgumentOutOfRangeException e)
+            catch (IndexOutOfRangeException e)
             {
                 System.Console.WriteLine("VtcMapFragment.DecodeEncodedPolyline ERROR : " + e.Message);
             }
