@@ -131,8 +131,8 @@ namespace VTCMobile_Android
 							Source = section
 						};
 						// Row views that are already attached to a parent cannot be added again,
-						// so rebuilding reuses row views only after RemoveAllViews has detached
-						// them.
+						// so each section view takes its row views from the section views of the
+						// previous render.
 						if (llayRoot != null) {
 							llayRoot.AddView (view);
 						}

@@ -78,8 +78,8 @@ namespace VTCMobile_Android
 			}
 
 			if(llayRoot != null){
-				// Clearing first releases the row views from this section, so they can be attached
-				// to a new section view after a rebuild.
+				// Clearing first releases the row views from this section; a row view still held
+				// by an older section view is taken from it below before it is added.
 				llayRoot.RemoveAllViews ();
 			}
 			if (Source != null) {
@@ -99,6 +99,7 @@ namespace VTCMobile_Android
 							}
 						}
 						if (llayRoot != null) {
+							(row.View.Parent as ViewGroup)?.RemoveView (row.View);
 							llayRoot.AddView (row.View);
 						}
 						i++;
