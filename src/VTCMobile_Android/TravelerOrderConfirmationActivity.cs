@@ -259,7 +259,7 @@ namespace VTCMobile_Android
                 AndroidUtils.OkCancelAlert(this, GetString(Resource.String.order_confirmation_creditcard_title),
                                            GetString(Resource.String.order_confirmation_creditcard_message),
                                            GetString(Resource.String.order_confirmation_creditcard_add),
-                                           GetString(Resource.String.order_confirmation_creditcard_later), next, addCard);
+                                           GetString(Resource.String.order_confirmation_creditcard_later), addCard, next);
             }
         }
 
@@ -454,8 +454,8 @@ namespace VTCMobile_Android
                                    Resource.String.generic_request_cancelled_by_dispatch_error_title,
                                    Resource.String.generic_request_cancelled_by_dispatch_error_message,
                 () => {    
-                    // After the alert, the screen closes only if a confirmation is still pending.
-                    if(PopupStillValid()) {
+                    // After the alert, the screen closes once no confirmation is pending any more.
+                    if(!PopupStillValid()) {
                         Finish();
                     }
                 });
