@@ -94,9 +94,17 @@ namespace VTCMobile_Android
 		
 		public override void OnDestroy()
 		{
-			// Stop tracking location and measuring distance.
+			// Stop tracking location and measuring distance, and the wait ticker, which
+			// SetupOrderStatus starts again when the fragment is shown anew.
 			UserDriver.StopLocationTracking();
 			UserDriver.StopDistanceMeasurement();
+			WaitTimeCounterTimer?.Stop();
+			// The booking handlers stay on while another screen is shown, since a reservation is
+			// started from there; they are removed once the activity itself finishes.
+			if (Activity?.IsFinishing == true) {
+				VTCMobile_Core.VtcApp.OnStartBooking -= OnStartBooking;
+				VTCMobile_Core.VtcApp.OnStopBooking -= OnStopBooking;
+			}
 			base.OnDestroy();
 		}
 		
@@ -329,7 +337,8 @@ namespace VTCMobile_Android
 		private void ChangeAvailability(UserDriver.AvailabilityEnum newAvailability)
 		{
 			// Both buttons stay disabled while the request is pending. On success the state the
-			// server returns is applied. On failure the last known DriverAvailability is restored.
+			// server returns is applied. On failure the last known DriverAvailability is restored,
+			// or, before any is known, the unavailable state, so the driver can try again.
 			ApplyAvailabilityState(UserDriver.AvailabilityEnum.Indeterminate);
 			UserDriver.RequestAvailabilityChange(
 				newAvailability,
@@ -342,7 +351,7 @@ namespace VTCMobile_Android
 				},
 				(int requestId, OperationError error) => {
 					Activity?.RunOnUiThread(() => {
-						ApplyAvailabilityState(DriverAvailability);
+						ApplyAvailabilityState(DriverAvailability == UserDriver.AvailabilityEnum.Indeterminate ? UserDriver.AvailabilityEnum.Unavailable : DriverAvailability);
 						if (error == OperationError.NoNetwork) {
 							AndroidUtils.Alert(Activity, Resource.String.network_issue_title, Resource.String.network_issue_changeavailability, null);
 						} else {
@@ -810,11 +819,11 @@ namespace VTCMobile_Android
 			ProgressDialog progressDialog = AndroidUtils.ShowProgressDialog(Activity, null, Resource.String.traveler_missing_changing_status);
 			TripOrders.RequestRunningOrderTravelerMissing(() => {
 				                                             Activity?.RunOnUiThread(() => {
-				                                             	progressDialog.Hide();
+				                                             	progressDialog.Dismiss();
 				                                             });
 			                                             },(OperationError error) => {
 			                                             	Activity?.RunOnUiThread(() => {
-			                                             		progressDialog.Hide();
+			                                             		progressDialog.Dismiss();
 			                                             		if (error == OperationError.NoNetwork) {
 			                                             			AndroidUtils.Alert(Activity, Resource.String.network_issue_title, Resource.String.network_issue_changeorderstatus, null);
 			                                             		} else {
