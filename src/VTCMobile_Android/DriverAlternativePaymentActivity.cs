@@ -154,7 +154,10 @@ namespace VTCMobile_Android
 		{
 			this.RunOnUiThread(new Action(delegate
 			{
-				SetProgressState(ProgressStateEnum.None);
+				// Only the refresh's own wait ends here; a payment request still running keeps the
+				// buttons disabled.
+				if (pbWarning?.Visibility == ViewStates.Visible)
+					SetProgressState(ProgressStateEnum.None);
 			}));
 		}
 
@@ -241,6 +244,7 @@ namespace VTCMobile_Android
 					SetProgressState(ProgressStateEnum.None);
 
 					var stringKey = VtcApp.OperationError.GetMessageStringKey(error);
+					AndroidUtils.Alert(this, Resource.String.Dialog_Error_Title, Resources.GetIdentifier(stringKey, "string", PackageName));
 				});
 			});
 		}

@@ -170,6 +170,7 @@ namespace VTCMobile_Android
 					SetProgressState(ProgressStateEnum.None);
 
 					var stringKey = VtcApp.OperationError.GetMessageStringKey(error);
+					AndroidUtils.Alert(this, Resource.String.Dialog_Error_Title, Resources.GetIdentifier(stringKey, "string", PackageName));
 				});
 			});
 		}

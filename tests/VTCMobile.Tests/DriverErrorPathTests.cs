@@ -154,6 +154,25 @@ namespace VTCMobile.Tests
 		}
 
 		[Fact]
+		public void PaymentRefusedOnceTheTravelerContested()
+		{
+			using (var server = new ServerProcess())
+			using (var phone = new PhoneSession(server.Url))
+			{
+				string traveler = Jobs.Traveler(server);
+				int order = Jobs.ValidatedByDriver(server, server.Login(Jobs.Driver1, Password1), traveler);
+				Jobs.LogIn(phone, Jobs.Driver1, Password1);
+				Jobs.Drawer(phone, 1);
+				Jobs.Shows(phone, "tripOrderViewTag");
+				phone.Do("tap user_my_orders_main_lview 1");
+				phone.Do("tap flAlternativePayment");
+				server.Call("POST", "trips/validated/by-traveler/" + order, "{\"problem\":true,\"comment\":\"Trop cher\"}", traveler);
+				Assert.Contains("Une erreur est survenue. Réessayez.", phone.Do("tap btnAlternativePayment"));
+				Assert.Equal("9", Jobs.Status(server, traveler, order));
+			}
+		}
+
+		[Fact]
 		public void ReservationNotStartedWhileATripRuns()
 		{
 			using (var server = new ServerProcess())
