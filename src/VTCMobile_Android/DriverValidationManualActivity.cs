@@ -60,8 +60,9 @@ namespace VTCMobile_Android
 
 		void InputTravelerCode()
 		{
-			// Order is null here when SetupOrder found no order, so this line would throw on a
-			// tap.
+			// Without an order there is no code to check against, so the tap does nothing.
+			if (Order == null)
+				return;
 			var fragment = new ValidationCodeInputFragment(Order.ValidationCode);
 			fragment.CodeInputEnded += delegate (bool codeCorrect)
 			{
@@ -107,6 +108,12 @@ namespace VTCMobile_Android
 		void OnValidationTravelerComplete()
 		{
 			Finish();
+		}
+
+		protected override void UnsubscribeEvents()
+		{
+			base.UnsubscribeEvents();
+			DriverValidationTravelerActivity.OperationComplete -= OnValidationTravelerComplete;
 		}
 	}
 }

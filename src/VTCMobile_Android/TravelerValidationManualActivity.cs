@@ -60,8 +60,10 @@ namespace VTCMobile_Android
 
         void InputDriverCode()
         {
-            // Expects SetupOrder to have found the order; the dialog compares the input against
-            // the driver's code.
+            // Without an order there is no code to check against, so the tap does nothing; the
+            // dialog compares the input against the driver's code.
+            if (Order == null)
+                return;
             var codeDialog = new ValidationCodeInputFragment(Order.ValidationCodeDriver);
             codeDialog.CodeInputEnded += delegate (bool codeCorrect)
             {

@@ -22,14 +22,22 @@ namespace VTCMobile_Android
         string ExpectedCode;
         bool CodeCorrect = false;
 
+        public ValidationCodeInputFragment()
+        {
+        }
+
         public ValidationCodeInputFragment(string code)
         {
-            // Stored already sanitized, so spaces in the expected code never count.
+            // Stored already sanitized, so spaces in the expected code never count. The arguments
+            // keep it too, as Android hands them back when it recreates the dialog.
             ExpectedCode = sanitizeCode(code);
+            Arguments = new Bundle();
+            Arguments.PutString("code", ExpectedCode);
         }
 
         public override Dialog OnCreateDialog(Bundle savedInstanceState)
         {
+            ExpectedCode = Arguments?.GetString("code");
             this.Layout = Resource.Layout.ValidationCodeInput;
             this.TitleResId = Resource.String.appValidationManualInputCodeTitle;
             return base.OnCreateDialog(savedInstanceState);
