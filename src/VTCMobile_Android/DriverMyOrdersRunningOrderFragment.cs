@@ -55,6 +55,13 @@ namespace VTCMobile_Android
             OnCurrentUserOrdersChanged();
         }
 
+        public override void OnDestroy()
+        {
+            // Init subscribes again when the fragment is shown anew.
+            VtcApp.TripOrders.CurrentUserOrdersChanged -= OnCurrentUserOrdersChanged;
+            base.OnDestroy();
+        }
+
 		void OnCurrentUserOrdersChanged()
 		{
 			// The event may arrive off the UI thread; when the fragment is detached and Activity
