@@ -39,6 +39,12 @@ namespace VTCMobile_Android
 
 		public MainActivity() 
 		{
+			// A splash launched again in the same process takes over from the previous one, whose
+			// location client and login handler are released.
+			if (Instance != null) {
+				Instance.GoogleApiClient?.Disconnect();
+				VTCMobile_Core.VtcApp.Session.UserLoggedIn -= Instance.OnUserLoggedIn;
+			}
 			Instance = this;
 		}
 
@@ -95,14 +101,16 @@ namespace VTCMobile_Android
 
 
 			//UnhandledExceptionRaiser
-			AndroidEnvironment.UnhandledExceptionRaiser += (sender, e) => {
-
-				// Gives the core a chance to run its exit handling before an unhandled exception
-				// ends the process.
-				VTCMobile_Core.VtcApp.OnAppExit();
-			};
+			AndroidEnvironment.UnhandledExceptionRaiser -= OnUnhandledException;
+			AndroidEnvironment.UnhandledExceptionRaiser += OnUnhandledException;
 
 			VTCMobile_Core.VtcApp.Start ();
+		}
+		static void OnUnhandledException(object sender, RaiseThrowableEventArgs e)
+		{
+			// Gives the core a chance to run its exit handling before an unhandled exception
+			// ends the process.
+			VTCMobile_Core.VtcApp.OnAppExit();
 		}
 		#endregion
 		#region VtcApp.Session

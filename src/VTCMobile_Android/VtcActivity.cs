@@ -90,7 +90,8 @@ namespace VTCMobile_Android
         {
             base.OnStop();
 
-            StartedActivities[GetType()] = false;
+            // Another activity of this type started since keeps the type started.
+            StartedActivities[GetType()] = StartedActivity != this && StartedActivity?.GetType() == GetType();
             // Only cleared if no other activity has started since, as the next one's OnStart may
             // come before this OnStop.
             if (StartedActivity == this)
