@@ -66,9 +66,9 @@ namespace VTCMobile_Android
         {
             lvMainList = View?.FindViewById<ListView>(Resource.Id.user_my_orders_main_lview);
 
-            // The header is inflated only once per instance, so a recreated view reuses it rather
-            // than inflating a duplicate.
-            if (lvMainList != null && vListHeaderView == null)
+            // The header is inflated for each new list: one still held by the list of a destroyed
+            // view cannot be added to the recreated one.
+            if (lvMainList != null)
             {
                 vListHeaderView = AndroidUtils.InflateView(Activity, Resource.Layout.user_my_orders_list_header, lvMainList, false);
             }
@@ -204,8 +204,9 @@ namespace VTCMobile_Android
             passedOrders = CoreUtils.TripOrders.FilterEarlyCancellations(passedOrders);
             passedOrders.Sort((x, y) =>
             {
-                // Null orders or ones without a display date sort before dated ones; dated ones
-                // run oldest first.
+                // Null orders or ones without a display date sort before dated ones, as equals
+                // among themselves; dated ones run oldest first.
+                if ((x == null || !x.DisplayDate.HasValue) && (y == null || !y.DisplayDate.HasValue)) return 0;
                 if (x == null || !x.DisplayDate.HasValue) return -1;
                 if (y == null || !y.DisplayDate.HasValue) return  1;
 

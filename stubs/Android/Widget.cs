@@ -678,8 +678,14 @@ namespace Android.Widget
 			get { return headers.Count; }
 		}
 
+		/// <summary>
+		/// A header still held by another list fails as the phone's first layout of this one
+		/// does.
+		/// </summary>
 		public void AddHeaderView(View v, Java.Lang.Object data, bool isSelectable)
 		{
+			if (v.Parent != null && v.Parent != this)
+				throw new InvalidOperationException("The specified child already has a parent. You must call removeView() on the child's parent first.");
 			headers.Add(v);
 			v.Parent = this;
 		}

@@ -141,6 +141,11 @@ namespace VTCMobile.Tests
 				string orders = phone.Do("tap home_navigation_list 1");
 				Jobs.Shows("user_my_orders_main_lview ListView 2 rows", orders);
 				Jobs.Shows("=== TravelerOrderDetailActivity ===", phone.Do("tap user_my_orders_main_lview 1"));
+				phone.Do("back");
+				phone.Do("menu home");
+				phone.Do("tap home_navigation_list 0");
+				phone.Do("menu home");
+				Jobs.Shows("user_my_orders_main_lview ListView 2 rows", phone.Do("tap home_navigation_list 1"));
 			}
 		}
 
