@@ -18,6 +18,11 @@ namespace VTCMobile_Android
         protected Android.Views.View vDialogView;
         #endregion        
 
+        /// <summary>
+        /// The dialog that ConfigureButtons, InitUI and Init last ran for.
+        /// </summary>
+        Android.App.Dialog ConfiguredDialog = null;
+
         #region Constructors
         public VtcDialogFragment() :
             base()
@@ -39,7 +44,11 @@ namespace VTCMobile_Android
         {
             base.OnStart();
             // Buttons exist only once the dialog is shown, so they are configured in OnStart
-            // rather than when the dialog is built.
+            // rather than when the dialog is built. OnStart runs again for the same dialog when
+            // the app comes back to the front, and that dialog is configured already.
+            if (Dialog == ConfiguredDialog)
+                return;
+            ConfiguredDialog = Dialog;
             ConfigureButtons();
             InitUI();
             Init();
@@ -98,8 +107,7 @@ namespace VTCMobile_Android
 
             if (button != null)
             {
-                // OnStart can run more than once for the same dialog, and each run adds another
-                // handler.
+                // OnStart configures each dialog once, so one handler is attached.
                 button.Click += (sender, e) => OnPositiveButtonClicked();
             }
         }

@@ -97,14 +97,18 @@ namespace VTCMobile.Tests
 			using (server)
 			using (phone)
 			{
+				var trip = Jobs.TripWithDriver(server, phone);
 				phone.Do("menu home");
 				phone.Do("tap home_navigation_list 0");
 				phone.Do("tap user_my_account_password_change_btn");
+				// The finished trip's screen comes over the open dialog and leaves once approved.
+				Jobs.DriverFinishesTrip(server, phone, trip);
+				phone.Do("tap btnSubmit");
 				phone.Do("type CurrentPassword secret12");
 				phone.Do("type NewPassword secret34");
 				phone.Do("type NewPasswordRepeat secret35");
 				Jobs.Shows("Les nouveaux mots de passe ne correspondent pas.", phone.Do("dialog positive"));
-				phone.Do("dialog positive");
+				Jobs.ShowsNot("ne correspondent pas", phone.Do("dialog positive"));
 				phone.Do("type NewPasswordRepeat secret34");
 				Jobs.Shows("Votre mot de passe a été changé.", phone.Do("dialog positive"));
 				Assert.NotNull(server.Login(email, "secret34"));
