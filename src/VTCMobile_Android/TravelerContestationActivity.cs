@@ -106,9 +106,9 @@ namespace VTCMobile_Android
                     {
                         SetProgressState(false);
 
-                        // Success and failure both close the screen and raise OperationComplete,
-                        // so listeners cannot tell them apart.
-                        Done();
+                        // A failure keeps the screen open and tells why, so the traveler can send
+                        // the contestation again.
+                        VtcApp.OperationError.ShowAlert(this, error);
                     });
                 }
             );

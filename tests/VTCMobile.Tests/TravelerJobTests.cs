@@ -392,6 +392,10 @@ namespace VTCMobile.Tests
 				Jobs.DriverFinishesTrip(server, phone, trip);
 				phone.Do("tap viewContestation");
 				phone.Do("type etComment Le chauffeur a fait un détour.");
+				phone.Do("network off");
+				Jobs.Shows("Pas de réseau", phone.Do("tap btnSubmit"));
+				phone.Do("dialog positive");
+				phone.Do("network on");
 				Jobs.Shows("=== TravelerMainActivity ===", phone.Do("tap btnSubmit"));
 				Assert.Equal("9", Jobs.Status(server, trip.Driver, trip.Order));
 			}
