@@ -245,7 +245,7 @@ namespace VTCMobile_Android
 				callDriverIntent.SetData(Android.Net.Uri.Parse("tel:+33100000000"));
 				StartActivity(callDriverIntent);
 			}, delegate (OperationError err) {
-				Activity.RunOnUiThread(delegate {
+				Activity?.RunOnUiThread(delegate {
 					AndroidUtils.Alert(Activity, Resource.String.alert_driver_no_longer_available_title, Resource.String.alert_driver_no_longer_available_message, null);
 				});
 			});
@@ -272,12 +272,12 @@ namespace VTCMobile_Android
 			// callback.
 			VtcApp.TripOrders.RequestCancellationFeesForRunningOrder(delegate (int requestId, double fees) {
 				Activity?.RunOnUiThread(delegate {
-					progressDialog.Hide();
+					progressDialog.Dismiss();
 					onGotFees?.Invoke(fees);
 				});
 			}, delegate (int requestId, OperationError error) {
-				Activity.RunOnUiThread(delegate {
-					progressDialog.Hide();
+				Activity?.RunOnUiThread(delegate {
+					progressDialog.Dismiss();
 					// Only network loss and "cannot be cancelled" stop the flow. Any other fee
 					// error still asks for confirmation, using the message without fees.
 					if (error == OperationError.NoNetwork)
@@ -301,14 +301,14 @@ namespace VTCMobile_Android
 			var progressDialog = AndroidUtils.ShowProgressDialog(Activity, null, Resource.String.progress_order_cancellation);
 			VtcApp.TripOrders.RequestRunningOrderCancellation(delegate {
 				Activity?.RunOnUiThread(delegate {
-					progressDialog.Hide();
+					progressDialog.Dismiss();
 					// This confirms that the request was sent, not that the trip is already
 					// cancelled.
 					AndroidUtils.Alert(Activity, null, Resource.String.alert_cancel_order_request_sent_message, null);
 				});
 			}, delegate (OperationError error) {
-				Activity.RunOnUiThread(delegate {
-					progressDialog.Hide();
+				Activity?.RunOnUiThread(delegate {
+					progressDialog.Dismiss();
 					if (error == OperationError.NoNetwork)
 					{
 						AndroidUtils.Alert(Activity, Resource.String.alert_no_network_title, Resource.String.alert_cancel_order_request_failed_no_network_message, null);
