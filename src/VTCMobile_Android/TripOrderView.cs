@@ -227,10 +227,11 @@ namespace VTCMobile_Android
 
             // Promo code
 
+            // The promo code row's visibility is recomputed for the new order's applied state.
+            Render();
+
             if (tvPromoCodeCode != null)
             {
-                // This does not re-run Render, so promo code row visibility is not recomputed when
-                // a new order arrives. It changes only through the two visibility setters.
                 string text = string.Empty;
                 if (PromoCode != null)
                 {
