@@ -61,9 +61,8 @@ namespace VTCMobile_Android
         {
             if (textView == null)
                 return;
-            // This assigns the flag instead of OR-ing it, so any other paint flags already on the
-            // view are replaced.
-            textView.PaintFlags = Android.Graphics.PaintFlags.StrikeThruText;
+            // The flag is added to the paint flags already on the view.
+            textView.PaintFlags |= Android.Graphics.PaintFlags.StrikeThruText;
         }
 
         /// <summary>

@@ -69,11 +69,24 @@ namespace VTCMobile_Android
 
             // The event may be raised off the UI thread, so the button update is marshalled back
             // to it.
-            DataManager.TransporteurParametersChanged += (sender, e) => RunOnUiThread(() => RefreshDriverSignupButton());
+            DataManager.TransporteurParametersChanged += OnTransporteurParametersChanged;
 
             btnLogin.Click += (sender, e) => Login();
             btnSignup.Click += (sender, e) => Signup();
             btnSignupDriver.Click += (sender, e) => ActionDriverSignup();
+        }
+
+
+
+        void OnTransporteurParametersChanged(object sender, System.EventArgs e)
+        {
+            RunOnUiThread(() => RefreshDriverSignupButton());
+        }
+
+        protected override void UnsubscribeEvents()
+        {
+            base.UnsubscribeEvents();
+            DataManager.TransporteurParametersChanged -= OnTransporteurParametersChanged;
         }
 
 
@@ -115,7 +128,7 @@ namespace VTCMobile_Android
                     RunOnUiThread(() =>
                     {
                         // fermer la boîte de dialogue de login
-                        loginDialog.Hide();
+                        loginDialog.Dismiss();
                         OnLoginSuccess(userType);
                     });
                 },
@@ -124,7 +137,7 @@ namespace VTCMobile_Android
                     RunOnUiThread(() =>
                     {
                         // fermer la boîte de dialogue de login
-                        loginDialog.Hide();
+                        loginDialog.Dismiss();
                         OnAmbiguousLogin(companies);
                     });
                 },
@@ -133,7 +146,7 @@ namespace VTCMobile_Android
                     RunOnUiThread(() =>
                     {
                         // fermer la boîte de dialogue de login
-                        loginDialog.Hide();
+                        loginDialog.Dismiss();
 
                         if (error == OperationError.NoNetwork)
                         {
@@ -179,12 +192,14 @@ namespace VTCMobile_Android
 
         void OnAmbiguousLogin(System.Collections.Generic.List<TCompany> companies)
         {
-            // With a null list no choice is shown, and the progress dialog is already hidden.
+            // With a null list no choice is shown, and the progress dialog is already closed.
             if (companies == null)
             {
                 return;
             }
 
+            // Null entries are dropped first, so a tapped row's index is that of its company.
+            companies = companies.FindAll(company => company != null);
             System.Collections.Generic.List<string> companiesNames = new System.Collections.Generic.List<string>();
 
             foreach (var company in companies)

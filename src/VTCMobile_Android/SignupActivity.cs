@@ -123,10 +123,7 @@ namespace VTCMobile_Android
             // The driver sign-up button depends on parameters that can change after the screen
             // opens. The event may be raised off the UI thread, so the refresh is marshalled back
             // onto it.
-            DataManager.TransporteurParametersChanged += delegate(object sender, EventArgs e)
-            {
-                RunOnUiThread(delegate() {  RefreshDriverSignupButton(); });
-            };
+            DataManager.TransporteurParametersChanged += OnTransporteurParametersChanged;
 
             if (llaySignupHeader != null)
                 llaySignupHeader.Click += delegate(object sender, EventArgs e) { SelectProfilePicture(); };
@@ -160,6 +157,17 @@ namespace VTCMobile_Android
 
             if (cbAcceptConditions != null)
                 cbAcceptConditions.Text = base.GetString(Resource.String.labelSignupAcceptConditions, new Java.Lang.Object[] { "CYSANIA" });
+        }
+
+        private void OnTransporteurParametersChanged(object sender, EventArgs e)
+        {
+            RunOnUiThread(delegate() {  RefreshDriverSignupButton(); });
+        }
+
+        protected override void UnsubscribeEvents()
+        {
+            base.UnsubscribeEvents();
+            DataManager.TransporteurParametersChanged -= OnTransporteurParametersChanged;
         }
 
         /// <summary>

@@ -154,6 +154,8 @@ namespace VTCMobile_Android
         protected override void UnsubscribeEvents()
         {
             VtcApp.TripOrders.TravelerOrderValidationCancelled -= new VtcApp.TripOrders.OrderValidationCancelledEvent(OnValidationCancelled);
+            TravelerValidationManualActivity.OperationComplete -= new TravelerValidationManualActivity.OperationCompleteEvent(OnValidationManualComplete);
+            TravelerContestationActivity.OperationComplete -= new TravelerContestationActivity.OperationCompleteEvent(OnContestationComplete);
         }
 
         public override void OnBackPressed()
@@ -184,8 +186,8 @@ namespace VTCMobile_Android
                 StartActivity(intent);
 
                 // These are static events on the other activity. Removing before adding stops
-                // repeated taps from stacking handlers. This class never unsubscribes them, so
-                // they stay attached after this screen finishes.
+                // repeated taps from stacking handlers; UnsubscribeEvents removes them when this
+                // screen is destroyed.
                 TravelerValidationManualActivity.OperationComplete -= new TravelerValidationManualActivity.OperationCompleteEvent(OnValidationManualComplete);
                 TravelerValidationManualActivity.OperationComplete += new TravelerValidationManualActivity.OperationCompleteEvent(OnValidationManualComplete);
             }

@@ -54,6 +54,7 @@ namespace VTCMobile_Android
             // The style comes from the layout's XML attribute. Anything that is not Light gets the
             // dark mask.
             ColorStyle = typedArray.GetInt(Resource.Styleable.UserAvatarFragment_styleUserAvatarFragment, (int)ColorStyleEnum.Light);
+            typedArray.Recycle();
         }
 
         protected override void LoadViews()

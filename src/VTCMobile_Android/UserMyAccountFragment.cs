@@ -222,7 +222,7 @@ namespace VTCMobile_Android
                     if (error == OperationError.NoNetwork)
                         AndroidUtils.Alert(Activity, Resource.String.error_no_network_body, Resource.String.alert_account_profile_could_not_save, null);
                     else
-                        AndroidUtils.Alert(Activity, null, Resource.String.permission_required_msg, null);
+                        AndroidUtils.Alert(Activity, null, Resource.String.alert_account_profile_could_not_save, null);
                 });
             });
         }
