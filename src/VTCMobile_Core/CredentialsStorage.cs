@@ -35,19 +35,19 @@ namespace VTCMobile_Core
                 string email = null;
                 string password = null;
                 // Holds the company code from the third line.
-                string companyName = null;
+                string companyCode = null;
                 if (data.Length > 0) email = data[0];
                 if (data.Length > 1) password = data[1];
-                if (data.Length > 2) companyName = data[2];
+                if (data.Length > 2) companyCode = data[2];
                 if (string.IsNullOrWhiteSpace(email)) email = null;
                 if (string.IsNullOrWhiteSpace(password)) password = null;
-                if (string.IsNullOrWhiteSpace(companyName)) companyName = null;
+                if (string.IsNullOrWhiteSpace(companyCode)) companyCode = null;
                 Console.WriteLine("CredentialsStorage.GetSavedCredentials read credentials");
                 return new CredentialsBundle
                 {
                     Email = email,
                     Password = password,
-                    CompanyCode = companyName
+                    CompanyCode = companyCode
                 };
             }
             catch (Exception e)
