@@ -70,14 +70,14 @@ namespace VTCMobile_Core
             Console.WriteLine("RestRequest URL: " + Uri);
             if (Content != null)
             {
-		        var task3 = Content.ReadAsStringAsync().ContinueWith((contentReadTask) =>
+		        var contentLogTask = Content.ReadAsStringAsync().ContinueWith((contentReadTask) =>
 		        {
                     string contentRaw = contentReadTask.Result;
 		            Console.WriteLine("RestRequest Content (String) : " + contentRaw);
 		        });
 				// Execute blocks until the request body has been read for logging, so it is not
 				// fully asynchronous when Content is set.
-				task3.Wait();
+				contentLogTask.Wait();
             }
             else
             {
@@ -135,14 +135,14 @@ namespace VTCMobile_Core
 				        // The body is read here only for logging; the same HttpContent is passed
 				        // on and read again by the Process helpers, which relies on the content
 				        // being buffered.
-				        var task2 = responseContent.ReadAsStringAsync().ContinueWith((contentReadTask) =>
+				        var responseLogTask = responseContent.ReadAsStringAsync().ContinueWith((contentReadTask) =>
 				        {
 				            string contentRaw = contentReadTask.Result;
 				            Console.WriteLine("RestRequest Response content: " + contentRaw);
 				        });
 						// Blocking keeps the logged body ahead of the OnResponse call for the same
 						// request.
-						task2.Wait();
+						responseLogTask.Wait();
                     }
                 }
 
