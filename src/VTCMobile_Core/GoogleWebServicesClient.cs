@@ -56,8 +56,7 @@ namespace VTCMobile_Core
 
 		private HttpClient GetHttpClient() {
 
-			HttpClient client = new HttpClient();
-			return client;
+			return new HttpClient();
 		}
 
 		/// <summary>
@@ -91,9 +90,7 @@ namespace VTCMobile_Core
 
 			var httpContent = httpResponse.Content;
 
-			string result = await httpContent.ReadAsStringAsync();
-
-			return result;
+			return await httpContent.ReadAsStringAsync();
 		}
 
 		/// <summary>
@@ -239,12 +236,12 @@ namespace VTCMobile_Core
 					if (string.IsNullOrWhiteSpace(this.Description))
 						return null;
 
-					var res = this.Description.Split(new char[] { ',' }, 2);
+					var parts = this.Description.Split(new char[] { ',' }, 2);
 
-					if (res.Length < 1)
+					if (parts.Length < 1)
 						return null;
 
-					return res[0].Trim();
+					return parts[0].Trim();
 				}
 			}
 
@@ -255,12 +252,12 @@ namespace VTCMobile_Core
 					if (string.IsNullOrWhiteSpace(this.Description))
 						return null;
 
-					var res = this.Description.Split(new char[] { ',' }, 2);
+					var parts = this.Description.Split(new char[] { ',' }, 2);
 
-					if (res.Length < 2)
+					if (parts.Length < 2)
 						return null;
 
-					return res[1].Trim();
+					return parts[1].Trim();
 				}
 			}
 		}
