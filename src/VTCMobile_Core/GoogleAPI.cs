@@ -39,7 +39,7 @@ namespace VTCMobile_Core
             string longitudeString = longitude.ToString().Replace(',', '.');
             // The location bias and the 50000 metre radius are added only when both latitude and
             // longitude are given. The query text is inserted as is, without URL encoding.
-            RestRequest request = GoogleAPI.MakeRequest(Settings.GoogleMapsWebServiceBaseAddress + $"place/textsearch/json?query={query}" + (latitude != null && longitude != null ? $"&location={latitudeString},{longitudeString}&radius=50000" : string.Empty) + "&language=fr&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
+            return GoogleAPI.MakeRequest(Settings.GoogleMapsWebServiceBaseAddress + $"place/textsearch/json?query={query}" + (latitude != null && longitude != null ? $"&location={latitudeString},{longitudeString}&radius={Settings.GoogleSearchRadius}" : string.Empty) + "&language=fr&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
             {
                 if (statusCode == HttpStatusCode.OK)
                 {
@@ -81,7 +81,6 @@ namespace VTCMobile_Core
                 else
                     onError.Invoke(requestId, statusCode);
             }, onError);
-            return request;
         }
 
         /// <summary>
@@ -90,7 +89,7 @@ namespace VTCMobile_Core
         /// </summary>
         public static RestRequest PlaceDetails(string placeId, Action<int, Placemark> onSuccess, Action<int, HttpStatusCode?> onError)
         {
-            RestRequest request = GoogleAPI.MakeRequest(Settings.GoogleMapsWebServiceBaseAddress + $"place/details/json?placeid={placeId}&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
+            return GoogleAPI.MakeRequest(Settings.GoogleMapsWebServiceBaseAddress + $"place/details/json?placeid={placeId}&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
             {
                 if (statusCode == HttpStatusCode.OK)
                 {
@@ -120,7 +119,6 @@ namespace VTCMobile_Core
                 else
                     onError.Invoke(requestId, statusCode);
             }, onError);
-            return request;
         }
 
         /// <summary>
@@ -138,7 +136,7 @@ namespace VTCMobile_Core
             // in "tolls|highways".
             avoid = avoid ?? new List<string>();
             string avoidString = String.Join("|", avoid);
-            RestRequest request = GoogleAPI.MakeRequest(Settings.GoogleMapsWebServiceBaseAddress + $"directions/json?origin={latitude1String},{longitude1String}&destination={latitude2String},{longitude2String}&avoid={avoidString}&language=fr&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
+            return GoogleAPI.MakeRequest(Settings.GoogleMapsWebServiceBaseAddress + $"directions/json?origin={latitude1String},{longitude1String}&destination={latitude2String},{longitude2String}&avoid={avoidString}&language=fr&key=YOUR_GOOGLE_API_KEY", (requestId, statusCode, response) =>
             {
                 if (statusCode == HttpStatusCode.OK)
                 {
@@ -232,7 +230,6 @@ namespace VTCMobile_Core
                 else
                     onError.Invoke(statusCode);
             }, (requestId, statusCode) => { onError.Invoke(statusCode); });
-            return request;
         }
     }
 }
