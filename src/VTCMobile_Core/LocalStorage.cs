@@ -53,9 +53,7 @@ namespace VTCMobile_Core
         {
             try
             {
-                VehicleCategory result = db.Find<VehicleCategory>(id);
-
-                return result;
+                return db.Find<VehicleCategory>(id);
             }
             catch (Exception ex)
             {
@@ -72,9 +70,7 @@ namespace VTCMobile_Core
         {
             try
             {
-                Traveler result = db.Table<Traveler>().FirstOrDefault();
-
-                return result;
+                return db.Table<Traveler>().FirstOrDefault();
             }
             catch (Exception ex)
             {
