@@ -187,44 +187,32 @@ namespace VTCMobile_Core
 
 		public static Traveler ReadTravelerProfile()
 		{
-			Traveler traveler = LocalStorage.FetchTraveler ();
-
-			return traveler;
+			return LocalStorage.FetchTraveler ();
 		}
 
 		public static Driver ReadDriverProfile()
 		{
-			Driver driver = LocalStorage.FetchDriver ();
-
-			return driver;
+			return LocalStorage.FetchDriver ();
 		}
 
 		public static List<TripOrder> ReadLocalOrders()
 		{
-			List<TripOrder> orders = LocalStorage.FetchTripOrders ();
-
-			return orders;
+			return LocalStorage.FetchTripOrders ();
 		}
 
 		public static List<ValidationDriver> ReadQueuedValidationsDriver()
 		{
-			List<ValidationDriver> validations = LocalStorage.FetchValidationsDriver ();
-
-			return validations;
+			return LocalStorage.FetchValidationsDriver ();
 		}
 
 		public static List<ValidationTraveler> ReadQueuedValidationsTraveler()
 		{
-			List<ValidationTraveler> validations = LocalStorage.FetchValidationsTraveler ();
-
-			return validations;
+			return LocalStorage.FetchValidationsTraveler ();
 		}
 
 		public static List<AlternativePaymentRequest> ReadQueuedPaymentRequests()
 		{
-			List<AlternativePaymentRequest> requests = LocalStorage.FetchPaymentRequests ();
-
-			return requests;
+			return LocalStorage.FetchPaymentRequests ();
 		}
 
 		public static void WriteLocalOrders()
@@ -666,20 +654,20 @@ namespace VTCMobile_Core
 			});
 		}
 
-		static List<TripOrder> OrdersNotInList(List<TripOrder> list1, List<TripOrder> list2)
+		static List<TripOrder> OrdersNotInList(List<TripOrder> orders, List<TripOrder> list)
 		{
-			List<TripOrder> orders = new List<TripOrder>();
+			List<TripOrder> ordersNotInList = new List<TripOrder>();
 
-			if (list1 != null)
+			if (orders != null)
 			{
-				foreach (TripOrder order in list1)
+				foreach (TripOrder order in orders)
 				{
-					if (!OrdersListContainsOrder(list2, order))
-						orders.Add(order);
+					if (!OrdersListContainsOrder(list, order))
+						ordersNotInList.Add(order);
 				}
 			}
 
-			return orders;
+			return ordersNotInList;
 		}
 
 		static List<TripOrder> RemoveDoubles(List<TripOrder> orders)
@@ -893,18 +881,18 @@ namespace VTCMobile_Core
 
 		static void UpdateOrders(List<TripOrder> ordersToUpdate, List<TripOrder> updatedOrders, UpdateReport updateReport)
 		{
-			foreach (TripOrder updateOrder in updatedOrders) {
-				TripOrder orderToUpdate = FindOrderInList (ordersToUpdate, updateOrder);
+			foreach (TripOrder updatedOrder in updatedOrders) {
+				TripOrder orderToUpdate = FindOrderInList (ordersToUpdate, updatedOrder);
 
 				// Unknown orders are appended. Only the last new driver reservation in a batch
 				// ends up in the report, because each one overwrites the previous.
 				if (orderToUpdate == null) {
-					AddToList (ordersToUpdate, updateOrder);
-					if (CoreUtils.TripOrders.OrderIsUpcomingReservationForDriver (updateOrder)) {
-						updateReport.DriverNewReservation = updateOrder;
+					AddToList (ordersToUpdate, updatedOrder);
+					if (CoreUtils.TripOrders.OrderIsUpcomingReservationForDriver (updatedOrder)) {
+						updateReport.DriverNewReservation = updatedOrder;
 					}
 				} else {
-					OrderDiff diff = UpdateOrderFromOther (orderToUpdate, updateOrder);
+					OrderDiff diff = UpdateOrderFromOther (orderToUpdate, updatedOrder);
 					if (diff != null) {
 						// These checks compare by reference against the categories as they stood
 						// before this update. SetLocalOrders only reclassifies after UpdateOrders
