@@ -193,9 +193,9 @@ namespace VTCMobile_Core
             Login(UserEmail,
                   UserPassword,
                   UserCompanyCode,
-                  (requestId, a1, a2, a3, a4, a5, a6, companyTimeZone, routingAvoid, placeTypes, places, messageParameters) => next(),
-                  (a1) => next(),
-                  (requestId, a1, a2) => next());
+                  (requestId, userType, tcompanyName, tcompanyLogo, tcompanyRequiresCreditCard, tcompanyAcceptsRtOrders, delayMinimumReservation, companyTimeZone, routingAvoid, placeTypes, places, messageParameters) => next(),
+                  (tcompanies) => next(),
+                  (requestId, statusCode, code) => next());
         }
         /// <summary>
         /// The server wraps every JSON payload in a top-level "response" member. Only that member
@@ -1281,7 +1281,7 @@ namespace VTCMobile_Core
                                           }
                                           else
                                           {
-                                              RequestNormalError(requestId, statusCode, response, (_requestId, s, c) => onError(_requestId, s, c, updatedOrder));
+                                              RequestNormalError(requestId, statusCode, response, (_requestId, _statusCode, _code) => onError(_requestId, _statusCode, _code, updatedOrder));
                                           }
                                       },
                                       delegate(int requestId, HttpStatusCode? statusCode)
@@ -2055,7 +2055,7 @@ namespace VTCMobile_Core
                                                   JsonObject o = response as JsonObject;
                                                   if (o != null)
                                                   {
-                                                      TransporteurParameters tp = new TransporteurParameters();
+                                                      TransporteurParameters transporteurParameters = new TransporteurParameters();
                                                       // Fields the server leaves out keep the defaults of
                                                       // TransporteurParameters.
                                                       if (o.ContainsKey("parameters")
@@ -2067,16 +2067,16 @@ namespace VTCMobile_Core
                                                               && parameters["is_plateform"] != null
                                                               && parameters["is_plateform"].JsonType == JsonType.Boolean)
                                                           {
-                                                              tp.IsPlateform = (bool)parameters["is_plateform"];
+                                                              transporteurParameters.IsPlateform = (bool)parameters["is_plateform"];
                                                           }
                                                           if (parameters.ContainsKey("driver_signup_url")
                                                               && parameters["driver_signup_url"] != null
                                                               && parameters["driver_signup_url"].JsonType == JsonType.String)
                                                           {
-                                                              tp.DriverSignupUrl = (string)parameters["driver_signup_url"];
+                                                              transporteurParameters.DriverSignupUrl = (string)parameters["driver_signup_url"];
                                                           }
                                                       }
-                                                      onSuccess(tp);
+                                                      onSuccess(transporteurParameters);
                                                   }
                                                   else
                                                   {
