@@ -136,45 +136,45 @@ namespace VTCMobile_Core
 
                 if (query != null)
                 {
-                    foreach (var i in query)
+                    foreach (var order in query)
                     {
-                        if (i == null)
+                        if (order == null)
                             continue;//Safe coding against null records in database
 
-                        if (i.Pricing_fk.HasValue)
+                        if (order.Pricing_fk.HasValue)
                         {
-                            PricingParameters p = db.Find<PricingParameters>(i.Pricing_fk);
+                            PricingParameters p = db.Find<PricingParameters>(order.Pricing_fk);
                             if (p != null)
-                                i.Pricing = p;
+                                order.Pricing = p;
                         }
 
-                        if (i.RequestedVehicleCategory_fk.HasValue)
+                        if (order.RequestedVehicleCategory_fk.HasValue)
                         {
                             // The category and driver go through the public fetchers, so a failure
                             // there is logged and yields null, and that link is simply left unset.
                             // The driver also comes back with its vehicle attached.
-                            VehicleCategory vc = FetchVehicleCategory(i.RequestedVehicleCategory_fk.Value);
+                            VehicleCategory vc = FetchVehicleCategory(order.RequestedVehicleCategory_fk.Value);
                             if (vc != null)
-                                i.RequestedVehicleCategory = vc;
+                                order.RequestedVehicleCategory = vc;
                         }
 
-                        if (i.Driver_fk.HasValue)
+                        if (order.Driver_fk.HasValue)
                         {
-                            Driver d = FetchDriver(i.Driver_fk);
+                            Driver d = FetchDriver(order.Driver_fk);
                             if (d != null)
-                                i.Driver = d;
+                                order.Driver = d;
                         }
 
-                        if (i.Traveler_fk.HasValue)
+                        if (order.Traveler_fk.HasValue)
                         {
-                            Traveler t = db.Find<Traveler>(i.Traveler_fk);
+                            Traveler t = db.Find<Traveler>(order.Traveler_fk);
                             if (t != null)
-                                i.Traveler = t;
+                                order.Traveler = t;
                         }
 
-                        i.ApplyDateTimeOffsets();
+                        order.ApplyDateTimeOffsets();
 
-                        result.Add(i);
+                        result.Add(order);
                     }
                 }
 
@@ -197,14 +197,14 @@ namespace VTCMobile_Core
 
                 if (query != null)
                 {
-                    foreach (var i in query)
+                    foreach (var validation in query)
                     {
-                        if (i == null)
+                        if (validation == null)
                             continue;//Safe coding against null records in database
 
-                        i.ApplyDateTimeOffsets();
+                        validation.ApplyDateTimeOffsets();
 
-                        result.Add(i);
+                        result.Add(validation);
                     }
                 }
 
@@ -227,14 +227,14 @@ namespace VTCMobile_Core
 
                 if (query != null)
                 {
-                    foreach (var i in query)
+                    foreach (var validation in query)
                     {
-                        if (i == null)
+                        if (validation == null)
                             continue;//Safe coding against null records in database
 
-                        i.ApplyDateTimeOffsets();
+                        validation.ApplyDateTimeOffsets();
 
-                        result.Add(i);
+                        result.Add(validation);
                     }
                 }
 
@@ -257,14 +257,14 @@ namespace VTCMobile_Core
 
                 if (query != null)
                 {
-                    foreach (var i in query)
+                    foreach (var request in query)
                     {
-                        if (i == null)
+                        if (request == null)
                             continue;//Safe coding against null records in database
 
-                        i.ApplyDateTimeOffsets();
+                        request.ApplyDateTimeOffsets();
 
-                        result.Add(i);
+                        result.Add(request);
                     }
                 }
 
