@@ -15,7 +15,7 @@ namespace VTCMobile_Android
         /// </summary>
         public static int DpToPx(this int dp)
         {
-            var resources = ((Android.Content.Context)MainActivity.Instance).ApplicationContext.Resources;
+            var resources = MainActivity.Instance.ApplicationContext.Resources;
             return Convert.ToInt32(Android.Util.TypedValue.ApplyDimension(Android.Util.ComplexUnitType.Dip, dp, resources.DisplayMetrics));
         }
     }

@@ -226,7 +226,7 @@ namespace VTCMobile_Android
 				if (messageRes != null)
 				{
 					tvRunningOrderHint.Visibility = ViewStates.Visible;
-					tvRunningOrderHint.Text = ((Android.Content.Context)Activity)?.GetString((int)messageRes);
+					tvRunningOrderHint.Text = Activity?.GetString((int)messageRes);
 				}
 				else
 					tvRunningOrderHint.Visibility = ViewStates.Gone;
