@@ -544,7 +544,7 @@ namespace VTCMobile_Android
             }
             AndroidUtils.ListAlert(Activity, null, items, (which) =>
             {
-                ((Activity)MainActivity.Instance).RunOnUiThread(() =>
+                MainActivity.Instance.RunOnUiThread(() =>
                 {
                     // The picked index is zero-based, while passengers start at 1.
                     TripPassengers = which + 1;
@@ -564,7 +564,7 @@ namespace VTCMobile_Android
             }
             AndroidUtils.ListAlert(Activity, null, items, (which) =>
             {
-                ((Activity)MainActivity.Instance).RunOnUiThread(() =>
+                MainActivity.Instance.RunOnUiThread(() =>
                 {
                     // Index 0 is "no luggage", so the index is the luggage count.
                     TripLuggage = which;
@@ -1550,8 +1550,8 @@ namespace VTCMobile_Android
             if (TripEstimatedData == null) return;
             if (flaySummaryVehicles == null) return;
 
-            VtcActivity mainActivity = base.Activity as VtcActivity;
-            if (mainActivity == null) return;
+            VtcActivity hostActivity = base.Activity as VtcActivity;
+            if (hostActivity == null) return;
 
             List<TripEstimatedDataResult.ResultItem> itemsToShow = new List<TripEstimatedDataResult.ResultItem>();
             // Hide vehicles whose capacity is not enough for selected passengers and luggages
@@ -1571,7 +1571,7 @@ namespace VTCMobile_Android
             vpSummaryVehicles = flaySummaryVehicles.FindViewById<ViewPager>(Resource.Id.vpTripEstimatedData);
             if (vpSummaryVehicles == null) return;
 
-            this.VehicleAdapter = new VehicleAdapter(mainActivity.SupportFragmentManager, itemsToShow);
+            this.VehicleAdapter = new VehicleAdapter(hostActivity.SupportFragmentManager, itemsToShow);
             vpSummaryVehicles.Adapter = this.VehicleAdapter;
             vpSummaryVehicles.PageSelected += (sender, e) =>
             {
@@ -1709,7 +1709,7 @@ namespace VTCMobile_Android
                         {
                             // Runs after the alert is dismissed, so the rider can correct the code
                             // straight away.
-                            AndroidUtils.FocusInput((Activity)base.Activity, etPromoCodeCode);
+                            AndroidUtils.FocusInput(base.Activity, etPromoCodeCode);
                         });
                     }
                 }
