@@ -113,14 +113,14 @@ namespace VTCMobile_Android
             string email = etEmail.Text.Trim();
             // The password is trimmed too, so leading or trailing spaces are never sent.
             string password = etPassword.Text.Trim();
-            bool apply = cbRememberMe.Checked;
+            bool rememberMe = cbRememberMe.Checked;
 
             // afficher la boîte de dialogue
             var loginDialog = AndroidUtils.ShowProgressDialog(this, null, Resource.String.tLogiging);
 
             // The company code is null on the first attempt and is set only when retrying after an
             // ambiguous login.
-            VtcApp.Session.LoginWithCredentials(email, password, companyCode, apply,
+            VtcApp.Session.LoginWithCredentials(email, password, companyCode, rememberMe,
                 (userType) =>
                 {
                     // Callbacks may arrive on another thread; the dialog and views are only

@@ -289,8 +289,8 @@ namespace VTCMobile_Android
 		}
 		public void PlayNotificationSound ()
 		{
-			Ringtone r = RingtoneManager.GetRingtone(this, Settings.System.DefaultNotificationUri);
-			r.Play();
+			Ringtone ringtone = RingtoneManager.GetRingtone(this, Settings.System.DefaultNotificationUri);
+			ringtone.Play();
 		}
 
 

@@ -31,12 +31,12 @@ namespace VTCMobile_Android
 
 		protected override UserHomeFragment GetUserHomeScreen()
 		{
-            TravelerHomeFragment h = new TravelerHomeFragment();
-            h.ShowMyOrders += () =>
+            TravelerHomeFragment homeFragment = new TravelerHomeFragment();
+            homeFragment.ShowMyOrders += () =>
             {
                 this.SetMainScreen(UserMainScreensEnum.MyOrders);
             };
-			return h;
+			return homeFragment;
 		}
 
         protected override UserMyAccountFragment GetUserMyAccountScreen()
