@@ -66,8 +66,8 @@ namespace VTCMobile_Android
 			if (tableviewPersonalAddresses.Source.Sections.Count > 0) {
 				RunOnUiThread(() => 
 					{
-						tableviewPersonalAddresses.Source.Sections.ForEach ((TableView.TableViewSectionSource obj) => {
-							obj.Rows.Clear();
+						tableviewPersonalAddresses.Source.Sections.ForEach ((TableView.TableViewSectionSource section) => {
+							section.Rows.Clear();
 						});
 						tableviewPersonalAddresses.Source.Sections.Clear ();
 					});
@@ -107,7 +107,7 @@ namespace VTCMobile_Android
 					// redrawn.
 					tableviewPersonalAddresses.ReloadData ();
 				});
-			}, (requestId, arg1, arg2) => {
+			}, (requestId, statusCode, errorCode) => {
 				// On failure only an alert is shown, and the list stays as it was cleared.
 				RunOnUiThread (() => {
 					AndroidUtils.Alert (this, null, GetString (Resource.String.error_api_generic), null);
@@ -152,7 +152,7 @@ namespace VTCMobile_Android
 
 		void ShowPlacemark(TravelerAddress travelerAddress)
 		{
-			Placemark fpp = new Placemark ()
+			Placemark placemark = new Placemark ()
 			{
 				City = travelerAddress.City,
 				Country = travelerAddress.Country,
@@ -165,7 +165,7 @@ namespace VTCMobile_Android
 				FullAddress = travelerAddress.FullAddress,
 				RawJson = travelerAddress.RawJson
 			};
-			var placemarkSerialized = fpp.ToSerialized();
+			var placemarkSerialized = placemark.ToSerialized();
 
 			var data = new Intent();
 			// The caller reads this extra key from the OK result, so both sides must use the same
