@@ -99,13 +99,12 @@ namespace VTCMobile_Android
 			get{
 				// A missing extras bundle gives Start. If the bundle exists without
 				// "end_point_type", GetInt returns 0 and that value is cast as is.
-				var i = Intent?.Extras?.GetInt("end_point_type");
-				if(i == null){
+				var endPointType = Intent?.Extras?.GetInt("end_point_type");
+				if(endPointType == null){
 					return TripEndPointTypeEnum.Start;
 				}
 				else{
-					var value = (TripEndPointTypeEnum)i;
-					return value;
+					return (TripEndPointTypeEnum)endPointType;
 				}
 			}
 		}
@@ -206,9 +205,9 @@ namespace VTCMobile_Android
 
 			var places = VtcApp.GetAllPlacesChoosableByUserByType ();
 			if (places != null) {
-				foreach(var e in places){
-					var placeType = e.Key;
-					var placeList = e.Value;
+				foreach(var placesByType in places){
+					var placeType = placesByType.Key;
+					var placeList = placesByType.Value;
 					if(placeType != null){
 						var count = placeList?.Count;
 						// Place types with no places get no section, so empty headers are never
