@@ -290,7 +290,7 @@ namespace VTCMobile_Android
             VehicleCategory vehicle = VtcApp.TripOrders.GetTravelerPendingConfirmationVehicle();
             double? price = VtcApp.TripOrders.GetTravelerPendingConfirmationPrice();
             bool transfer = VtcApp.TripOrders.GetTravelerPendingConfirmationIsTransfert();
-            bool dispatcher = VtcApp.TripOrders.GetTravelerPendingConfirmationIsTransfertPartnership();
+            bool transferPartnership = VtcApp.TripOrders.GetTravelerPendingConfirmationIsTransfertPartnership();
             double? priceBeforeDiscount = VtcApp.TripOrders.GetTravelerPendingConfirmationPromoCodeTotalBeforeDiscount();
 
             if(tovTripOrderView != null) {
@@ -344,7 +344,7 @@ namespace VTCMobile_Android
             if(tvDispatchingNotice != null) {
                 // A partner dispatch names the vehicle's company and takes priority over a plain
                 // transfer, which names the requested and the assigned category.
-                if(dispatcher) {
+                if(transferPartnership) {
                     tvDispatchingNotice.Text = GetString(Resource.String.order_confirmation_transfert_partner, 
                                                          vehicle?.TCompanyName);
                 } else if(transfer) {

@@ -381,15 +381,14 @@ namespace VTCMobile_Android
 
             #region PromoCodeView
 
-            var PromoCodeApplied = CoreUtils.TripOrders.PromoCodeConsideredApplied(Order);
+            var promoCodeApplied = CoreUtils.TripOrders.PromoCodeConsideredApplied(Order);
 
             if (cardPromoCode != null)
-                cardPromoCode.Visibility = PromoCodeApplied ? ViewStates.Visible : ViewStates.Gone;
+                cardPromoCode.Visibility = promoCodeApplied ? ViewStates.Visible : ViewStates.Gone;
 
-            if (PromoCodeApplied && pcvPromoCodeView != null)
+            if (promoCodeApplied && pcvPromoCodeView != null)
             {
-                var pc = (Order == null) ? null : Order.PromoCode;
-                pcvPromoCodeView.PromoCode = pc;
+                pcvPromoCodeView.PromoCode = (Order == null) ? null : Order.PromoCode;
             }         
          
             #endregion
