@@ -195,7 +195,7 @@ namespace VTCMobile_Android
             }
             ListAlert(context, titleId, titlesStrings, (which) =>
             {
-                ((Activity)MainActivity.Instance).RunOnUiThread(() =>
+                MainActivity.Instance.RunOnUiThread(() =>
                 {
                     VtcUser.UserTitleEnum? title = null;
                     if (which >= 0 && which < titles.Count)
@@ -217,7 +217,7 @@ namespace VTCMobile_Android
             var countryNames = CountryList.GetCountryNames();
             ListAlert(context, titleId, countryNames, (which) =>
             {
-                ((Activity)MainActivity.Instance).RunOnUiThread(() =>
+                MainActivity.Instance.RunOnUiThread(() =>
                 {
                     string code = null;
                     string name = null;
@@ -493,7 +493,7 @@ namespace VTCMobile_Android
 
             static void Init()
             {
-                using (var streamReader = new System.IO.StreamReader(((Android.Content.Context)MainActivity.Instance).Assets.Open("ISO-3166-1-alpha-2.csv")))
+                using (var streamReader = new System.IO.StreamReader(MainActivity.Instance.Assets.Open("ISO-3166-1-alpha-2.csv")))
                 {
                     Data = streamReader.ReadToEnd();
                 }
