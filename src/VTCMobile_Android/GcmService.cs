@@ -83,8 +83,7 @@ namespace VTCMobile_Android
 			// the data below, so both can happen.
 			if (!appIsActive)
 			{
-				var cls = typeof(LauncherActivity);
-				var localIntent = new Intent(this, cls);
+				var localIntent = new Intent(this, typeof(LauncherActivity));
 				localIntent.AddFlags(ActivityFlags.ClearTop);
 				// Request code 0 with OneShot means each notification reuses the same pending
 				// intent slot.
@@ -135,7 +134,7 @@ namespace VTCMobile_Android
 
 			if (sound != null)
 			{
-				var soundSet = true;
+				var useDefaultSound = true;
 				// A sound named anything other than "default" is looked up in raw resources
 				// without its extension, e.g. "bell.mp3" becomes "bell".
 				if (sound != "default")
@@ -150,17 +149,17 @@ namespace VTCMobile_Android
 
 						// A custom sound was found, so the defaults are skipped, since they would
 						// replace it.
-						soundSet = false;
+						useDefaultSound = false;
 					}
 				}
 
-				if (soundSet)
+				if (useDefaultSound)
 					builder.SetDefaults(NotificationDefaults.All);
 			}
 
-			var openNotificationManager = (NotificationManager)GetSystemService(Context.NotificationService);
+			var notificationManager = (NotificationManager)GetSystemService(Context.NotificationService);
 			// Id 0 is fixed, so each new notification replaces the previous one.
-			openNotificationManager.Notify(0, builder.Build());
+			notificationManager.Notify(0, builder.Build());
 		}
 	}
 }
