@@ -333,17 +333,17 @@ namespace VTCMobile_Android
 					if (travelerAddress == null) {
 						travelerAddress = new TravelerAddress ();
 					}
-					GoogleAPI.PlaceDetails (partialTravelerAddress.PlaceId, (arg1, arg2) => {
+					GoogleAPI.PlaceDetails (partialTravelerAddress.PlaceId, (requestId, placemark) => {
 						travelerAddress.Name = etAddressName.Text.Trim();
-						travelerAddress.Street = arg2.Road;
-						travelerAddress.StreetNumber = arg2.Number;
-						travelerAddress.City = arg2.City;
-						travelerAddress.PostalCode = arg2.PostCode;
-						travelerAddress.Country = arg2.Country;
-						travelerAddress.Latitude = arg2.Latitude;
-						travelerAddress.Longitude = arg2.Longitude;
-						travelerAddress.PlaceId = arg2.PlaceId;
-						travelerAddress.FullAddress = arg2.FullAddress;
+						travelerAddress.Street = placemark.Road;
+						travelerAddress.StreetNumber = placemark.Number;
+						travelerAddress.City = placemark.City;
+						travelerAddress.PostalCode = placemark.PostCode;
+						travelerAddress.Country = placemark.Country;
+						travelerAddress.Latitude = placemark.Latitude;
+						travelerAddress.Longitude = placemark.Longitude;
+						travelerAddress.PlaceId = placemark.PlaceId;
+						travelerAddress.FullAddress = placemark.FullAddress;
 						// View changes go through RunOnUiThread because the details callback is
 						// not assumed to run on it.
 						Activity.RunOnUiThread (() => {
@@ -351,7 +351,7 @@ namespace VTCMobile_Android
 							twMap.Visibility = ViewStates.Visible;
 							FocusOnTheAddress ();
 						});
-					}, (arg1, arg2) => {
+					}, (requestId, statusCode) => {
 						Activity.RunOnUiThread (() => {
 							AndroidUtils.Alert (context, null, GetString (Resource.String.error_api_generic), null);
 						});
