@@ -401,7 +401,7 @@ namespace VTCMobile_Android
 			this.RunOnUiThread (() => new AlertDialog.Builder(this)
 				.SetTitle (Resource.String.driverOrderPropositionCancelledTitle)
 				.SetMessage (Resource.String.driverOrderPropositionCancelledMessage)
-				.SetPositiveButton(Resource.String.okButtonTitle, (object copy, DialogClickEventArgs ev) => {
+				.SetPositiveButton(Resource.String.okButtonTitle, (object sender, DialogClickEventArgs ev) => {
 					// Leave the activity
 					this.Finish ();
 				})
