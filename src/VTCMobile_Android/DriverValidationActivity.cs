@@ -668,12 +668,11 @@ namespace VTCMobile_Android
 			);
 			string labelForfaitAnalyze = string.IsNullOrWhiteSpace (analyze) ? null : GetString (Resource.String.tripForfaitHintAnalysis, analyze);
 
-			string labelForfaitDistancePlusPrice = CoreUtils.Strings.SmartJoin (
+			string labelForfaitDistance = CoreUtils.Strings.SmartJoin (
 				" ",
 				distanceForfait,
 				labelForfaitAnalyze);
 			
-			string labelForfaitDistance = labelForfaitDistancePlusPrice;
 			string labelForfaithBoth = CoreUtils.Strings.SmartJoin (" - ", labelForfaitPrice, labelForfaitDistance);
 
 			// When no forfait price or distance is available, the hint is hidden.
