@@ -151,11 +151,11 @@ namespace VTCMobile_Android
 
 					if (payment_secure_mode_url != null)
 					{
-						var s_intent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(payment_secure_mode_url));
+						var secureModeIntent = new Intent(Intent.ActionView, Android.Net.Uri.Parse(payment_secure_mode_url));
 						// The browser is opened only if some app can handle the URL, but the
 						// screen closes either way.
-						if (s_intent.ResolveActivity(this.PackageManager) != null)
-							this.StartActivity(s_intent);
+						if (secureModeIntent.ResolveActivity(this.PackageManager) != null)
+							this.StartActivity(secureModeIntent);
 						Close();
 						return;
 					}
