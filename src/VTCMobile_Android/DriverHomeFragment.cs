@@ -802,11 +802,11 @@ namespace VTCMobile_Android
 		{
 			// Fractions are truncated and minutes are not wrapped into hours. For example, 3725.9
 			// s gives "62:05".
-			int sec = (int) time.TotalSeconds; // round down
+			int totalSeconds = (int) time.TotalSeconds; // round down
 			string ret = string.Empty;
 			// Minutes
-			int minutes = sec / 60;
-			int seconds = sec % 60;
+			int minutes = totalSeconds / 60;
+			int seconds = totalSeconds % 60;
 			string minutesStr = $"{minutes}" + string.Empty;
 			string secondsStr = $"{seconds}" + string.Empty;
 			ret = $"{minutesStr}:{secondsStr.PadLeft(2, '0')}";
