@@ -232,24 +232,24 @@ namespace VTCMobile_Android
 
             if (tvPromoCodeCode != null)
             {
-                string text = string.Empty;
+                string codeText = string.Empty;
                 if (PromoCode != null)
                 {
-                    text = DisplayController.PromoCodeCode(PromoCode);
+                    codeText = DisplayController.PromoCodeCode(PromoCode);
                 }
 
-                tvPromoCodeCode.Text = text;
+                tvPromoCodeCode.Text = codeText;
             }
 
             if (tvPromoCodeValue != null)
             {
-                string text2 = string.Empty;
+                string valueText = string.Empty;
                 if (PromoCode != null)
                 {
-                    text2 = DisplayController.PromoCodeValue(PromoCode);
+                    valueText = DisplayController.PromoCodeValue(PromoCode);
                 }
 
-                tvPromoCodeValue.Text = text2;
+                tvPromoCodeValue.Text = valueText;
             }
         }
 
