@@ -182,10 +182,10 @@ namespace VTCMobile_Android
         {
             var path = ProfilePictureFile?.AbsolutePath;
 
-            var profileOrientation = new ExifInterface(path);
-            var orientation = (Android.Media.Orientation)profileOrientation.GetAttributeInt(ExifInterface.TagOrientation, (int)Android.Media.Orientation.Normal);
-            profileOrientation.SetAttribute(ExifInterface.TagOrientation, "" + (int)Android.Media.Orientation.Normal);
-            profileOrientation.SaveAttributes();
+            var exif = new ExifInterface(path);
+            var orientation = (Android.Media.Orientation)exif.GetAttributeInt(ExifInterface.TagOrientation, (int)Android.Media.Orientation.Normal);
+            exif.SetAttribute(ExifInterface.TagOrientation, "" + (int)Android.Media.Orientation.Normal);
+            exif.SaveAttributes();
 
             var pictureData = CoreUtils.Files.GetFileContent(path);
             var bitmap = AndroidUtils.GetDecodedBitmapScaledForContainer(pictureData, 400, 400);
