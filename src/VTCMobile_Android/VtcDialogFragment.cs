@@ -64,35 +64,33 @@ namespace VTCMobile_Android
 
         protected virtual Android.App.AlertDialog BuildDialog()
         {
-            AlertDialog.Builder dialog = new AlertDialog.Builder(Activity);
+            AlertDialog.Builder builder = new AlertDialog.Builder(Activity);
 
             // content view in dialog
             if (vDialogView != null)
             {
-                dialog.SetView(vDialogView);
+                builder.SetView(vDialogView);
             }
 
             // title
             if (TitleResId.GetValueOrDefault() != 0)
-                dialog.SetTitle(this.GetString(TitleResId.Value));
+                builder.SetTitle(this.GetString(TitleResId.Value));
 
             // Called before the default buttons are set, so an Ok or Cancel button set here is
             // replaced.
-            ConfigureDialogBuilder(dialog);
+            ConfigureDialogBuilder(builder);
 
-            dialog.SetPositiveButton(Android.Resource.String.Ok, (sender, e) => 
+            builder.SetPositiveButton(Android.Resource.String.Ok, (sender, e) => 
                 { 
                     return;
                 });
 
-            dialog.SetNegativeButton(Android.Resource.String.Cancel, (sender, e) =>
+            builder.SetNegativeButton(Android.Resource.String.Cancel, (sender, e) =>
                 {
                     return;
                 });
 
-            var oDialog = dialog.Create();
-
-            return oDialog;
+            return builder.Create();
         }
 
         protected virtual void ConfigureDialogBuilder(AlertDialog.Builder builder)
