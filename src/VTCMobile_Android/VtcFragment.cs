@@ -83,9 +83,9 @@ namespace VTCMobile_Android
 
             // IsDestroyed on Activity is only read above API 16; at 16 or below the VtcActivity
             // flag is used instead, and any other activity type skips the cleanup.
-            if ((((int)Android.OS.Build.VERSION.SdkInt) > 16 && !Activity.IsDestroyed)
+            if ((Android.OS.Build.VERSION.SdkInt > BuildVersionCodes.JellyBean && !Activity.IsDestroyed)
                 ||
-                (((int)Android.OS.Build.VERSION.SdkInt) <= 16 && Activity is VtcActivity && !(Activity as VtcActivity).IsDestroyed))
+                (Android.OS.Build.VERSION.SdkInt <= BuildVersionCodes.JellyBean && Activity is VtcActivity && !(Activity as VtcActivity).IsDestroyed))
             {
                 // remove all registered fragments
                 if (VtcApp.Session.IsConnected())
