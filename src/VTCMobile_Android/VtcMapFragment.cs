@@ -390,32 +390,32 @@ namespace VTCMobile_Android
         /// </summary>
         bool CameraUpdatedProgrammatically = false;
 
-        void UpdateCamera(CameraUpdate cu, bool animate = true)
+        void UpdateCamera(CameraUpdate cameraUpdate, bool animate = true)
         {
             if (GoogleMap == null) { return; }
-            if (cu == null) { return; }
+            if (cameraUpdate == null) { return; }
 
             // Most of the things we can do on the map need the view dimensions to be resolved before updating,
             // as moving the camera relies on it. Some camera animation will not happen if the dimensions are not resolved.
             // Until then, save the pending update
             if (this.View?.Width <= 0 || this.View?.Height <= 0)
             {
-                PendingCameraUpdate = cu;
+                PendingCameraUpdate = cameraUpdate;
                 PendingCameraUpdateAnimate = animate;
                 return;
             }
 
             if (animate)
             {
-                GoogleMap.AnimateCamera(cu);
+                GoogleMap.AnimateCamera(cameraUpdate);
             }
             else
             {
-                GoogleMap.MoveCamera(cu);
+                GoogleMap.MoveCamera(cameraUpdate);
             }
 
             // Save the lock point in case the view padding is updated
-            SetCameraLockPoint(cu);
+            SetCameraLockPoint(cameraUpdate);
 
             // Only one flag, not a counter. An animated update can raise several camera changes,
             // and changes after the first are then taken as user moves and clear the locks.
@@ -429,10 +429,10 @@ namespace VTCMobile_Android
             // consumes.
             if (PendingCameraUpdate != null)
             {
-                CameraUpdate cu = PendingCameraUpdate;
+                CameraUpdate pendingUpdate = PendingCameraUpdate;
                 bool animate = PendingCameraUpdateAnimate;
                 PendingCameraUpdate = null;
-                UpdateCamera(cu, animate);
+                UpdateCamera(pendingUpdate, animate);
             }
 
             if (CameraUpdatedProgrammatically)
@@ -506,12 +506,12 @@ namespace VTCMobile_Android
         /// Centers the view on the specified position with the specified zoom level.
         /// Does not do anything if GoogleMap is null.
         /// </summary>
-        /// <param name="LatLng">Lat lng.</param>
+        /// <param name="position">Lat lng.</param>
         /// <param name="zoom">Zoom.</param>
         /// <param name="animate">If set to <c>true</c> animate.</param>
-        public void FocusOnPosition(LatLng LatLng, float zoom = 16, bool animate = true)
+        public void FocusOnPosition(LatLng position, float zoom = 16, bool animate = true)
         {
-            CameraUpdate update = CameraUpdateFactory.NewLatLngZoom(LatLng, zoom);
+            CameraUpdate update = CameraUpdateFactory.NewLatLngZoom(position, zoom);
             UpdateCamera(update, animate);
         }
 
