@@ -12,7 +12,6 @@ using Android.Gms.Maps;
 using Android.Gms.Maps.Model;
 using Android.Gms.Analytics;
 using VTCMobile_Core;
-using V = VTCMobile_Core.VtcApp;
 using System.Json;
 using Android.Graphics;
 using System.Threading.Tasks;
@@ -673,10 +672,10 @@ namespace VTCMobile_Android
 				distanceForfait,
 				labelForfaitAnalyze);
 			
-			string labelForfaithBoth = CoreUtils.Strings.SmartJoin (" - ", labelForfaitPrice, labelForfaitDistance);
+			string labelForfaitBoth = CoreUtils.Strings.SmartJoin (" - ", labelForfaitPrice, labelForfaitDistance);
 
 			// When no forfait price or distance is available, the hint is hidden.
-			string labelForfait = string.IsNullOrWhiteSpace (labelForfaithBoth) ? null : GetString (Resource.String.labelForfait, labelForfaithBoth);
+			string labelForfait = string.IsNullOrWhiteSpace (labelForfaitBoth) ? null : GetString (Resource.String.labelForfait, labelForfaitBoth);
 
 			if (tvForfaitHint != null) {
 				tvForfaitHint.Visibility = string.IsNullOrWhiteSpace(labelForfait) ? ViewStates.Gone : ViewStates.Visible;
