@@ -16,7 +16,7 @@ namespace VTCMobile_Core
         public delegate void LocationTrackedEvent(double latitude, double longitude);
         public static event LocationTrackedEvent LocationTracked = null;
 
-        private static Timer TimerTracking = new Timer() { AutoReset = true, Interval = 30000 };
+        private static Timer TimerTracking = new Timer() { AutoReset = true, Interval = Settings.DriverPositionUpdateInterval };
 
         /// <summary>
         /// Gives the share, from 0 to 1, of the span between the two dates that counts as day. Null
@@ -25,7 +25,7 @@ namespace VTCMobile_Core
         public delegate double? GetDayNightRatioDelegate(DateTimeOffset? dateTime1, DateTimeOffset? dateTime2);
         private static GetDayNightRatioDelegate GetDayNightRatio = null;
 
-        private static Timer TimerDistance = new Timer() { AutoReset = true, Interval = 10000 };
+        private static Timer TimerDistance = new Timer() { AutoReset = true, Interval = Settings.DistanceMeasureInterval };
         private static double? LastLatitude = null;
         private static double? LastLongitude = null;
         /// <summary>
