@@ -86,8 +86,7 @@ namespace VTCMobile_Core
         public static bool ValueIsInteger(double? value)
         {
             int tryIntValue = 0;
-            bool success = int.TryParse(""+value, out tryIntValue);
-            return success;
+            return int.TryParse(""+value, out tryIntValue);
         }
 
         /// <summary>
@@ -289,8 +288,7 @@ namespace VTCMobile_Core
 
             public static TimeSpan GetUTCOffset()
             {
-                var utcOffset = System.TimeZone.CurrentTimeZone.GetUtcOffset(System.DateTime.Now);
-                return utcOffset;
+                return System.TimeZone.CurrentTimeZone.GetUtcOffset(System.DateTime.Now);
             }
 
             public static DateTimeOffset? ApplyDateTimeOffset(DateTimeOffset? date, int? offset)
@@ -349,7 +347,7 @@ namespace VTCMobile_Core
             /// </summary>
             static string CountryCodeForInput(string phoneNumberCountryCode)
             {
-                string defaultCountry = "FR";
+                string defaultCountry = Settings.PhoneNumberDefaultCountryCode;
                 string countryCodeForInput = defaultCountry;
                 if (!string.IsNullOrWhiteSpace(phoneNumberCountryCode))
                     countryCodeForInput = phoneNumberCountryCode;
@@ -534,21 +532,21 @@ namespace VTCMobile_Core
                         if (line != null)
                         {
                             // The last column is the code; commas before it belong to the name. Double quotes are removed from the name.
-                            var array = line.Split(',');
+                            var fields = line.Split(',');
                             // A line with no comma is skipped entirely, so names and codes stay
                             // index-aligned.
-                            if (array.Length > 1)
+                            if (fields.Length > 1)
                             {
-                                string name = array[0]?.Trim('"');
+                                string name = fields[0]?.Trim('"');
                                 // Middle fields are rejoined with the commas that Split removed.
                                 // "\"Korea, Republic of\",KR" gives the name "Korea, Republic of"
                                 // and the code "KR".
-                                for (int i = 1; i < array.Length - 1; i++)
+                                for (int i = 1; i < fields.Length - 1; i++)
                                 {
-                                    name += ","+array[i]?.Trim('"');
+                                    name += ","+fields[i]?.Trim('"');
                                 }
                                 // The code is taken as-is, without trimming spaces or quotes.
-                                string code = array[array.Length - 1];
+                                string code = fields[fields.Length - 1];
                                 CountryNames.Add(name);
                                 CountryCodes.Add(code);
                             }
@@ -896,24 +894,21 @@ namespace VTCMobile_Core
             /// </summary>
             public static bool OrderIsRuningOrderForTraveler(TripOrder order)
             {
-                bool isTripRunning = IsInSet(order.Status, "2", "3", "4", "5", "6")
+                return IsInSet(order.Status, "2", "3", "4", "5", "6")
                     || (IsInSet(order.Status, "0", "1") && !OrderIsReservation(order));
-                return isTripRunning;
             }
 
             public static bool OrderIsRuningOrderForDriver(TripOrder order)
             {
-                bool isTripRunning = IsInSet(order.Status, "2", "3", "4", "5")
+                return IsInSet(order.Status, "2", "3", "4", "5")
                     || (IsInSet(order.Status, "0", "1") && !OrderIsReservation(order));
-                return isTripRunning;
             }
 
             public static bool OrderIsReservation(TripOrder order)
             {
                 // Any non-null StartDateReserved makes the order a reservation, whatever its
                 // value.
-                bool isReservationTrip = order.StartDateReserved != null;
-                return isReservationTrip;
+                return order.StartDateReserved != null;
             }
 
             /// <summary>
@@ -922,16 +917,14 @@ namespace VTCMobile_Core
             /// </summary>
             public static bool OrderIsUpcomingReservationForTraveler(TripOrder order)
             {
-                bool isUpcomingReservationForTraveler = OrderIsReservation(order)
+                return OrderIsReservation(order)
                     && IsInSet(order.Status, "0", "1");
-                return isUpcomingReservationForTraveler;
             }
 
             public static bool OrderIsUpcomingReservationForDriver(TripOrder order)
             {
-                bool isUpcomingReservationForDriver = OrderIsReservation(order)
+                return OrderIsReservation(order)
                     && IsInSet(order.Status, "0", "1");
-                return isUpcomingReservationForDriver;
             }
 
             /// <summary>
