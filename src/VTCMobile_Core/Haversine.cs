@@ -24,9 +24,9 @@ namespace VTCMobile_Core
             return d;
         }
 
-        private static double toRadian(double val)
+        private static double toRadian(double degrees)
         {
-            return (Math.PI / 180) * val;
+            return (Math.PI / 180) * degrees;
         }
     }
 }
