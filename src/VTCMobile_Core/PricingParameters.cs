@@ -343,7 +343,7 @@ namespace VTCMobile_Core
 
             if (jsonObject != null)
             {
-                JsonValue v = null;
+                JsonValue appliedValue = null;
                 if (jsonObject.ContainsKey("day") && jsonObject["day"] != null && jsonObject["day"].JsonType == JsonType.Object)
                 {
                     if (jsonObject["day"].ContainsKey("kilometer_price") && jsonObject["day"]["kilometer_price"] != null && jsonObject["day"]["kilometer_price"].JsonType == JsonType.Number)
@@ -425,9 +425,9 @@ namespace VTCMobile_Core
 
                     // The applied flag is set only when it is a JSON boolean, and otherwise stays
                     // null.
-                    if ((v = CoreUtils.TryGetJsonValue(promoCodeJsonObj, "applied", JsonType.Boolean)) != null)
+                    if ((appliedValue = CoreUtils.TryGetJsonValue(promoCodeJsonObj, "applied", JsonType.Boolean)) != null)
                     {
-                        result.PromoCodeApplied = (bool)v;
+                        result.PromoCodeApplied = (bool)appliedValue;
                     }
                 }
 

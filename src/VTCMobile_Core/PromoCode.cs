@@ -88,22 +88,22 @@ namespace VTCMobile_Core
 
             if (jsonObject != null)
             {
-                JsonValue temp = null;
+                JsonValue jsonValue = null;
 
-                temp = CoreUtils.TryGetJsonValue(jsonObject, "code", JsonType.String);
-                if (temp != null) { promoCode.Code = (string)temp; }
+                jsonValue = CoreUtils.TryGetJsonValue(jsonObject, "code", JsonType.String);
+                if (jsonValue != null) { promoCode.Code = (string)jsonValue; }
 
-                temp = CoreUtils.TryGetJsonValue(jsonObject, "discount_type", JsonType.Number);
-                if (temp != null) { promoCode.DiscountTypeCode = (int)temp; }
+                jsonValue = CoreUtils.TryGetJsonValue(jsonObject, "discount_type", JsonType.Number);
+                if (jsonValue != null) { promoCode.DiscountTypeCode = (int)jsonValue; }
 
-                temp = CoreUtils.TryGetJsonValue(jsonObject, "discount_absolute_value", JsonType.Number);
-                if (temp != null) { promoCode.DiscountAbsoluteValue = (double)temp; }
+                jsonValue = CoreUtils.TryGetJsonValue(jsonObject, "discount_absolute_value", JsonType.Number);
+                if (jsonValue != null) { promoCode.DiscountAbsoluteValue = (double)jsonValue; }
 
-                temp = CoreUtils.TryGetJsonValue(jsonObject, "discount_proportional_value", JsonType.Number);
-                if (temp != null) { promoCode.DiscountProportionalValue = (double)temp; }
+                jsonValue = CoreUtils.TryGetJsonValue(jsonObject, "discount_proportional_value", JsonType.Number);
+                if (jsonValue != null) { promoCode.DiscountProportionalValue = (double)jsonValue; }
 
-                temp = CoreUtils.TryGetJsonValue(jsonObject, "applicable_when_not_forfait", JsonType.Boolean);
-                if (temp != null) { promoCode.ApplicableWhenNotForfait = (bool)temp; }
+                jsonValue = CoreUtils.TryGetJsonValue(jsonObject, "applicable_when_not_forfait", JsonType.Boolean);
+                if (jsonValue != null) { promoCode.ApplicableWhenNotForfait = (bool)jsonValue; }
             }
 
             return promoCode;
