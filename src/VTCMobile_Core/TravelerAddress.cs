@@ -126,8 +126,7 @@ namespace VTCMobile_Core
         {
             try
             {
-                JsonValue jsonAutoCompletePlaceIos = JsonValue.Parse(json);
-                return FromGoogleResultJsonObject((JsonObject)jsonAutoCompletePlaceIos);
+                return FromGoogleResultJsonObject((JsonObject)JsonValue.Parse(json));
             }
             catch (Exception ex)
             {
@@ -167,12 +166,12 @@ namespace VTCMobile_Core
                     JsonArray jsonAddressComponents = (JsonArray)jsonObject["address_components"];
                     if (jsonAddressComponents != null)
                     {
-                        foreach (JsonValue temp in jsonAddressComponents)
+                        foreach (JsonValue componentValue in jsonAddressComponents)
                         {
                             // This cast assumes each component is an object; a different entry
                             // type throws, and through FromGoogleResultRawJson that yields null
                             // for the whole address.
-                            JsonObject jsonAddressComponent = (JsonObject)temp;
+                            JsonObject jsonAddressComponent = (JsonObject)componentValue;
                             if (jsonAddressComponent != null)
                             {
                                 string longName = null;
@@ -188,9 +187,9 @@ namespace VTCMobile_Core
                                     JsonArray jsonAddressComponentTypes = (JsonArray)jsonAddressComponent["types"];
                                     if (jsonAddressComponentTypes != null)
                                     {
-                                        foreach (JsonValue tempTypes in jsonAddressComponentTypes)
+                                        foreach (JsonValue typeValue in jsonAddressComponentTypes)
                                         {
-                                            string type = (string)tempTypes;
+                                            string type = (string)typeValue;
                                             if (type != null)
                                             { types.Add(type); }
                                         }
@@ -313,35 +312,25 @@ namespace VTCMobile_Core
             TravelerAddress address = new VTCMobile_Core.TravelerAddress();
             if (jsonObject != null) 
             {
-                int? remoteId = (int?)CheckAndGetJsonValue(jsonObject, "id", JsonType.Number);
-                address.RemoteId = remoteId;
+                address.RemoteId = (int?)CheckAndGetJsonValue(jsonObject, "id", JsonType.Number);
 
-                string name = (string)CheckAndGetJsonValue(jsonObject, "name", JsonType.String);
-                address.Name = name;
+                address.Name = (string)CheckAndGetJsonValue(jsonObject, "name", JsonType.String);
 
-                string street = (string)CheckAndGetJsonValue(jsonObject, "street", JsonType.String);
-                address.Street = street;
+                address.Street = (string)CheckAndGetJsonValue(jsonObject, "street", JsonType.String);
 
-                string streetNumber = (string)CheckAndGetJsonValue(jsonObject, "street_number", JsonType.String);
-                address.StreetNumber = streetNumber;
+                address.StreetNumber = (string)CheckAndGetJsonValue(jsonObject, "street_number", JsonType.String);
 
-                string city = (string)CheckAndGetJsonValue(jsonObject, "city", JsonType.String);
-                address.City = city;
+                address.City = (string)CheckAndGetJsonValue(jsonObject, "city", JsonType.String);
 
-                string postalCode = (string)CheckAndGetJsonValue(jsonObject, "postal_code", JsonType.String);
-                address.PostalCode = postalCode;
+                address.PostalCode = (string)CheckAndGetJsonValue(jsonObject, "postal_code", JsonType.String);
 
-                string country = (string)CheckAndGetJsonValue(jsonObject, "country", JsonType.String);
-                address.Country = country;
+                address.Country = (string)CheckAndGetJsonValue(jsonObject, "country", JsonType.String);
 
-                double? latitude = (double?)CheckAndGetJsonValue(jsonObject, "latitude", JsonType.Number, true);
-                address.Latitude = latitude;
+                address.Latitude = (double?)CheckAndGetJsonValue(jsonObject, "latitude", JsonType.Number, true);
 
-                double? longitude = (double?)CheckAndGetJsonValue(jsonObject, "longitude", JsonType.Number, true);
-                address.Longitude = longitude;
+                address.Longitude = (double?)CheckAndGetJsonValue(jsonObject, "longitude", JsonType.Number, true);
 
-                string placeId = (string)CheckAndGetJsonValue(jsonObject, "google_place_id", JsonType.String);
-                address.PlaceId = placeId;
+                address.PlaceId = (string)CheckAndGetJsonValue(jsonObject, "google_place_id", JsonType.String);
             }
             return address;
         }
