@@ -156,7 +156,7 @@ namespace VTCMobile_Core {
 		/// being omitted.
 		/// </summary>
 		public JsonObject profileToJsonObject () {
-			JsonObject jsonObject = new JsonObject (
+			return new JsonObject (
 				new System.Collections.Generic.KeyValuePair<string, JsonValue> ("title", Title),
 				new System.Collections.Generic.KeyValuePair<string, JsonValue> ("lastname", LastName),
 				new System.Collections.Generic.KeyValuePair<string, JsonValue> ("firstname", FirstName),
@@ -164,7 +164,6 @@ namespace VTCMobile_Core {
 				new System.Collections.Generic.KeyValuePair<string, JsonValue> ("phonenumber_country", PhoneNumberCountry),
 				new System.Collections.Generic.KeyValuePair<string, JsonValue> ("phonenumber_confirmed", PhoneNumberConfirmed)
 			);
-			return jsonObject;
 		}
 	}
 }

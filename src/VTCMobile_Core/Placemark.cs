@@ -147,8 +147,7 @@ namespace VTCMobile_Core
         {
             try
             {
-                JsonValue jsonResult = JsonValue.Parse(json);
-                return FromGoogleResultJsonObject((JsonObject)jsonResult);
+                return FromGoogleResultJsonObject((JsonObject)JsonValue.Parse(json));
             }
             catch (System.Exception exc)
             {
@@ -277,7 +276,7 @@ namespace VTCMobile_Core
             if (place == null)
                 return null;
 
-            Placemark res = new Placemark
+            return new Placemark
             {
                 Label = place.Name,
                 Latitude = place.Latitude,
@@ -285,7 +284,6 @@ namespace VTCMobile_Core
                 City = place.City,
                 PlaceId = place.GooglePlaceId
             };
-            return res;
         }
 
         /// <summary>

@@ -59,8 +59,7 @@ namespace VTCMobile_Core
                         var itemObject = (JsonObject)item;
                         if (itemObject != null)
                         {
-                            var model = TCompany.FromJsonObject(itemObject);
-                            list.Add(model);
+                            list.Add(TCompany.FromJsonObject(itemObject));
                         }
                     }
                 }

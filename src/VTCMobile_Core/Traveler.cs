@@ -159,7 +159,7 @@ namespace VTCMobile_Core {
 		/// null.
 		/// </summary>
 		public JsonObject profileToJsonObject () {
-			JsonObject jsonObject = new JsonObject (
+			return new JsonObject (
 				new System.Collections.Generic.KeyValuePair<string, JsonValue> ("title", Title),
 				new System.Collections.Generic.KeyValuePair<string, JsonValue> ("lastname", LastName),
 				new System.Collections.Generic.KeyValuePair<string, JsonValue> ("firstname", FirstName),
@@ -167,7 +167,6 @@ namespace VTCMobile_Core {
 				new System.Collections.Generic.KeyValuePair<string, JsonValue> ("phonenumber_country", PhoneNumberCountry),
 				new System.Collections.Generic.KeyValuePair<string, JsonValue> ("phonenumber_confirmed", PhoneNumberConfirmed)
 			);
-			return jsonObject;
 		}
 	}
 }
