@@ -126,8 +126,7 @@ namespace VTCMobile_Core
 		/// </summary>
 		public static bool ShouldShowDriverSignup {
 			get {
-				var val = true;
-				return DataManager.TransporteurParameters?.IsPlateform == val;
+				return DataManager.TransporteurParameters?.IsPlateform == true;
 			}
 		}
 
@@ -713,16 +712,14 @@ namespace VTCMobile_Core
 			public bool? PromoCodeValid {
 				get {
 					if (ResultItems == null || ResultItems.Count == 0) return null;
-					var resultItem = ResultItems[0];
-					return resultItem?.PromoCodeDetails?.Valid;
+					return ResultItems[0]?.PromoCodeDetails?.Valid;
 				}
 			}
 
 			public PromoCode PromoCode {
 				get {
 					if (ResultItems == null || ResultItems.Count == 0) return null;
-					var resultItem = ResultItems[0];
-					return resultItem?.PromoCodeDetails?.PromoCode;
+					return ResultItems[0]?.PromoCodeDetails?.PromoCode;
 				}
 			}
 
@@ -1142,8 +1139,7 @@ namespace VTCMobile_Core
 		public static PlaceType GetPlaceTypeForPlace(Place place)
 		{
 			if (place?.TypeRemoteId == null) return null;
-			var type = GetPlaceTypeFromRemoteId(place.TypeRemoteId.Value);
-			return type;
+			return GetPlaceTypeFromRemoteId(place.TypeRemoteId.Value);
 		}
 
 
@@ -1193,8 +1189,7 @@ namespace VTCMobile_Core
 
 			foreach (var kvPair in dict)
 			{
-				var list = kvPair.Value;
-				SortPlacesByName(list);
+				SortPlacesByName(kvPair.Value);
 			}
 
 			return dict;
@@ -1256,8 +1251,7 @@ namespace VTCMobile_Core
 
 		public static KnownPlaceTypesEnum GetKnownPlaceTypeForPlace(Place place)
 		{
-			var placeType = GetPlaceTypeForPlace(place);
-			return GetKnownPlaceTypeForType(placeType);
+			return GetKnownPlaceTypeForType(GetPlaceTypeForPlace(place));
 		}
 
 		#endregion
