@@ -57,9 +57,8 @@ namespace VTCMobile_Core
 
 			public static AvailabilityEnum ParseAvailability(bool? availability)
 			{
-				var val = true;
-				if (availability == val) return AvailabilityEnum.Available;
-				if (availability == !val) return AvailabilityEnum.Unavailable;
+				if (availability == true) return AvailabilityEnum.Available;
+				if (availability == false) return AvailabilityEnum.Unavailable;
 				return AvailabilityEnum.Indeterminate;
 			}
 
