@@ -105,7 +105,7 @@ namespace VTCMobile_Core
 
 			// The company code is fixed here and also passed to Signup, so both calls must change
 			// together.
-			VtcAPI.GetTransporteurParameters("978753", delegate(TransporteurParameters transporteurParameters)
+			VtcAPI.GetTransporteurParameters(Settings.TransportationCompanyCode, delegate(TransporteurParameters transporteurParameters)
 			{
 				DataManager.TransporteurParameters = transporteurParameters;
 
@@ -539,7 +539,7 @@ namespace VTCMobile_Core
 		/// </summary>
 		public static DateTime GetMinimumReservationDate()
 		{
-			return DateTime.UtcNow.Add(GetTCompanyDelayMinimumReservation() ?? TimeSpan.Zero).AddSeconds (5 * 60);
+			return DateTime.UtcNow.Add(GetTCompanyDelayMinimumReservation() ?? TimeSpan.Zero).AddSeconds (Settings.ReservationMinimumDelayExtraMargin);
 		}
 
 
@@ -984,7 +984,7 @@ namespace VTCMobile_Core
 			{
 				// One-shot 3-second timer; each play stops the previous sound first so plays never
 				// overlap.
-				DriverOrderPropositionSoundRepeatTimer = new Timer(3000);
+				DriverOrderPropositionSoundRepeatTimer = new Timer(Settings.DriverPropositionSoundRepeatInterval);
 				DriverOrderPropositionSoundRepeatTimer.AutoReset = false;
 				DriverOrderPropositionSoundRepeatTimer.Elapsed += delegate (object sender, ElapsedEventArgs e)
 				{
