@@ -383,7 +383,7 @@ namespace VTCMobile_Core
 
 				if (ValidationTimer != null) ValidationTimer.Stop();
 
-				ValidationTimer = new Timer(60 * 1000);
+				ValidationTimer = new Timer(Settings.ValidationTimerDelay);
 				ValidationTimer.AutoReset = false;
 				ValidationTimer.Elapsed += delegate (object sender, ElapsedEventArgs e)
 				{
@@ -433,7 +433,7 @@ namespace VTCMobile_Core
 
 				if (PaymentTimer != null) PaymentTimer.Stop();
 
-				PaymentTimer = new Timer(60 * 1000);
+				PaymentTimer = new Timer(Settings.PaymentTimerDelay);
 				PaymentTimer.AutoReset = false;
 				PaymentTimer.Elapsed += delegate (object sender, ElapsedEventArgs e)
 				{
