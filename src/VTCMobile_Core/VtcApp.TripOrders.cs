@@ -657,7 +657,7 @@ namespace VTCMobile_Core
 					DriverOrderPropositionTimer = new Timer ();
 					// Drivers have 60 seconds to answer; on expiry a refusal is sent and the
 					// timeout event raised.
-					DriverOrderPropositionTimer.Interval = 60 * 1000;
+					DriverOrderPropositionTimer.Interval = Settings.DriverResponseDelay;
 					DriverOrderPropositionTimer.AutoReset = false;
 					DriverOrderPropositionTimer.Elapsed += delegate(object sender, ElapsedEventArgs e) {
 						OnDriverResponseTimerElapsed ();
@@ -698,7 +698,7 @@ namespace VTCMobile_Core
 					TravelerOrderConfirmationTimer = new Timer ();
 					// Travelers have 180 seconds to confirm before a refusal is sent
 					// automatically.
-					TravelerOrderConfirmationTimer.Interval = 180 * 1000;
+					TravelerOrderConfirmationTimer.Interval = Settings.TravelerConfirmationDelay;
 					TravelerOrderConfirmationTimer.AutoReset = false;
 					TravelerOrderConfirmationTimer.Elapsed += delegate(object sender, ElapsedEventArgs e) {
 						OnTravelerConfirmationTimerElapsed ();
