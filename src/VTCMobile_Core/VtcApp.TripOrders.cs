@@ -724,11 +724,11 @@ namespace VTCMobile_Core
 			{
 				RequestTravelerPendingConfirmationResponse (
 					false, 
-					(int requestId, string obj) => 
+					(int requestId, string paymentUrl) => 
 					{
 						TravelerOrderConfirmationTimeout?.Invoke();
 					},
-					(int requestId, OperationError obj) => 
+					(int requestId, OperationError operationError) => 
 					{
 						TravelerOrderConfirmationTimeout?.Invoke();
 					});
@@ -1229,42 +1229,42 @@ namespace VTCMobile_Core
 			/// </summary>
 			public static void ReadValidationDataFromUserInput(OrderValidationDataBundle dataBundle)
 			{
-				double d = 0;
-				CoreUtils.TryParseDouble(dataBundle.DistanceDayString, out d);
-				dataBundle.DistanceDay = (int)(Math.Round(d * 10, MidpointRounding.AwayFromZero) * 100);
+				double number = 0;
+				CoreUtils.TryParseDouble(dataBundle.DistanceDayString, out number);
+				dataBundle.DistanceDay = (int)(Math.Round(number * 10, MidpointRounding.AwayFromZero) * 100);
 
-				d = 0;
-				CoreUtils.TryParseDouble(dataBundle.DistanceNightString, out d);
-				dataBundle.DistanceNight = (int)(Math.Round(d * 10, MidpointRounding.AwayFromZero) * 100);
+				number = 0;
+				CoreUtils.TryParseDouble(dataBundle.DistanceNightString, out number);
+				dataBundle.DistanceNight = (int)(Math.Round(number * 10, MidpointRounding.AwayFromZero) * 100);
 
-				int h = 0;
-				int.TryParse(dataBundle.DurationHoursDayString, out h);
-				int m = 0;
-				int.TryParse(dataBundle.DurationMinutesDayString, out m);
+				int hours = 0;
+				int.TryParse(dataBundle.DurationHoursDayString, out hours);
+				int minutes = 0;
+				int.TryParse(dataBundle.DurationMinutesDayString, out minutes);
 				// Hours and minutes are added, so "1" and "75" give 135 minutes.
-				dataBundle.DurationDay = TimeSpan.FromMinutes(h * 60 + m);
+				dataBundle.DurationDay = TimeSpan.FromMinutes(hours * 60 + minutes);
 
-				h = 0;
-				int.TryParse(dataBundle.DurationHoursNightString, out h);
-				m = 0;
-				int.TryParse(dataBundle.DurationMinutesNightString, out m);
-				dataBundle.DurationNight = TimeSpan.FromMinutes(h * 60 + m);
+				hours = 0;
+				int.TryParse(dataBundle.DurationHoursNightString, out hours);
+				minutes = 0;
+				int.TryParse(dataBundle.DurationMinutesNightString, out minutes);
+				dataBundle.DurationNight = TimeSpan.FromMinutes(hours * 60 + minutes);
 
-				m = 0;
-				int.TryParse(dataBundle.WaitTimeString, out m);
-				dataBundle.WaitTime = TimeSpan.FromMinutes(m);
+				minutes = 0;
+				int.TryParse(dataBundle.WaitTimeString, out minutes);
+				dataBundle.WaitTime = TimeSpan.FromMinutes(minutes);
 
-				d = 0;
-				CoreUtils.TryParseDouble(dataBundle.PriceTollString, out d);
-				dataBundle.PriceToll = Math.Round(d, 2, MidpointRounding.AwayFromZero);
+				number = 0;
+				CoreUtils.TryParseDouble(dataBundle.PriceTollString, out number);
+				dataBundle.PriceToll = Math.Round(number, 2, MidpointRounding.AwayFromZero);
 
-				d = 0;
-				CoreUtils.TryParseDouble(dataBundle.PriceSurchargeString, out d);
-				dataBundle.PriceSurcharge = Math.Round(d, 2, MidpointRounding.AwayFromZero);
+				number = 0;
+				CoreUtils.TryParseDouble(dataBundle.PriceSurchargeString, out number);
+				dataBundle.PriceSurcharge = Math.Round(number, 2, MidpointRounding.AwayFromZero);
 
-				d = 0;
-				CoreUtils.TryParseDouble(dataBundle.PriceDiscountString, out d);
-				dataBundle.PriceDiscount = Math.Round(d, 2, MidpointRounding.AwayFromZero);
+				number = 0;
+				CoreUtils.TryParseDouble(dataBundle.PriceDiscountString, out number);
+				dataBundle.PriceDiscount = Math.Round(number, 2, MidpointRounding.AwayFromZero);
 			}
 
 
@@ -1320,8 +1320,8 @@ namespace VTCMobile_Core
 				PromoCode promoCode
 			)
 			{
-				var op = order?.Pricing;
-				if (op == null) return null;
+				var pricing = order?.Pricing;
+				if (pricing == null) return null;
 
 				var result = new OrderPriceBundle();
 
@@ -1331,28 +1331,28 @@ namespace VTCMobile_Core
 				if (distanceDay != null) distance = (distance ?? 0) + distanceDay;
 				if (distanceNight != null) distance = (distance ?? 0) + distanceNight;
 
-				int? distanceForfaitBase = op.ForfaitDistance;
-				int? distanceForfaitMin = op.ForfaitDistanceMin;
-				int? distanceForfaitMax = op.ForfaitDistanceMax;
+				int? distanceForfaitBase = pricing.ForfaitDistance;
+				int? distanceForfaitMin = pricing.ForfaitDistanceMin;
+				int? distanceForfaitMax = pricing.ForfaitDistanceMax;
 				result.ForfaitDistanceBase = distanceForfaitBase;
 				result.ForfaitDistanceMin = distanceForfaitMin;
 				result.ForfaitDistanceMax = distanceForfaitMax;
 
-				double? dayNightRatio = op.GetDayNightRatio(order?.StartDateReal, order?.EndDateReal);
+				double? dayNightRatio = pricing.GetDayNightRatio(order?.StartDateReal, order?.EndDateReal);
 				PricingParameters.PricingParametersSet parameterSetForfaitPrix;
 				// Below half day time the night parameters set the forfait price; a null ratio
 				// compares false and picks the day set.
 				if (dayNightRatio < 0.5) {
-					parameterSetForfaitPrix = op.getParametersForNight ();
+					parameterSetForfaitPrix = pricing.getParametersForNight ();
 				} else {
-					parameterSetForfaitPrix = op.getParametersForDay ();
+					parameterSetForfaitPrix = pricing.getParametersForDay ();
 				}
 
 				double? forfaitPrice = parameterSetForfaitPrix.ForfaitBasePrice;
 				if (forfaitPrice != null) result.ForfaitPriceBase = CoreUtils.GetPriceRounded(parameterSetForfaitPrix.ForfaitBasePrice.Value);
 
 				bool isForfait = false;
-				bool hasForfaitConfigured = op.HasForfait;
+				bool hasForfaitConfigured = pricing.HasForfait;
 				if (hasForfaitConfigured) {
 					// A forfait applies when distance lies within the bounds inclusively; a null
 					// bound is open, but with a bound set a null distance fails.
@@ -1370,9 +1370,9 @@ namespace VTCMobile_Core
 					parameterSet = parameterSetForfaitPrix;
 				} else  {
 					if (order?.WaitStartDateReal != null) {
-						parameterSet = op.getParametersForTime (order.WaitStartDateReal.Value);
+						parameterSet = pricing.getParametersForTime (order.WaitStartDateReal.Value);
 					} else {
-						parameterSet = op.getParametersForDay ();
+						parameterSet = pricing.getParametersForDay ();
 					}
 				}
 
@@ -1407,48 +1407,48 @@ namespace VTCMobile_Core
 				} 
 				else 
 				{
-					PricingParameters.PricingParametersSet parameterSet2;
+					PricingParameters.PricingParametersSet parameterSetStart;
 					if (order?.StartDateReal != null) {
-						parameterSet2 = op.getParametersForTime (order.StartDateReal.Value);
+						parameterSetStart = pricing.getParametersForTime (order.StartDateReal.Value);
 					} else {
-						parameterSet2 = op.getParametersForDay ();
+						parameterSetStart = pricing.getParametersForDay ();
 					}
-					double? minim = null;
-					double? dayMeters = null;
-					double? nightMeters = null;
-					if (parameterSet2 != null) {
-						minim = parameterSet2.TripMinimumPrice;
+					double? tripMinimumPrice = null;
+					double? dayKilometers = null;
+					double? nightKilometers = null;
+					if (parameterSetStart != null) {
+						tripMinimumPrice = parameterSetStart.TripMinimumPrice;
 					}
-					dayMeters = distanceDay != null ? (distanceDay.GetValueOrDefault () != 0 || distanceDay == null ? distanceDay.Value / 1000.0 : 0) : (double?)null;
-					nightMeters = distanceNight != null ? (distanceNight.GetValueOrDefault () != 0 || distanceNight == null ? distanceNight.Value / 1000.0 : 0) : (double?)null;
+					dayKilometers = distanceDay != null ? (distanceDay.GetValueOrDefault () != 0 || distanceDay == null ? distanceDay.Value / 1000.0 : 0) : (double?)null;
+					nightKilometers = distanceNight != null ? (distanceNight.GetValueOrDefault () != 0 || distanceNight == null ? distanceNight.Value / 1000.0 : 0) : (double?)null;
 
-					if (dayMeters != null && op.KilometerPriceDay != null)
+					if (dayKilometers != null && pricing.KilometerPriceDay != null)
 					{
-						result.PriceDistanceDay = (dayMeters.GetValueOrDefault () * op.KilometerPriceDay.Value);
+						result.PriceDistanceDay = (dayKilometers.GetValueOrDefault () * pricing.KilometerPriceDay.Value);
 					}
 					else
 					{
 						result.PriceDistanceDay = null;
 					}
 
-					if (nightMeters != null && op.KilometerPriceNight != null)
+					if (nightKilometers != null && pricing.KilometerPriceNight != null)
 					{
-						result.PriceDistanceNight = (nightMeters.GetValueOrDefault () * op.KilometerPriceNight.Value);
+						result.PriceDistanceNight = (nightKilometers.GetValueOrDefault () * pricing.KilometerPriceNight.Value);
 					}
 					else
 					{
 						result.PriceDistanceNight = null;
 					}
 
-					if (durationDay != null && dayMeters != null) 
+					if (durationDay != null && dayKilometers != null) 
 					{
-						if (op.MinutesPerKilometerDay != null) 
+						if (pricing.MinutesPerKilometerDay != null) 
 						{
-							if (op.OvertimeMinutePriceDay != null) 
+							if (pricing.OvertimeMinutePriceDay != null) 
 							{
 								// Only minutes above the allowance per km are charged: 40 minutes
 								// for 10 km at 3 min/km leave 10 minutes charged.
-								result.PriceDurationDay = (Math.Max(durationDay.Value.TotalMinutes - (dayMeters.Value * op.MinutesPerKilometerDay.Value), 0) * op.OvertimeMinutePriceDay.Value);
+								result.PriceDurationDay = (Math.Max(durationDay.Value.TotalMinutes - (dayKilometers.Value * pricing.MinutesPerKilometerDay.Value), 0) * pricing.OvertimeMinutePriceDay.Value);
 							} 
 							else
 							{
@@ -1464,13 +1464,13 @@ namespace VTCMobile_Core
 					{
 						result.PriceDurationDay = null;
 					}
-					if (durationNight != null && nightMeters != null)
+					if (durationNight != null && nightKilometers != null)
 					{
-						if (op.MinutesPerKilometerNight != null) 
+						if (pricing.MinutesPerKilometerNight != null) 
 						{
-							if (op.OvertimeMinutePriceNight != null) 
+							if (pricing.OvertimeMinutePriceNight != null) 
 							{
-								result.PriceDurationNight = (Math.Max(durationNight.Value.TotalMinutes - (nightMeters.Value * op.MinutesPerKilometerNight.Value), 0) * op.OvertimeMinutePriceNight.Value);
+								result.PriceDurationNight = (Math.Max(durationNight.Value.TotalMinutes - (nightKilometers.Value * pricing.MinutesPerKilometerNight.Value), 0) * pricing.OvertimeMinutePriceNight.Value);
 							} 
 							else
 							{
@@ -1493,7 +1493,7 @@ namespace VTCMobile_Core
 					result.PriceDurationNight = Math.Floor((result.PriceDurationNight ?? 0) * 100) / 100;
 					// The sum is raised to the trip minimum when lower; each part is already
 					// rounded down to cents.
-					price = Math.Max((result.PriceDistanceDay ?? 0) + (result.PriceDistanceNight ?? 0) + (result.PriceDurationDay ?? 0) + (result.PriceDurationNight ?? 0) + (result.PriceWaitTime ?? 0), minim ?? 0);
+					price = Math.Max((result.PriceDistanceDay ?? 0) + (result.PriceDistanceNight ?? 0) + (result.PriceDurationDay ?? 0) + (result.PriceDurationNight ?? 0) + (result.PriceWaitTime ?? 0), tripMinimumPrice ?? 0);
 				}				
 
 
@@ -1509,8 +1509,7 @@ namespace VTCMobile_Core
 					// A promo code applies to forfait prices, or to other prices only when the
 					// code allows it.
 					bool applicable = promoPriceIsForfait || promoCodeIsApplicableWhenNotForfait;
-					bool valid = applicable;
-					isValidPromoCode = valid;
+					isValidPromoCode = applicable;
 					promoCodeApplied = isValidPromoCode;
 					if (promoCodeApplied) {
 						promoCodeDiscount = promoCode.DiscountAmountForPrice(price) ?? 0;
@@ -1544,9 +1543,8 @@ namespace VTCMobile_Core
 				// Driver can validate no less than 90% of the measured distance
 				var distDay = order?.DistanceMeasuredDay ?? 0;
 				var distNight = order?.DistanceMeasuredNight ?? 0; 
-				var dist1 = distDay + distNight;
-				var dist2 = Math.Floor (dist1 * 0.9);
-				return (int)dist2;
+				var totalDist = distDay + distNight;
+				return (int)Math.Floor (totalDist * 0.9);
 			}
 			#endregion
 		}
