@@ -103,8 +103,7 @@ namespace VTCMobile_Core
 		{
 			Console.WriteLine("VtcApp.LoadTransporteurParameters()");
 
-			// The company code is fixed here and also passed to Signup, so both calls must change
-			// together.
+			// The app's own company code, the one signup and login fall back to.
 			VtcAPI.GetTransporteurParameters(Settings.TransportationCompanyCode, delegate(TransporteurParameters transporteurParameters)
 			{
 				DataManager.TransporteurParameters = transporteurParameters;
